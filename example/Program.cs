@@ -1,0 +1,2 @@
+using System;
+class Program { static int Main(string[] args) { return 0; } }
