@@ -1,2 +1,23 @@
 using System;
-class Program { static int Main(string[] args) { return 0; } }
+using System.Linq;
+
+namespace Example
+{
+    /// <summary>One short example per library, chosen by the first argument.</summary>
+    static class Program
+    {
+        [STAThread]
+        static int Main(string[] args)
+        {
+            string command = args.Length > 0 ? args[0] : "";
+            string[] rest = args.Skip(1).ToArray();
+            switch (command)
+            {
+                case "snsr" when rest.Length == 1: SnsrExample.Run(rest[0]); return 0;
+                case "spectrum" when rest.Length > 0: SpectrumExample.Run(rest); return 0;
+            }
+            Console.Error.WriteLine("usage: Example snsr FILE | spectrum V1 V2 ...");
+            return 2;
+        }
+    }
+}
