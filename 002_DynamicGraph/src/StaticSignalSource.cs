@@ -350,7 +350,7 @@ namespace DynamicGraph
 					caller.InvokeUpdateProgress( 0.125 + (i + 1) / 6.0 );
 
 					Dormelia.Utils.SnsrChannel signal = new Dormelia.Utils.SnsrChannel( s.Name );
-					signal.Encoding = Dormelia.Utils.SnsrChannel.enEncoding.PCM_LongLong;
+					signal.Encoding = Dormelia.Utils.SnsrChannel.enEncoding.SnsrDouble;
 					signal.SampleRate = s.Hertz;
 					// The channel start time is the first sample's tick count, so every signal
 					// needs at least one sample; an empty one throws and ends the save through the
@@ -559,12 +559,12 @@ namespace DynamicGraph
 		}
 
 		/// <summary>
-		/// Returns a new datasource where the selected region is applied to the subset.
+		/// Returns a new datasource holding only the given x and y window of the selection.
 		/// </summary>
 		/// <returns>A new datasource</returns>
 		public SignalSource GetMagnifiedSubset( double xStart, double xEnd, double yStart, double yEnd )
 		{
-			StaticSignalSource source = new StaticSignalSource( set.GetSelectedSubset() );
+			StaticSignalSource source = new StaticSignalSource( set.GetMagnifiedSet( xStart, xEnd, yStart, yEnd ) );
 
 			source.WorkingFolder = workingFolder;
 			source.Comment = "";
@@ -572,7 +572,7 @@ namespace DynamicGraph
 			source.DetailedName = new string( name.ToCharArray() );
 			source.KeyID = new string( keyid.ToCharArray() );
 			source.LoadFilename = loadFilename;
-			source.Signals = set.GetSelectedSubset();
+			source.Signals = set.GetMagnifiedSet( xStart, xEnd, yStart, yEnd );
 			source.Initialize();
 
 			return source;			
