@@ -2295,8 +2295,8 @@ namespace Dormelia.CX
                     {
                         // The counter cycles through 0..0x3FFF. The expected value wraps to 0
                         // after 0x3FFF, and a gap that crosses the wrap is measured across it. For
-                        // example, if 0x3FFE is expected and 2 arrives, the gap is 2 + 0x3FFF -
-                        // 0x3FFE = 3.
+                        // example, if 0x3FFE is expected and 2 arrives, the gap is 2 + 0x4000 -
+                        // 0x3FFE = 4.
                         LastPacketCount += 1;
                         if (LastPacketCount > 0X3FFF)
                             LastPacketCount = 0;
@@ -2304,7 +2304,7 @@ namespace Dormelia.CX
                         if (LastPacketCount != Sample._PacketCount)
                         {
                             if (Sample._PacketCount < LastPacketCount)
-                                Missed = (UInt16)(Sample._PacketCount + 0x3FFF - LastPacketCount);
+                                Missed = (UInt16)(Sample._PacketCount + 0x4000 - LastPacketCount);
                             else
                                 Missed = (UInt16)(Sample._PacketCount - LastPacketCount);
                         }
@@ -3053,7 +3053,7 @@ namespace Dormelia.CX
             PasswordCommand pc = new PasswordCommand();
             pc.UserID = (PasswordCommand.PasswordUserID)UserID;
             pc.Password = Password;
-            return SetPassword(pc, "SetDeviceName");
+            return SetPassword(pc, "SetPassword");
         }
 
         /// <summary>

@@ -4,7 +4,7 @@ using System.Threading;
 using System.Collections.Generic;
 using Dormelia.Utils;
 using Dormelia.WinUSB;
-using Dormelia.CX.CXFramer;
+using static Dormelia.CX.CXFramer;
 
 namespace Dormelia.CX
 {
