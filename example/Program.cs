@@ -15,8 +15,9 @@ namespace Example
             {
                 case "snsr" when rest.Length == 1: SnsrExample.Run(rest[0]); return 0;
                 case "spectrum" when rest.Length > 0: SpectrumExample.Run(rest); return 0;
+                case "device" when rest.Length <= 1: DeviceExample.Run(rest.Length == 1 ? rest[0] : "127.0.0.2"); return 0;
             }
-            Console.Error.WriteLine("usage: Example snsr FILE | spectrum V1 V2 ...");
+            Console.Error.WriteLine("usage: Example snsr FILE | spectrum V1 V2 ... | device [ADDRESS]");
             return 2;
         }
     }
