@@ -15,8 +15,9 @@ namespace Example
             {
                 case "snsr" when rest.Length == 1: SnsrExample.Run(rest[0]); return 0;
                 case "spectrum" when rest.Length > 0: SpectrumExample.Run(rest); return 0;
+                case "graph" when rest.Length == 1 || rest.Length == 2: GraphExample.Run(rest[0], rest.Length == 2 ? rest[1] : null); return 0;
             }
-            Console.Error.WriteLine("usage: Example snsr FILE | spectrum V1 V2 ...");
+            Console.Error.WriteLine("usage: Example snsr FILE | spectrum V1 V2 ... | graph FILE.snsr [VIDEO]");
             return 2;
         }
     }

@@ -131,12 +131,13 @@ public class InProgressForm : System.Windows.Forms.Form
 	public void InvokeFinished()
 	{
 		// Order matters: the label and the full bar are shown first, and setting DialogResult last
-		// closes the modal dialog and returns from ShowDialog.
+		// closes the modal dialog and returns from ShowDialog. It is not waited for: Mono raises
+		// FormClosing inside that setter, and FormClosing waits for this thread to end.
 		DelegateUpdateMessage F = ThreadedUpdateMessage;
 		Invoke( F, new Object[] { "Finished" } );
 		DelegateProgress G = ThreadedProgress;
 		Invoke( G, new Object[] { 1.0d } );
-		Invoke( ThreadedFinished );
+		BeginInvoke( ThreadedFinished );
 	}
 
 	private void Finished()

@@ -479,7 +479,7 @@ namespace DynamicGraph
                 case GraphType.FFT:
                     SignalViewFFT newfft = new SignalViewFFT(size, this.showPSD);
                     newfft.LimitFrequencyRange = this.limitFrequencyRange;
-                    newfft.FrequencyRange = this.frequencyRange;
+                    newfft.FrequencyRange = limitFrequencyRange ? frequencyRange : new Extrema(0, largestFreq());
                     newview = newfft;
                     break;
                 case GraphType.Histogram:
@@ -586,7 +586,7 @@ namespace DynamicGraph
                     newfft.LimitFrequencyRange =
                         this.limitFrequencyRange;
                     newfft.FrequencyRange =
-                        this.frequencyRange;
+                        limitFrequencyRange ? frequencyRange : new Extrema(0, largestFreq());
                     newview = newfft;
                     break;
                 case GraphType.Histogram:
@@ -746,8 +746,8 @@ namespace DynamicGraph
                 mouse_selection.Height = e.Y - mouse_selection.Y;
 
                 // Check the size of the selection
-                if (mouse_selection.Width < 10 ||
-                    mouse_selection.Height < 10)
+                if (Math.Abs(mouse_selection.Width) < 10 ||
+                    Math.Abs(mouse_selection.Height) < 10)
                 {
                     // If it's too small, cancel
                     mouse_dragging = false;
@@ -784,9 +784,9 @@ namespace DynamicGraph
                         {
 
                             double top =
-                                Math.Max(mouse_selection.Y, e.Y);
+                                mouse_selection.Bottom;
                             double bottom =
-                                Math.Min(mouse_selection.Y, e.Y);
+                                mouse_selection.Top;
 
                             double bottom_edge = f.Y - f.Height;
 

@@ -55,6 +55,7 @@ namespace DynamicGraph
             this.signal = signal;
 
             color = signal.Color;
+            labelSignalName.Text = signal.Name;
 
             // make the dictionary of down samples
             DownFilters = MakeFiltList();
@@ -93,11 +94,8 @@ namespace DynamicGraph
         // copy the signal's filter details to the ui controls
         private void UpdateFilters()
         {
-            // SelectedItem is given the int 0, which matches no listed item. If a low-pass filter
-            // exists, its cutoff and rate replace it below; values outside the lists select
-            // nothing.
-            cbFiltFc.SelectedItem = 0;
-            cbFiltSR.SelectedItem = 0;
+            // The first cutoff and rate stay selected unless a low-pass filter exists; its cutoff
+            // and rate are selected below (Mono clears the selection for values outside the lists).
             if (signal.Filtered == true)
             {
                 checkFiltersEnabled.Checked = true;
