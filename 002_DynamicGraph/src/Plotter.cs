@@ -914,8 +914,8 @@ namespace DynamicGraph
                         viewfftform.XLabel = this.XLabel;
                         viewfftform.YLabel = this.YLabel;
                         viewfftform.Title = this.Title;
-                        viewfftform.FrequencyMinimum = this.FrequencyRange.min;
-                        viewfftform.FrequencyMaximum = this.FrequencyRange.max;
+                        viewfftform.FrequencyMinimum = limitFrequencyRange ? FrequencyRange.min : 0;
+                        viewfftform.FrequencyMaximum = limitFrequencyRange ? FrequencyRange.max : largestFreq();
                         viewfftform.LimitFrequencyRange = this.LimitFrequencyRange;
                         viewfftform.DisplayedSignalFreqMin = 0;
                         viewfftform.DisplayedSignalFreqMax = largestFreq();
