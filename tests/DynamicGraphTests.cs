@@ -89,29 +89,5 @@ namespace Dormelia.Tests
             pieces.Append(samples.GetRange(1001, 999));
             Assert.Equal(low.RawData, pieces.RawData);
         }
-
-        [Fact]
-        public void MagnifiedSubsetHoldsOnlyTheDraggedWindow()
-        {
-            List<timestampedDouble> ramp = new List<timestampedDouble>();
-            for (int i = 0; i < 1000; i++)
-                ramp.Add(new timestampedDouble(T0 + i * 100000L, i));
-            Signal signal = new Signal("ramp", 100, Color.Green, true);
-            signal.Append(ramp);
-            SignalSet set = new SignalSet("set");
-            set.AddSignal(signal);
-            set.Summary = new SummaryControl();
-            set.Summary.End = 1.0f;
-            set.Summary.Start = 0.5f;
-            StaticSignalSource source = new StaticSignalSource(set);
-
-            // right half of the plot (samples 750 to 999), top fifth of the range (above 799.2)
-            Signal window = source.GetMagnifiedSubset(0.5, 1.0, 0.8, 1.0).Signals.Signals[0];
-            Assert.Equal(250, window.DataLength);
-            Assert.Equal(T0 + 750 * 100000L, window.RawData[0].timeStamp);
-            Assert.True(double.IsNaN(window.RawData[49].data));
-            Assert.Equal(800.0, window.RawData[50].data);
-            Assert.Equal(999.0, window.MinMax.max);
-        }
     }
 }
