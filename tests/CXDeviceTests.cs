@@ -1,10 +1,14 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
+using System.Windows.Forms;
 using Dormelia.CX;
 using Dormelia.Stubs;
+using DynamicGraph;
+using Example;
 using Xunit;
 
 namespace Dormelia.Tests
@@ -188,6 +192,42 @@ namespace Dormelia.Tests
                 Assert.Equal(49152u, raw[i].Acceleration_Z);
             }
             Assert.True(com.StreamDisable());
+        }
+
+        [Fact]
+        public void LiveWindowAppendsTheStreamedSamplesToThePlotAndClosingDisconnects()
+        {
+            LiveSource source = new LiveSource("127.0.0.2");
+            Assert.True(source.Connect());
+            GraphWindow window = LiveExample.Open(source);
+            window.ClientSize = new Size(1000, 650);
+            window.Show();
+            var signals = source.Signals.Signals;
+            for (DateTime end = DateTime.Now.AddSeconds(10); signals[0].DataLength < 2500 && DateTime.Now < end; Thread.Sleep(10))
+                Application.DoEvents();
+            for (int i = 0; i < 10; i++) { Application.DoEvents(); Thread.Sleep(10); }
+
+            // accel from every sample, tilt from every 200th, temperature from every 2000th
+            int n = signals[0].DataLength;
+            Assert.True(n >= 2500, "samples: " + n);
+            Assert.Equal(n, signals[2].DataLength);
+            Assert.Equal(1.0, signals[2].RawData[n - 1].data, 6);
+            Assert.Equal((n + 1999) / 2000, signals[3].DataLength);
+            Assert.Equal(23.5, signals[3].RawData[0].data);
+            Assert.Equal((n + 199) / 200, signals[4].DataLength);
+            Assert.Equal(5.0, signals[4].RawData[0].data, 3);
+            Assert.Equal(-2.0, signals[5].RawData[0].data, 3);
+            Assert.True(((ActiveSignalSet)source.Signals).FFTQueues[0].IsFull);
+            Bitmap plot = new Bitmap(window.Plotter.Width, window.Plotter.Height);
+            using (Graphics g = Graphics.FromImage(plot)) window.Plotter.Render(g);
+            int red = 0;
+            for (int y = 0; y < plot.Height; y++)
+                for (int x = 0; x < plot.Width; x++)
+                    if (plot.GetPixel(x, y).ToArgb() == Color.Red.ToArgb()) red++;
+            Assert.True(red > 100, "Accel X pixels: " + red);
+
+            window.Close();
+            Assert.False(source.Connected);
         }
 
         [Fact]

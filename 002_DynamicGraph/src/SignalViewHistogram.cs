@@ -106,7 +106,7 @@ namespace DynamicGraph
             //
             // Compute the data ranges for each histogram bar
             //
-            double binWidth = 2 * Ymax / histogramBars;
+            double binWidth = (Ymax - Ymin) / histogramBars;
             Extrema[] y_ranges = new Extrema[histogramBars];
             y_ranges[0] = new Extrema();
             y_ranges[0].min = Ymin;
