@@ -161,7 +161,19 @@ namespace Dormelia.Tests
 
             Mouse(plotter, "MouseWheel", 300, 200, MouseButtons.None, 120);
             Assert.InRange(summary.Length, 0.279f, 0.281f);
-            Assert.False(Same(stretched, Shot(plotter)));
+            Bitmap wheeled = Shot(plotter);
+            Assert.False(Same(stretched, wheeled));
+
+            // 5.6 s shown: the time grid lines stand 0.5 s of data apart
+            double width = plotter.Width - 120, height = plotter.Height - 100;
+            List<int> grid = Enumerable.Range(81, (int)width - 2).Where(x => Enumerable.Range(40, (int)height)
+                .Count(y => wheeled.GetPixel(x, y).ToArgb() == Color.Gainsboro.ToArgb()) > height / 2).ToList();
+            Assert.True(grid.Count >= 10);
+            foreach (int x in grid)
+            {
+                double halves = (x - grid[0]) / width * summary.Length * 20 * 2;
+                Assert.InRange(halves - Math.Round(halves), -0.03, 0.03);
+            }
         }
 
         [Fact]

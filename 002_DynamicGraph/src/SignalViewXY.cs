@@ -197,7 +197,7 @@ namespace DynamicGraph
             }
 
             // X-Axis tick factors
-            int remainder = (int)(sample_length / TimeSpan.TicksPerSecond);
+            float remainder = (float)sample_length / TimeSpan.TicksPerSecond;
             yTickFactors = GetTickFactors(view_width, remainder);
 
             // Seconds cut off before the selection start. Ticks start at the next multiple of
@@ -221,8 +221,8 @@ namespace DynamicGraph
                 s = ticks.ToString(yTickFactors.form) + "s";
                 size = graphics.MeasureString(s, Fonts.Small);
                 float x_pos = (float)(inset_left + x / remainder * view_width);
-                // When remainder is zero, x / remainder is not finite, so the grid line is
-                // skipped.
+                // An empty selection gives a zero remainder; x / remainder is then not finite, so
+                // the grid line is skipped.
                 if (remainder != 0)
                     graphics.DrawLine(TickLinePen, x_pos, inset_bottom, x_pos, inset_bottom - view_height);
                 graphics.DrawString(s, Fonts.Small, TickTextBrush, x_pos - size.Width / 2, inset_bottom + size.Height);
