@@ -99,6 +99,16 @@ namespace Dormelia.Tests
         }
 
         [Fact]
+        public void FileAWriterStillHoldsOpenReads()
+        {
+            SnsrFileWriter writer = new SnsrFileWriter();
+            writer.Open(path);
+            writer.WriteBlock(MakeBlock("0"), true);
+            try { Assert.Equal("0", Assert.Single(ReadAll()).MetaData["Block"]); }
+            finally { writer.Close(); }
+        }
+
+        [Fact]
         public void MissingFileAndUnopenedReaderThrow()
         {
             Assert.Throws<SnsrException>(() => new SnsrFileReader().Open(path));

@@ -25,7 +25,7 @@ namespace Dormelia.Utils
     {
         private FileStream DataFile = null;
 
-        /// <summary>Open a data file for read/write operation</summary>  
+        /// <summary>Open a data file for reading</summary>  
         /// <param name="FileName">File URI. Use forward slashes to deliniate folders.</param>  
         public void Open(string FileName)
         {
@@ -34,8 +34,8 @@ namespace Dormelia.Utils
 
             try
             {
-                // The file must already exist.
-                DataFile = new FileStream(FileName, FileMode.Open);
+                // The file must already exist. It may be read-only or still open in a writer.
+                DataFile = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             }
             catch (Exception e)
             {
@@ -363,14 +363,14 @@ namespace Dormelia.Utils
         private static UInt64 ExtractU64LE(byte[] Data, int index)
         {
             // Used only for the compression flag.
-            return (UInt64)(Data[index + 7] << 24 |
-                        Data[index + 6] << 16 |
-                        Data[index + 5] << 8 |
-                        Data[index + 4] |
-                        Data[index + 3] << 24 |
-                        Data[index + 2] << 16 |
-                        Data[index + 1] << 8 |
-                        Data[index]);
+            return (UInt64)Data[index + 7] << 56 |
+                        (UInt64)Data[index + 6] << 48 |
+                        (UInt64)Data[index + 5] << 40 |
+                        (UInt64)Data[index + 4] << 32 |
+                        (UInt64)Data[index + 3] << 24 |
+                        (UInt64)Data[index + 2] << 16 |
+                        (UInt64)Data[index + 1] << 8 |
+                        (UInt64)Data[index];
         }
     }
 }

@@ -52,14 +52,17 @@ namespace Dormelia.Utils
             {
                 try
                 {
-                    // Errors from flushing or closing are ignored.
+                    // Errors from flushing or closing are reported after the file is released.
                     DataFile.Flush();
                     DataFile.Close();
                     DataFile.Dispose();
                     DataFile = null;
                 }
-                catch (Exception)     
+                catch (Exception e)     
                 {
+                    try { DataFile.Dispose(); } catch (Exception) { }
+                    DataFile = null;
+                    throw new SnsrException("SnsrFileWriter.Close: Could not close file, {0}", e.Message);
                 }
             }
         }
