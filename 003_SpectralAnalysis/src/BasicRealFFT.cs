@@ -76,8 +76,8 @@ namespace SpectralAnalysis
             double[] xre = new double[n];
             double[] xim = new double[n];
             // Only the first n/2 bins are returned, because the upper half of a real input's
-            // spectrum mirrors the lower half.
-            double[] mag = new double[n / 2];
+            // spectrum mirrors the lower half; a single sample still gets its DC bin.
+            double[] mag = new double[Math.Max(n / 2, 1)];
             double tr, ti;
 
             // First thing, copy the input to the variable x in the complex domain

@@ -32,8 +32,8 @@ namespace SpectralAnalysis
             {
                 mean += d;
             }
-            // An empty array gives a zero divisor, a NaN mean and later an index failure on
-            // FFTout[0].
+            // An empty array gives a zero divisor and a NaN mean that no sample takes; the result
+            // is a single zero DC bin.
             mean /= data.Length;
             double[] data2 = new double[data.Length];
             int i = 0;
@@ -64,7 +64,7 @@ namespace SpectralAnalysis
             }
 
             // Compute the magnitude of all the frequencies
-            double[] FFTout = new double[cData.Length / 2];
+            double[] FFTout = new double[Math.Max(cData.Length / 2, 1)];
 
             // First component (DC) must be scalled  as 'n'
             FFTout[0] = (double)Math.Sqrt(cData[0].real * cData[0].real + cData[0].imag * cData[0].imag) / cData.Length;
