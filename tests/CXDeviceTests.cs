@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -76,6 +77,18 @@ namespace Dormelia.Tests
             Assert.Null(com.ConnectedDevice);
             var ex = Assert.Throws<CXException>(() => com.GetDeviceName());
             Assert.Contains("not connected", ex.Message);
+
+            // With the cache on, a device swapped in at the address is identified afresh.
+            com.CacheEnable = true;
+            Connected().Identify();
+            com.Disconnect();
+            device.SerialNumber = "CX1-000043";
+            Assert.Equal("CX1-000043", Connected().Identify().SerialNumber);
+            com.Disconnect();
+
+            // Nothing listens on 127.0.0.3: the refusal itself is reported.
+            ex = Assert.Throws<CXException>(() => com.Connect(new CXDevice(CXDevice.enDeviceInterface.Ethernet) { Ethernet_IPAddress = "127.0.0.3" }));
+            Assert.Contains("Unable to connect to device", ex.Message);
         }
 
         [Fact]
@@ -170,7 +183,12 @@ namespace Dormelia.Tests
             Connected();
             Assert.True(com.StreamEnable());
             Thread.Sleep(300);
-            var cal = com.GetSamples();
+            // The calibration block's "16384.0" reads the same where a comma is the decimal mark.
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            List<CXCom.Sample> cal;
+            try { cal = com.GetSamples(); }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
             Assert.True(cal.Count > 400, "calibrated samples: " + cal.Count);
             var first = cal[0];
             Assert.Equal(0UL, first.SampleNumber);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using Dormelia.Utils;
 using IO = System.IO;
@@ -415,7 +416,7 @@ namespace Dormelia.CX
                 value = 0.0;
                 if (!keys.ContainsKey(key)) return false;
 
-                return Double.TryParse(keys[key], out value);
+                return Double.TryParse(keys[key], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
             }
 
             /// <summary>
@@ -435,7 +436,7 @@ namespace Dormelia.CX
 
                 for (int i = 0; i < Vals.Length; i++)
                 {
-                    if (!Double.TryParse(Values[i], out Vals[i]))
+                    if (!Double.TryParse(Values[i], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out Vals[i]))
                     {
                         value = new double[0];
                         return false;
@@ -1418,9 +1419,8 @@ namespace Dormelia.CX
 
                 byte ver = p.Extract_U8();
                 byte dummy = p.Extract_U8();
-                // The format is rejected only when both the version and the reserved byte are
-                // wrong.
-                if (ver != 1 && dummy != 0)
+                // Any version but 1 is rejected. The reserved byte after it is skipped.
+                if (ver != 1)
                     throw new CXException("ManufactureInfo.PacketDecode: Unsupported packet format.");
 
                 ProcessorBoard_ProcNumber = p.Extract_String(32);
@@ -2640,9 +2640,10 @@ namespace Dormelia.CX
 
         public string GetCalibrationDate()
         {
-            // GetDeviceCalibration returns null when the calibration is missing or invalid, and
-            // this then throws NullReferenceException.
-            return GetDeviceCalibration().CalibrationDate;
+            DeviceCalibration Cal = GetDeviceCalibration();
+            if (Cal == null)
+                throw new CXException("GetCalibrationDate: Could not get device calibration.");
+            return Cal.CalibrationDate;
         }
 
         internal LoginStatus Login(LoginCommand Command, string Name)

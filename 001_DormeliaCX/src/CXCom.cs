@@ -241,8 +241,10 @@ namespace Dormelia.CX
                 {
                     for (i = 0; i < BGReaderOverlapped.Length; i++)
                     {
-                        BGReaderOverlapped[i].Dispose();
+                        if (BGReaderOverlapped[i] != null)
+                            BGReaderOverlapped[i].Dispose();
                     }
+                    BGReaderOverlapped = null;
                 }
             }
         }
@@ -667,13 +669,14 @@ namespace Dormelia.CX
         /// <summary>
         /// Disconnect
         /// Disconnect from a connected device. This closes the USB connection and clears
-        /// all receive buffers.
+        /// all receive buffers and the response cache.
         /// </summary>
         public void Disconnect()
         {
             FrameParser.Reset();
             Samples.Clear();
             Responses.Clear();
+            _ResponseCache = new ResponseCache() { Enabled = _ResponseCache.Enabled };
             cx.Disconnect();
             _ConnectedDevice = null;
         }
@@ -804,7 +807,7 @@ namespace Dormelia.CX
                 // Progress frames are returned here so the callback sees them. Error frames still
                 // throw inside ReceiveResponse.
                 RespFrame = ReceiveResponse(true, false);
-                if (RespFrame == null)
+                if ((RespFrame == null) || ((RespFrame is ResponseFrame) && (((ResponseFrame)RespFrame).Response != Command)))
                     throw new CXException(Name + ": Invalid response received.");
 
                 if (RespFrame is ResponseFrame)

@@ -272,10 +272,17 @@ namespace Dormelia.CX
 				TXKeepAlive.Stop();
 				connected = false;
 
-				// Configure soket
+				// Configure soket; a socket that never connected is not shut down, and it is
+				// closed even when Shutdown throws
 				client.LingerState = new LingerOption(false, 0);
-				client.Shutdown(SocketShutdown.Both);
-				client.Close();
+				try
+				{
+					if (client.Connected) client.Shutdown(SocketShutdown.Both);
+				}
+				finally
+				{
+					client.Close();
+				}
 			}
 		}
 		/// <summary>

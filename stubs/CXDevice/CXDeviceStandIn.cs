@@ -30,7 +30,7 @@ namespace Dormelia.Stubs
         private string[] Passwords = { "", "user", "admin", "core" };    // guest, user, admin, core
         private byte[] ScratchPad = new byte[0x10000];
         private byte[] Calibration = CalibrationBlock(
-            "Calibration = Accel, Tilt\nAccel.Count = 1\nAccel.1.Type = Static\nAccel.1.ZeroGOffset = 32768\nAccel.1.Sensitivity = 16384\n" +
+            "Calibration = Accel, Tilt\nAccel.Count = 1\nAccel.1.Type = Static\nAccel.1.ZeroGOffset = 32768\nAccel.1.Sensitivity = 16384.0\n" +
             "Tilt.Count = 1\nTilt.1.Type = Static\nTilt.1.ZeroGOffset = 0\nTilt.1.Sensitivity = 2097152\nDate = 2024-03-01 12:00:00\n");
         private List<byte> FirmwareImage = null, SensorFirmwareImage = null;
 
