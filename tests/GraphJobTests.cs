@@ -174,6 +174,24 @@ namespace Dormelia.Tests
                 double halves = (x - grid[0]) / width * summary.Length * 20 * 2;
                 Assert.InRange(halves - Math.Round(halves), -0.03, 0.03);
             }
+
+            // capped at 0.5, the plot spans -0.5..0.5: the ramp (0..2 in 0..2 s) leaves at the top
+            summary.Start = 0; summary.End = 0.1f;
+            summary.SignalSets[0].RangeCap = 0.5;
+            summary.SignalSets[0].RangeCapped = true;
+            plotter.UpdateImage();
+            Assert.Equal(40, Find(Shot(plotter), Color.Blue)[3]);
+
+            // a flat -2 over 12000 s on a 1400 px wide view: the time ticks end, y tick labels show
+            SignalSet flat = new SignalSet("flat");
+            Signal level = new Signal("level", 1, Color.Red, true);
+            level.Append(Enumerable.Range(0, 12000).Select(i => new timestampedDouble(i * 10000000L, -2)).ToList());
+            flat.AddSignal(level);
+            flat.Summary = new SummaryControl();
+            flat.Summary.End = 1.0f;
+            SignalViewXY xy = new SignalViewXY(new SizeF(1400, 400));
+            Assert.True(System.Threading.Tasks.Task.Run(() => xy.Render(new List<SignalSet> { flat }, false)).Wait(10000));
+            Assert.True(Find(xy.Image, Color.DarkBlue)[3] < 340);
         }
 
         [Fact]
@@ -192,11 +210,20 @@ namespace Dormelia.Tests
             typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(thumbnails[1], new object[] { EventArgs.Empty });
             Assert.Equal(Plotter.GraphType.FFT, plotter.Type);
             Assert.InRange(PeakHertz(Shot(plotter), Color.Red, 50), 9.5, 10.5);
+            // limited to 60..80 Hz, above the 50 Hz Nyquist frequency: no trace
+            plotter.LimitFrequencyRange = true;
+            plotter.FrequencyRange = new Extrema(60, 80);
+            Assert.Equal(0, Find(Shot(plotter), Color.Red)[0]);
+            plotter.LimitFrequencyRange = false;
 
             typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(thumbnails[2], new object[] { EventArgs.Empty });
             Assert.Equal(Plotter.GraphType.Histogram, plotter.Type);
             Assert.True(Find(Shot(plotter), Color.Red)[0] > 1000);
             Assert.False(thumbnails[3].Visible);    // a static source has no inclination
+
+            // drawing a view with an empty list of sets leaves just its background
+            foreach (Plotter.GraphType type in new[] { Plotter.GraphType.XYPlot, Plotter.GraphType.Histogram, Plotter.GraphType.Inclination })
+                plotter.RenderThumbnail(type, new Size(160, 100)).Render(new List<SignalSet>(), true);
         }
 
         [Fact]
@@ -351,6 +378,10 @@ namespace Dormelia.Tests
             Assert.InRange(PeakHertz(fft, Color.Red, 50), 9.5, 10.5);
             // the temperature's 20 degree mean is bin 0; its tone is the highest point after it
             Assert.True(Find(fft, Color.Blue)[0] > 0);
+            // two signals read as forces, averaged over the newest 100 samples: the temperature's
+            // 20, above 1, puts the Y gauge's needle at -60°, below the centre (y 165)
+            Assert.Equal(20, set.InstantaneousInclination[1], 3);
+            Assert.True(Find(plotter.RenderThumbnail(Plotter.GraphType.Inclination, new Size(400, 300)).Image, Color.Blue)[3] > 165);
 
             plotter.Type = Plotter.GraphType.XYPlot;
             plotter.ResetView();

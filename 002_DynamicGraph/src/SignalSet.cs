@@ -55,8 +55,8 @@ namespace DynamicGraph
         /// <summary>
         /// When RangeCapped is set, both bounds come from RangeCap rather than from MinMax.
         /// </summary>
-        public double YMin { get { if (RangeCapped) return RangeCap; else return minmax.min; } }
-        public double YMax { get { if (RangeCapped) return -RangeCap; else return minmax.max; } }
+        public double YMin { get { if (RangeCapped) return -RangeCap; else return minmax.min; } }
+        public double YMax { get { if (RangeCapped) return RangeCap; else return minmax.max; } }
         protected long startTime = System.DateTime.Now.Ticks;         // first timestamp (in DateTime.Ticks) in signals
         public long StartTime { get { return startTime; } set { startTime = value; } }
         protected bool rangeCapped = false;                       // limit the extent of plotting vertically
@@ -132,8 +132,8 @@ namespace DynamicGraph
                                     incl[0] += value0[i].data;
                                     incl[1] += value1[i].data;
                                 }
-                                incl[0] /= firstIndex - lastIndex;
-                                incl[1] /= firstIndex - lastIndex;
+                                incl[0] /= lastIndex - firstIndex;
+                                incl[1] /= lastIndex - firstIndex;
                             }
                         }
                     }

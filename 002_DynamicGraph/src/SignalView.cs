@@ -315,7 +315,7 @@ namespace DynamicGraph
 				// Large ranges start at a step of 1000 and use whole-number labels.
 				incr = 1000F;
 
-				while ( range / incr < numberOfTicks ) incr *= 10F;
+				while ( range / ( incr * 10F ) >= numberOfTicks ) incr *= 10F;
 
 				tickFactors.incr = incr;
 				tickFactors.form = "0";

@@ -144,6 +144,7 @@ namespace DynamicGraph
                                 catch (Exception e)
                                 {
                                     MessageBox.Show(e.Message);
+                                    continue;
                                 }
                             }
                             else
@@ -169,6 +170,7 @@ namespace DynamicGraph
                             catch (Exception e)
                             {
                                 Console.WriteLine(e.Message);
+                                continue;
                             }
                         }
 
@@ -188,6 +190,7 @@ namespace DynamicGraph
                                 low = temp;
                             }
                             if (high >= returnVal.Length) high = returnVal.Length - 1;
+                            if (low > returnVal.Length) low = returnVal.Length;     // above Nyquist: no points
                             scribbles.Add(new PointF[high - low + 1]);
                         }
                         else

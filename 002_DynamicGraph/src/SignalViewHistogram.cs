@@ -88,7 +88,7 @@ namespace DynamicGraph
             // Clear the graph
             canvas.FillRectangle(FillBrush, 0, 0, size.Width, size.Height);
             // Give up if the width and heights are bad
-            if (width < 0 || height < 0 || sets == null || sets[0].Duration < 0.1) return;
+            if (width < 0 || height < 0 || sets == null || sets.Count == 0 || sets[0].Duration < 0.1) return;
 
             //
             // Find the range of data from all signals

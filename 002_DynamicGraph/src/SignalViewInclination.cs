@@ -160,9 +160,8 @@ namespace DynamicGraph
             if (Antialiasing)
                 g.SmoothingMode = SmoothingMode.AntiAlias;
             g.FillRectangle(FillBrush, 0.0f, 0.0f, size.Width, size.Height);
-            if (sets.Count > 0)
-                if (sets[0].Duration < 1)
-                    return;         // data is not collecting yet
+            if (sets.Count == 0 || sets[0].Duration < 1)
+                return;         // no sets, or data is not collecting yet
 
             // first draw two angle/force gauges
             List<NeedleData> xNeedles = new List<NeedleData>();
@@ -174,17 +173,17 @@ namespace DynamicGraph
                 double theta1 = incl[1];
                 double angle0 = 0.0, angle1 = 0.0;
                 // For force sets, each reading is treated as the sine of the tilt, converted to
-                // degrees and negated: 0.5 gives -30°. Asin returns NaN outside [-1, 1], and those
-                // readings are pinned to ±90°. Other sets already supply degrees.
+                // degrees and negated: 0.5 gives -30°. Asin returns NaN outside [-1, 1]; readings
+                // above 1 are pinned to -90° and below -1 to 90°. Other sets already supply degrees.
                 if (set.InclinationIsForce)
                 {
                     // compute inclination angle in degrees
                     angle0 = -1.0 * Math.Asin(theta0) * 180.0 / Math.PI;
                     angle1 = -1.0 * Math.Asin(theta1) * 180.0 / Math.PI;
                     if (double.IsNaN(angle0))
-                        angle0 = Math.Sign(theta0) * 90.0;
+                        angle0 = -Math.Sign(theta0) * 90.0;
                     if (double.IsNaN(angle1))
-                        angle1 = Math.Sign(theta1) * 90.0;
+                        angle1 = -Math.Sign(theta1) * 90.0;
                 }
                 else
                 {

@@ -97,23 +97,22 @@ namespace DynamicGraph
             string s;
             SizeF size;
 
-            Graphics graphics = Graphics.FromImage(image);
+            using Graphics graphics = Graphics.FromImage(image);
             if (Antialiasing) {
                 graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             }
             graphics.FillRectangle(FillBrush, 0, 0, this.size.Width, this.size.Height);
 
-            // Stops once the background is filled when the image is too small for the plot area or
-            // the first set lasts under 0.1. Only sets[0] is checked, so an empty list throws
-            // here.
-            if (view_width < 0 || view_height < 0 || sets == null || sets[0].Duration < 0.1) return;
+            // Stops once the background is filled when the image is too small for the plot area,
+            // there are no sets or the first set lasts under 0.1.
+            if (view_width < 0 || view_height < 0 || sets == null || sets.Count == 0 || sets[0].Duration < 0.1) return;
 
             // Calculate maximum, minimum acceleration
             double maximum_acceleration = double.MinValue;
             double minimum_acceleration = double.MaxValue;
 
             // Dynamic scaling fits the y range to enabled signals only; otherwise it uses each
-            // set's stored range, enabled or not.
+            // set's stored range (or its cap), enabled or not.
             if (useDynamicScaling)
             {
                 foreach (SignalSet signalset in sets)
@@ -132,8 +131,8 @@ namespace DynamicGraph
             } else {
                 foreach (SignalSet set in sets)
                 {
-                    if (set.YMax > maximum_acceleration) maximum_acceleration = set.MinMax.max;
-                    if (set.YMin < minimum_acceleration) minimum_acceleration = set.MinMax.min;
+                    if (set.YMax > maximum_acceleration) maximum_acceleration = set.YMax;
+                    if (set.YMin < minimum_acceleration) minimum_acceleration = set.YMin;
                 }
             }
 
@@ -151,7 +150,7 @@ namespace DynamicGraph
             // to open a gap.
             if (maximum_acceleration == minimum_acceleration)
                 if (maximum_acceleration > 0) minimum_acceleration = 0;
-                else minimum_acceleration = 1;
+                else minimum_acceleration -= 1;
 
             // A fixed y range overrides both the computed range and the padding.
             if (limitYAxisRange)
