@@ -617,12 +617,12 @@ namespace DynamicGraph
         {
             int width = 1366;
             int height = 768;
-            Bitmap b = new Bitmap(width, height);
-            Graphics gb = Graphics.FromImage(b);
+            using Bitmap b = new Bitmap(width, height);
+            using Graphics gb = Graphics.FromImage(b);
             Bitmap legendimage = controlPanel.SignalLegend.GetImage(gb);
-            Image image =
+            using Image image =
                 RenderImage(width - legendimage.Width - 10, height - 10);
-            gb.FillRectangle(new SolidBrush(this.BackColor), 0, 0, width, height);
+            using (SolidBrush back = new SolidBrush(this.BackColor)) gb.FillRectangle(back, 0, 0, width, height);
             gb.DrawImage(image, 0, 0);
             // The legend sits 1 px right of the plot and 30 px down.
             gb.DrawImage(legendimage, image.Width + 1, 30);
@@ -675,8 +675,8 @@ namespace DynamicGraph
                     if (mouse_dragging == true)
                     {
                         Rectangle r = AdjustMouseSelection();
-                        g.FillRectangle(new SolidBrush(Color.FromArgb(128, Color.Lavender)), r);
-                        g.DrawRectangle(new Pen(Color.Lavender), r);
+                        using (SolidBrush fill = new SolidBrush(Color.FromArgb(128, Color.Lavender))) g.FillRectangle(fill, r);
+                        using (Pen edge = new Pen(Color.Lavender)) g.DrawRectangle(edge, r);
                     }
                     if(controlPanel != null) controlPanel.UpdateThumbnails();
                 }

@@ -152,6 +152,7 @@ namespace DynamicGraph
                                 int firstIndex = (int)(value0.Length * summary.Start);
                                 int lastIndex = (int)(value0.Length * summary.End);
                                 int sumCount = lastIndex - firstIndex;
+                                if (sumCount == 0) return incl;     // equal indices: both readings stay 0
                                 incl[0] = 0.0;
                                 incl[1] = 0.0;
                                 for (int i = firstIndex; i < lastIndex; i++)

@@ -80,6 +80,7 @@ namespace DynamicGraph
 			set
 			{
 				fillColor = value;
+				fillBrush.Dispose(); fillPen.Dispose();
 				fillBrush = new SolidBrush( fillColor );
 				fillPen = new Pen( fillColor );
 			}
@@ -101,6 +102,7 @@ namespace DynamicGraph
 			set
 			{
 				textColor = value;
+				textBrush.Dispose(); textPen.Dispose();
 				textBrush = new SolidBrush( textColor );
 				textPen = new Pen( textColor );
 			}
@@ -122,6 +124,7 @@ namespace DynamicGraph
 			set
 			{
 				axisColor = value;
+				axisBrush.Dispose(); axisPen.Dispose();
 				axisBrush = new SolidBrush( axisColor );
 				axisPen = new Pen( axisColor );
 			}
@@ -143,6 +146,7 @@ namespace DynamicGraph
 			set
 			{
 				zeroLineColor = value;
+				zeroLineBrush.Dispose(); zeroLinePen.Dispose();
 				zeroLineBrush = new SolidBrush( zeroLineColor );
 				// Zero-line and cursor pens are 2 pixels wide; the other pens are 1 pixel wide.
 				zeroLinePen = new Pen( zeroLineColor, 2.0F );
@@ -165,6 +169,7 @@ namespace DynamicGraph
 			set
 			{
 				tickLineColor = value;
+				tickLineBrush.Dispose(); tickLinePen.Dispose();
 				tickLineBrush = new SolidBrush( tickLineColor );
 				tickLinePen = new Pen( tickLineColor );
 			}
@@ -186,6 +191,7 @@ namespace DynamicGraph
 			set
 			{
 				tickTextColor = value;
+				tickTextBrush.Dispose(); tickTextPen.Dispose();
 				tickTextBrush = new SolidBrush( tickTextColor );
 				tickTextPen = new Pen( tickTextColor );				
 			}
@@ -207,6 +213,7 @@ namespace DynamicGraph
 			set
 			{
 				cursorColor = value;
+				cursorBrush.Dispose(); cursorPen.Dispose();
 				cursorBrush = new SolidBrush( cursorColor );
 				cursorPen = new Pen( cursorColor, 2.0F );
 			}
@@ -357,6 +364,7 @@ namespace DynamicGraph
 				size = value;
 				// Width and height are truncated to int, so 640.7 gives 640 pixels; a zero width
 				// or height makes the Bitmap constructor throw.
+				if ( image != null ) image.Dispose();
 				image = new Bitmap( (int) size.Width, (int) size.Height );
 			}
 		}

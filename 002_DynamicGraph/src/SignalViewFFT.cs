@@ -229,7 +229,7 @@ namespace DynamicGraph
             // Determine the maximum pulse
             if (maximum_pulse < 0.0001) maximum_pulse = 0.0001;
 
-            Graphics graphics = Graphics.FromImage(this.image);
+            using Graphics graphics = Graphics.FromImage(this.image);
             if (Antialiasing)
             {
                 graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
@@ -295,7 +295,7 @@ namespace DynamicGraph
             {
                 string secondTempString = "Waiting on sufficient data for FFT";
                 SizeF secondTempSize = graphics.MeasureString(secondTempString, Fonts.Small);
-                graphics.DrawString(secondTempString, Fonts.Small, new SolidBrush(Color.Blue), 
+                graphics.DrawString(secondTempString, Fonts.Small, Brushes.Blue, 
                     (this.size.Width - secondTempSize.Width) / 2,
                     (this.size.Height - secondTempSize.Height) / 2);
             }

@@ -83,7 +83,7 @@ namespace DynamicGraph
                 width = size.Width - 30;
             }
             // Get a drawing canvas from the image
-            Graphics canvas = Graphics.FromImage(image);
+            using Graphics canvas = Graphics.FromImage(image);
             if (Antialiasing) canvas.SmoothingMode = SmoothingMode.AntiAlias;
             // Clear the graph
             canvas.FillRectangle(FillBrush, 0, 0, size.Width, size.Height);
@@ -159,9 +159,9 @@ namespace DynamicGraph
                                 for (int j = min; j <= max; j++)
                                 {
                                     double val = data[j].data;
-                                    // Both ends of the range are inclusive, so a value that falls
-                                    // exactly on a boundary is counted in both neighbouring bins.
-                                    if (val >= y_ranges[binNo].min && val <= y_ranges[binNo].max)
+                                    // Each bin holds its lower edge; only the last also holds its upper
+                                    // edge, so a value on a shared boundary is counted once.
+                                    if (val >= y_ranges[binNo].min && (val < y_ranges[binNo].max || binNo == histogramBars - 1))
                                         cd.count += 1;
                                     if (cd.count > max_count) max_count = cd.count;
                                 }

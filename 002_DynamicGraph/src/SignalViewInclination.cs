@@ -156,7 +156,7 @@ namespace DynamicGraph
         public override void Render(List<SignalSet> sets, bool thumbnail)
         {
             // When the first set has under one tick of data, only the background is drawn.
-            Graphics g = Graphics.FromImage(image);
+            using Graphics g = Graphics.FromImage(image);
             if (Antialiasing)
                 g.SmoothingMode = SmoothingMode.AntiAlias;
             g.FillRectangle(FillBrush, 0.0f, 0.0f, size.Width, size.Height);
