@@ -144,6 +144,7 @@ namespace DynamicGraph
                                 catch (Exception e)
                                 {
                                     MessageBox.Show(e.Message);
+                                    continue;
                                 }
                             }
                             else
@@ -169,6 +170,7 @@ namespace DynamicGraph
                             catch (Exception e)
                             {
                                 Console.WriteLine(e.Message);
+                                continue;
                             }
                         }
 
@@ -188,6 +190,7 @@ namespace DynamicGraph
                                 low = temp;
                             }
                             if (high >= returnVal.Length) high = returnVal.Length - 1;
+                            if (low > returnVal.Length) low = returnVal.Length;     // above Nyquist: no points
                             scribbles.Add(new PointF[high - low + 1]);
                         }
                         else
@@ -226,7 +229,7 @@ namespace DynamicGraph
             // Determine the maximum pulse
             if (maximum_pulse < 0.0001) maximum_pulse = 0.0001;
 
-            Graphics graphics = Graphics.FromImage(this.image);
+            using Graphics graphics = Graphics.FromImage(this.image);
             if (Antialiasing)
             {
                 graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
@@ -292,7 +295,7 @@ namespace DynamicGraph
             {
                 string secondTempString = "Waiting on sufficient data for FFT";
                 SizeF secondTempSize = graphics.MeasureString(secondTempString, Fonts.Small);
-                graphics.DrawString(secondTempString, Fonts.Small, new SolidBrush(Color.Blue), 
+                graphics.DrawString(secondTempString, Fonts.Small, Brushes.Blue, 
                     (this.size.Width - secondTempSize.Width) / 2,
                     (this.size.Height - secondTempSize.Height) / 2);
             }
