@@ -15,8 +15,8 @@ namespace Dormelia.Tests
 {
     /// <summary>
     /// DynamicGraph's jobs in the window the example's graph command opens (under Xvfb). Modal
-    /// dialogs and message boxes (signal properties, plot settings, a save into a missing folder)
-    /// are checked by hand.
+    /// dialogs (colour, plot settings, a save into a missing folder) are checked by hand; message
+    /// boxes are answered by AnswerMessageBoxes.
     /// </summary>
     public class GraphJobTests : IDisposable
     {
@@ -123,6 +123,19 @@ namespace Dormelia.Tests
             return true;
         }
 
+        /// <summary>Presses OK on each message box shown while the timer runs.</summary>
+        static System.Windows.Forms.Timer AnswerMessageBoxes()
+        {
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += delegate
+            {
+                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
+                    box.BeginInvoke((MethodInvoker)delegate { box.DialogResult = DialogResult.OK; });
+            };
+            timer.Start();
+            return timer;
+        }
+
         /// <summary>Frequency under the highest point of that colour in a full-size FFT view.</summary>
         static double PeakHertz(Bitmap image, Color color, double maxHertz)
         {
@@ -174,6 +187,17 @@ namespace Dormelia.Tests
                 double halves = (x - grid[0]) / width * summary.Length * 20 * 2;
                 Assert.InRange(halves - Math.Round(halves), -0.03, 0.03);
             }
+
+            // values spanning hundreds of units: the frame stays on the handles' rows
+            Signal ramp = summary.SignalSets[0].Signals[1];
+            List<timestampedDouble> big = ramp.RawData.Select(d => new timestampedDouble(d.timeStamp, d.data * 100)).ToList();
+            ramp.Clear();
+            ramp.Append(big);
+            summary.Reset();
+            Bitmap overview = new Bitmap(summary.Width, summary.Height);
+            using (Graphics g = Graphics.FromImage(overview)) summary.Render(g);
+            foreach (int y in new[] { (int)top, (int)top + (int)(summary.Height - 2 * top) })
+                Assert.True(Enumerable.Range(0, overview.Width).Count(x => overview.GetPixel(x, y).ToArgb() == Color.Black.ToArgb()) > overview.Width / 2);
         }
 
         [Fact]
@@ -231,6 +255,17 @@ namespace Dormelia.Tests
             Assert.True(Find(legendImage, Color.Green)[0] > 0);
             Assert.Equal(0, Find(legendImage, Color.Red)[0]);
             Assert.Equal("Accel X (LP 5 Hz)", sine.DetailedName);
+
+            // Accept keeps filters the dialog does not list: at a 10 Hz rate, a 25 Hz cutoff at 100 Hz
+            foreach (Signal tilt in new[] { new Signal("Tilt X", 10, Color.Teal, true), new Signal("Tilt Y", 100, Color.Teal, true) })
+            {
+                tilt.Filters = new List<Filter> { new FilterLowPass(tilt.Hertz / 4, tilt.Hertz, tilt.Hertz) };
+                SignalProperties properties = new SignalProperties(tilt);
+                forms.Add(properties);
+                typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(properties.Controls.Find("buttonAccept", true)[0], new object[] { EventArgs.Empty });
+                Assert.False(properties.Cancelled);
+                Assert.Equal(tilt.Hertz / 4, tilt.Filters.Single().CutoffHertz);
+            }
         }
 
         [Fact]
@@ -284,6 +319,16 @@ namespace Dormelia.Tests
             Assert.Equal(N + 1, lines.Length);
             Assert.Equal("Timestamp,Accel X,Ramp", lines[0]);
             Assert.Equal("2020-01-01T00:00:00.010000," + Math.Sin(2 * Math.PI * 10 / 100.0) + ",0.01", lines[2]);
+
+            // a save and an export that fail (the first signal is empty) release their files
+            source.Signals.Signals[0].Clear();
+            using (AnswerMessageBoxes())
+            {
+                window.Save();
+                window.ExportCSV();
+            }
+            File.Open(source.GetSaveFileName().Replace('\\', '/'), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+            File.Open(Path.Combine(dir, "data.csv"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
 
         [Fact]

@@ -188,6 +188,8 @@ namespace DynamicGraph
                         Graphics sigGraph = Graphics.FromImage(sigImage);
                         sigGraph.FillRectangle(s.LineBrush, 0, 0, lineHeight - 2, lineHeight - 2);
                         graph.DrawImage(sigImage, lX + 1, lY + 1);
+                        sigGraph.Dispose();
+                        sigImage.Dispose();
                         // Line sample starts just past the swatch and ends two row heights in, at
                         // the row's vertical middle.
                         graph.DrawLine(s.GraphPen, lX + lineHeight + 2, lY + lineHeight / 2, lX + (2 * lineHeight), lY + lineHeight / 2);
@@ -205,12 +207,14 @@ namespace DynamicGraph
                     lX = Margin.Left + Indent;
                 }
             }
+            graph.Dispose();
             return image;
         }
 
         public void Render(Graphics g)
         {
-            g.DrawImage(GetImage(g), 0, 0);
+            using (Bitmap image = GetImage(g))
+                g.DrawImage(image, 0, 0);
         }
 
         private void Legend_MouseClick(object sender, System.Windows.Forms.MouseEventArgs e)

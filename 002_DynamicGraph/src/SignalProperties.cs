@@ -153,12 +153,15 @@ namespace DynamicGraph
         private void buttonAccept_Click(object sender, EventArgs e)
         {
             // Accept applies the colour and replaces the whole filter list. Leaving the box
-            // unchecked clears all filters, including ones that are not low-pass.
+            // unchecked clears all filters, including ones that are not low-pass. A checked box
+            // with no cutoff and rate listed for the signal's filter keeps its filters.
             signal.Color = color;
 
             List<Filter> lpfs = new List<Filter>();
 
-            if (checkFiltersEnabled.Checked)
+            if (checkFiltersEnabled.Checked && (cbFiltFc.SelectedItem == null || cbFiltSR.SelectedItem == null))
+                lpfs = signal.Filters;
+            else if (checkFiltersEnabled.Checked)
             {
                 //
                 // We need to prepare and set up the filters
@@ -221,6 +224,8 @@ namespace DynamicGraph
 
         private void UpdateFiltList()
         {
+            // A cutoff outside the list clears the selection; the rates are then left as they are.
+            if (cbFiltFc.SelectedItem == null) return;
             cbFiltSR.Items.Clear();
             // The selected cutoff must be a key in DownFilters. The rate list is rebuilt and its
             // first entry selected, so the rates always belong to the current cutoff.

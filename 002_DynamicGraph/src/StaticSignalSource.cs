@@ -313,6 +313,7 @@ namespace DynamicGraph
 			// Runs on the worker thread started by InProgressForm, which passes itself as o; all
 			// UI updates go through its Invoke methods.
 			InProgressForm caller = (InProgressForm) o;
+			Dormelia.Utils.SnsrFileWriter writer = new Dormelia.Utils.SnsrFileWriter();
 
 			try
 			{
@@ -324,7 +325,6 @@ namespace DynamicGraph
             
 				caller.InvokeUpdateMessage( "Creating " + saveFileName + "..." );
 
-				Dormelia.Utils.SnsrFileWriter writer = new Dormelia.Utils.SnsrFileWriter();
 				writer.Open(saveFileName);
 
 				caller.InvokeUpdateMessage( "Saving file header..." );
@@ -377,6 +377,7 @@ namespace DynamicGraph
 			}
 			catch ( Exception e )
 			{
+				writer.Close();
 				// The message box is shown from the worker thread. InvokeFinished must still
 				// follow so that ShowDialog in Save returns.
 				System.Windows.Forms.MessageBox.Show( "Unable to save file:\n\n" +
@@ -410,13 +411,14 @@ namespace DynamicGraph
 		private void InnerExportToCSV( object o )
 		{
 			InProgressForm caller = (InProgressForm) o;
+			FileStream fs = null;
             
 			try
 			{
 				caller.InvokeUpdateMessage( "Creating " + exportFilename + "..." );
 
 				// Create the file for output
-				FileStream fs = new FileStream( 
+				fs = new FileStream( 
 					exportFilename, FileMode.Create, 
 					FileAccess.Write );
                 
@@ -510,6 +512,7 @@ namespace DynamicGraph
 			}
 			catch ( Exception e )
 			{
+				if ( fs != null ) fs.Close();
 				System.Windows.Forms.MessageBox.Show( "Unable to save file:\n\n" +
 					exportFilename + "\n\n" + e.Message, "File Error",
 					System.Windows.Forms.MessageBoxButtons.OK,

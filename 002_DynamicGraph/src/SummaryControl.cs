@@ -579,8 +579,6 @@ namespace DynamicGraph
                 }
                 #endregion
 
-                fontHeight += border;
-                
                 // A flat signal would give yrange 0 and a division by zero below. Moving min to 0,
                 // or to 1 for non-positive values, keeps the scale finite.
                 if (max == min)
