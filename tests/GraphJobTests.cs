@@ -166,7 +166,7 @@ namespace Dormelia.Tests
             Bitmap dragged = Shot(plotter);
             Assert.False(Same(before, dragged));
 
-            Drag(summary, (int)(10 + w * summary.End), (int)top, (int)(w * 0.6), (int)top);
+            Drag(summary, (int)(10 + w * summary.End), (int)top, (int)(10 + w * 0.6), (int)top);
             Assert.InRange(summary.End, 0.59f, 0.61f);
             Assert.InRange(summary.Start, 0.29f, 0.31f);
             Bitmap stretched = Shot(plotter);

@@ -182,6 +182,7 @@ public class InProgressForm : System.Windows.Forms.Form
 			{
 				components.Dispose();
 			}
+			resetEvent.Close();
 		}
 		base.Dispose( disposing );
 	}

@@ -128,10 +128,10 @@ namespace DynamicGraph
                     {
                         mHeight += lineHeight;
 
-                        labelSize = g.MeasureString(s.Name, italic);
-                        // Signal labels sit two indents in, so both indents are added to the
-                        // measured text width.
-                        labelWidth = (int)(labelSize.Width + 2 * Indent + .5);
+                        labelSize = g.MeasureString(s.DetailedName, s.Enabled ? normal : italic);
+                        // Signal labels sit two indents and the swatch and line sample in, so
+                        // those are added to the measured text width.
+                        labelWidth = (int)(labelSize.Width + 2 * Indent + 2 * lineHeight + 4 + .5);
                         if (labelWidth > mWidth) mWidth = labelWidth;
                     }
                 }
@@ -208,6 +208,10 @@ namespace DynamicGraph
                 }
             }
             graph.Dispose();
+            bgBrush.Dispose();
+            labelBrush.Dispose();
+            italic.Dispose();
+            normal.Dispose();
             return image;
         }
 

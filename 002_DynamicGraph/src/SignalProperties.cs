@@ -136,6 +136,8 @@ namespace DynamicGraph
             Bitmap brushImage = new Bitmap(60, 20);
             Graphics brushCanvas = Graphics.FromImage(brushImage);
             brushCanvas.FillRectangle(brush, 0, 0, 60, 20);
+            brushCanvas.Dispose();
+            if (this.labelBrushStyle.Image != null) this.labelBrushStyle.Image.Dispose();
             this.labelBrushStyle.Image = brushImage;
 
             // Now the Bitmap with the pen style and width
@@ -144,6 +146,9 @@ namespace DynamicGraph
             Brush bkBrush = new SolidBrush(Color.Transparent);
             penCanvas.FillRectangle(bkBrush, 0, 0, 60, 20);
             penCanvas.DrawLine(pen, 0, 10, 59, 10);
+            penCanvas.Dispose();
+            brush.Dispose(); pen.Dispose(); bkBrush.Dispose();
+            if (this.labelPenStyle.Image != null) this.labelPenStyle.Image.Dispose();
             this.labelPenStyle.Image = penImage;
 
         }
@@ -200,6 +205,7 @@ namespace DynamicGraph
                 color = dlg.Color;
                 UpdateBitmaps();
             }
+            dlg.Dispose();
         }
 
         private void buttonPenColor_Click(object sender, EventArgs e)
@@ -210,6 +216,7 @@ namespace DynamicGraph
                 color = dlg.Color;
                 UpdateBitmaps();
             }
+            dlg.Dispose();
         }
 
         private void checkFiltersEnabled_CheckedChanged(object sender, EventArgs e)

@@ -52,10 +52,13 @@ namespace DynamicGraph
         /// </summary>
         public void Clear()
         {
-            data = new timestampedDouble[size];
-            for (int i = 0; i < size; i++)
-                data[i] = new timestampedDouble(0,double.NaN);
-            inUse = 0;
+            lock (this)
+            {
+                data = new timestampedDouble[size];
+                for (int i = 0; i < size; i++)
+                    data[i] = new timestampedDouble(0,double.NaN);
+                inUse = 0;
+            }
         }
 
         /// <summary>
@@ -64,7 +67,7 @@ namespace DynamicGraph
         /// <param name="newData"></param>
         public void Add(timestampedDouble[] newData)
         {
-            lock (data)         // just prevent mischief
+            lock (this)         // just prevent mischief
             {
                 if (newData != null && newData.Length > 0)
                 {
@@ -100,9 +103,9 @@ namespace DynamicGraph
         /// <returns>Array with last n elements</returns>
         public timestampedDouble[] Tail(int n)
         {
-            lock (data)
+            lock (this)
             {
-                if (n <= this.Size)
+                if (n <= inUse)
                 {
                     int start = data.Length - n;
                     ArraySegment<timestampedDouble> segment = new ArraySegment<timestampedDouble>(data, start, n);
@@ -111,7 +114,7 @@ namespace DynamicGraph
                     return tail;
                 }
                 else
-                    throw new DynamicGraphException("Overflow in SlidingArray: Extracting tail of length " + n + " from array of length " + data.Length + ".");
+                    throw new DynamicGraphException("Overflow in SlidingArray: Extracting tail of length " + n + " from array of length " + inUse + ".");
             }
         }
     }

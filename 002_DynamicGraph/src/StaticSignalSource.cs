@@ -552,7 +552,7 @@ namespace DynamicGraph
 			// The copy keeps this source's folder, names, key and load file but gets an empty
 			// comment.
 			source.Name = new string( name.ToCharArray() );
-			source.DetailedName = new string( name.ToCharArray() );
+			source.DetailedName = new string( detailedName.ToCharArray() );
 			source.KeyID = new string( keyid.ToCharArray() );
 			source.LoadFilename = loadFilename;
 			source.Signals = set.GetSelectedSubset();
@@ -572,7 +572,7 @@ namespace DynamicGraph
 			source.WorkingFolder = workingFolder;
 			source.Comment = "";
 			source.Name = new string( name.ToCharArray() );
-			source.DetailedName = new string( name.ToCharArray() );
+			source.DetailedName = new string( detailedName.ToCharArray() );
 			source.KeyID = new string( keyid.ToCharArray() );
 			source.LoadFilename = loadFilename;
 			source.Signals = set.GetMagnifiedSet( xStart, xEnd, yStart, yEnd );

@@ -78,7 +78,7 @@ namespace DynamicGraph
                 get { return handleRadius; }
                 set
                 {
-                    if (value > 0.0f && handleRadius < 20.0f) handleRadius = value;
+                    if (value > 0.0f && value < 20.0f) handleRadius = value;
                 }
             }
 
@@ -176,6 +176,7 @@ namespace DynamicGraph
             set
             {
                 fillColor = value;
+                fillBrush.Dispose(); fillPen.Dispose();
                 fillBrush = new SolidBrush(fillColor);
                 fillPen = new Pen(fillColor);
             }
@@ -190,6 +191,7 @@ namespace DynamicGraph
             set
             {
                 textColor = value;
+                textBrush.Dispose(); textPen.Dispose();
                 textBrush = new SolidBrush(textColor);
                 textPen = new Pen(textColor);
             }
@@ -204,6 +206,7 @@ namespace DynamicGraph
             set
             {
                 axisColor = value;
+                axisBrush.Dispose(); axisPen.Dispose();
                 axisBrush = new SolidBrush(axisColor);
                 axisPen = new Pen(axisColor);
             }
@@ -218,6 +221,7 @@ namespace DynamicGraph
             set
             {
                 selectionColor = value;
+                selectionBrush.Dispose(); selectionPen.Dispose();
                 selectionBrush = new SolidBrush(selectionColor);
                 selectionPen = new Pen(selectionColor);
             }
@@ -231,6 +235,7 @@ namespace DynamicGraph
             set
             {
                 handleColor = value;
+                handleBrush.Dispose(); handlePen.Dispose();
                 handleBrush = new SolidBrush(handleColor);
                 handlePen = new Pen(handleColor);
             }
@@ -671,6 +676,7 @@ namespace DynamicGraph
                             }
                         }
                     }
+                    graphics.Dispose();
                 }
                 if (graphImage != null)
                     g.DrawImage(graphImage, radius, fontHeight);
@@ -695,7 +701,7 @@ namespace DynamicGraph
 
                 // The box width is truncated to whole pixels.
                 g.FillRectangle(SelectionBrush, left, fontHeight, (float)(int)(selection.Length * w), h);
-                g.DrawLine(new Pen(Color.Azure), middle, fontHeight, middle, y);
+                g.DrawLine(Pens.Azure, middle, fontHeight, middle, y);
 
                 g.FillEllipse(HandleBrush, left - handleRadius2, fontHeight - handleRadius2, handleRadius, handleRadius);
                 g.DrawEllipse(AxisPen, left - handleRadius2, fontHeight - handleRadius2, handleRadius, handleRadius);
@@ -813,7 +819,7 @@ namespace DynamicGraph
 
             if (action == MouseAction.STRETCH_LEFT || action == MouseAction.STRETCH_RIGHT)
             {
-                position = x / w;
+                position = (x - radius) / w;
 
                 // left handle
                 if (action == MouseAction.STRETCH_LEFT)
