@@ -136,6 +136,8 @@ namespace DynamicGraph
             Bitmap brushImage = new Bitmap(60, 20);
             Graphics brushCanvas = Graphics.FromImage(brushImage);
             brushCanvas.FillRectangle(brush, 0, 0, 60, 20);
+            brushCanvas.Dispose();
+            if (this.labelBrushStyle.Image != null) this.labelBrushStyle.Image.Dispose();
             this.labelBrushStyle.Image = brushImage;
 
             // Now the Bitmap with the pen style and width
@@ -144,6 +146,9 @@ namespace DynamicGraph
             Brush bkBrush = new SolidBrush(Color.Transparent);
             penCanvas.FillRectangle(bkBrush, 0, 0, 60, 20);
             penCanvas.DrawLine(pen, 0, 10, 59, 10);
+            penCanvas.Dispose();
+            brush.Dispose(); pen.Dispose(); bkBrush.Dispose();
+            if (this.labelPenStyle.Image != null) this.labelPenStyle.Image.Dispose();
             this.labelPenStyle.Image = penImage;
 
         }
@@ -153,12 +158,15 @@ namespace DynamicGraph
         private void buttonAccept_Click(object sender, EventArgs e)
         {
             // Accept applies the colour and replaces the whole filter list. Leaving the box
-            // unchecked clears all filters, including ones that are not low-pass.
+            // unchecked clears all filters, including ones that are not low-pass. A checked box
+            // with no cutoff and rate listed for the signal's filter keeps its filters.
             signal.Color = color;
 
             List<Filter> lpfs = new List<Filter>();
 
-            if (checkFiltersEnabled.Checked)
+            if (checkFiltersEnabled.Checked && (cbFiltFc.SelectedItem == null || cbFiltSR.SelectedItem == null))
+                lpfs = signal.Filters;
+            else if (checkFiltersEnabled.Checked)
             {
                 //
                 // We need to prepare and set up the filters
@@ -197,6 +205,7 @@ namespace DynamicGraph
                 color = dlg.Color;
                 UpdateBitmaps();
             }
+            dlg.Dispose();
         }
 
         private void buttonPenColor_Click(object sender, EventArgs e)
@@ -207,6 +216,7 @@ namespace DynamicGraph
                 color = dlg.Color;
                 UpdateBitmaps();
             }
+            dlg.Dispose();
         }
 
         private void checkFiltersEnabled_CheckedChanged(object sender, EventArgs e)
@@ -221,6 +231,8 @@ namespace DynamicGraph
 
         private void UpdateFiltList()
         {
+            // A cutoff outside the list clears the selection; the rates are then left as they are.
+            if (cbFiltFc.SelectedItem == null) return;
             cbFiltSR.Items.Clear();
             // The selected cutoff must be a key in DownFilters. The rate list is rebuilt and its
             // first entry selected, so the rates always belong to the current cutoff.
