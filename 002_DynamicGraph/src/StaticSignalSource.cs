@@ -377,7 +377,8 @@ namespace DynamicGraph
 			}
 			catch ( Exception e )
 			{
-				writer.Close();
+				// A close that fails again is not reported over the first error.
+				try { writer.Close(); } catch ( Exception ) { }
 				// The message box is shown from the worker thread. InvokeFinished must still
 				// follow so that ShowDialog in Save returns.
 				System.Windows.Forms.MessageBox.Show( "Unable to save file:\n\n" +
@@ -512,7 +513,7 @@ namespace DynamicGraph
 			}
 			catch ( Exception e )
 			{
-				if ( fs != null ) fs.Close();
+				try { if ( fs != null ) fs.Close(); } catch ( Exception ) { }
 				System.Windows.Forms.MessageBox.Show( "Unable to save file:\n\n" +
 					exportFilename + "\n\n" + e.Message, "File Error",
 					System.Windows.Forms.MessageBoxButtons.OK,
