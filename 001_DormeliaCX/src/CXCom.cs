@@ -1,1283 +1,3105 @@
 using System;
-using System.Text;
-using System.Threading;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Text;
 using Dormelia.Utils;
-using Dormelia.WinUSB;
-using static Dormelia.CX.CXFramer;
+using IO = System.IO;
 
 namespace Dormelia.CX
 {
-    // =========================================================================
-    /// <summary>
-    /// CXException, CXCom exception are always CXException exception classes.
-    /// </summary>
-    // =========================================================================
-    public class CXException : Exception
+    public class CXCom : CXBaseCom
     {
-        /// <summary>
-        /// CXException
-        /// Constructor
-        /// </summary>
-        public CXException(string Format, params object[] Args)
-            : base(String.Format(Format, Args))
-        { }
-
-        /// <summary>
-        /// CXException.ToString
-        /// Override method ToString
-        /// </summary>
-        /// <returns></returns>
-        public override string ToString()
+        private const UInt16 CMD_LOGIN = 3;
+        private const UInt16 CMD_STREAMENABLE = 33;
+        private const UInt16 CMD_GETDEVICESTATUS = 32;
+        private const UInt16 CMD_SETSCRATCHPAD = 28;
+        private const UInt16 CMD_SETCONFIGURATION = 24;
+        private const UInt16 CMD_GETCONFIGURATION = 25;
+        private const UInt16 CMD_REBOOT = 35;
+        private const UInt16 CMD_GETSCRATCHPAD = 29;
+        private const UInt16 CMD_SENSORFIRMWAREUPDATE = 31;
+        private const UInt16 CMD_GETCALIBRATION = 27;
+        private const UInt16 CMD_GETSENSORINFORMATION = 34;
+        private const UInt16 CMD_GETMANUFACTUREINFO = 37;
+        private const UInt16 CMD_SETNAME = 21;
+        private const UInt16 CMD_GETNAME = 22;
+        private const UInt16 CMD_SETPASSWORD = 23;
+        private const UInt16 CMD_FIRMWAREUPDATE = 30;
+        public enum LoginUserID
         {
-            return "CXException: " + this.Message;
+            User = LoginCommand.LoginUser.User,
+            Admin = LoginCommand.LoginUser.Admin
         }
-    }
-
-    // =========================================================================
-    /// <summary>
-    /// CXUSB
-    /// Utilizes WinUSBCX to provide an asynchronous class for communication to a 
-    /// device.
-    /// </summary>
-    // =========================================================================
-    internal class CXUSBAsync
-    {
-        // ---- constants ----------------------------------------------------------
-        private const int KeepAliveSendInterval = 2500;
-
-        // ---- private data members -----------------------------------------------
-        private CXWinUsb cx = new CXWinUsb();                       // Cy to USB interface class
-        private Thread ReadProc = null;                             // Read data thread
-        private ManualResetEvent ReadShutdown = new ManualResetEvent(false); // Read auto reset event
-        private List<byte[]> RXList = new List<byte[]>();      // List of RX data 
-        /// <summary>
-        /// Guards cx, RXList and the timer across the caller, the reader thread and the keep-alive
-        /// callback.
-        /// </summary>
-        private object USBLock = new object();                      // Lock
-        /// <summary>
-        /// Manual reset event: the reader sets it when a chunk is queued, and only ReceiveData
-        /// resets it, when it drains the list.
-        /// </summary>
-        private ManualResetEvent RXSem = new ManualResetEvent(false);// Used to signal the mail thread
-        private System.Threading.Timer TXKeepAlive = null;          // TX keep alive message
-
-        private CXWinUsb.CXOverlapped[] BGReaderOverlapped = null;  // Background reader data
-
-        // ---- public static methods ----------------------------------------------
-        /// <summary>
-        /// IsConnected
-        /// Returns connected state of USB Device
-        /// </summary>
-        /// <returns>T=Device connectected, F=Device not connected</returns>
-        public bool IsConnected()
+        public enum LoginStatus
         {
-            lock (USBLock)
+            Ok = 0,
+            Busy = 1, Denied = 2
+        }
+        internal class LoginCommand : CommandBase
+        {
+            public string Password { get { return _Password; } set { _Password = value; } }
+            public LoginUser UserID
             {
-                return (cx.Connected);
+                get { return _UserID; }
+                set { _UserID = value; }
             }
-        }
-
-        /// <summary>
-        /// TestDisconnect
-        /// Checks the connection state, and aborts the read thread if failed.
-        /// </summary>
-        /// <returns></returns>
-        private bool TestDisconnect()
-        {
-            // A link counts as up only while the read thread is alive and has not signalled
-            // shutdown. That thread signals shutdown when it times out or a read fails, and a
-            // failed keep-alive write signals it too, so any of these makes the link down here.
-            if ((IsConnected() && (ReadProc != null) && ReadProc.IsAlive)
-                && (!ReadShutdown.WaitOne(0, false)))
-            {
-                return true;
-            }
-            else
-            {
-                // A half-dead link is torn down, so the next Connect starts clean instead of
-                // failing with "already connected".
-                Disconnect();
-                return false;
-            }
-        }
-
-        /// <summary>
-        /// ThreadExit
-        /// Force the read thread to an exit.
-        /// </summary>
-        private void ThreadExit()
-        {
-            ReadShutdown.Set();
-        }
-
-        // ---- Connect management -------------------------------------------------
-        /// <summary>
-        /// Connect
-        /// Connect to a device
-        /// </summary>
-        /// <param name="Device"></param>
-        public void Connect(string Device)
-        {
-            byte[] Buf;
-
-            if (TestDisconnect())
-                throw new CXException("CXUSBAsync.Connect: Device already connected.");
-
-            SRDebug.DebugPrint(1, "CXUSBAsync.Connect: Device = {0}", Device);
-
-            lock (USBLock)
-            {
-                try
-                {
-                    // Connect to device
-                    cx.Connect(Device);
-                    SRDebug.DebugPrint(1, "CXUSBAsync.Connect: Connected to = {0}", Device);
-
-                    // Send Connect request
-                    Buf = cx.ControlRead(CXWinUsb.ControlType.Vendor, CXWinUsb.ControlRecipient.Device, 1, 1, 0);
-                    SRDebug.DebugDumpHex(2, "CXUSBAsync.Connect: connect vendor resuest", Buf);
-
-                    // Check response
-                    if (Buf.Length < 1)
-                    {
-                        throw new CXException("CXUSBAsync.Connect: Timeout connecting to device.");
-                    }
-                    if (Buf[0] != 1)
-                        throw new CXException("CXUSBAsync.Connect: Could not connect to device, device busy.");
-                    SRDebug.DebugPrint(1, "CXUSBAsync.Connect: ControlRead = {0}", Buf[0]);
-
-                    // The queue and both events are reset before the thread starts. A stale RXSem
-                    // or ReadShutdown left from a previous session would otherwise wake
-                    // ReceiveData with no data or stop the new reader at once.
-                    RXList.Clear();
-                    // Four overlapped reads stay pending so data keeps arriving while one
-                    // completed buffer is handled. ReadThread fills the slots.
-                    BGReaderOverlapped = new CXWinUsb.CXOverlapped[4];
-                    RXSem.Reset();
-                    ReadShutdown.Reset();
-                    ReadProc = new Thread(new ThreadStart(ReadThread));
-                    // A background thread never keeps the process alive.
-                    ReadProc.IsBackground = true;
-                    ReadProc.Start();
-                    SRDebug.DebugPrint(1, "CXUSBAsync.Connect: ReadProc");
-                    // This is a one-shot timer with its period set to Infinite. It is re-armed
-                    // after each write, so a keep-alive goes out only after 2500 ms with no
-                    // transmit.
-                    TXKeepAlive = new System.Threading.Timer(new TimerCallback(SendKeepAlive), null, KeepAliveSendInterval, System.Threading.Timeout.Infinite);
-                    SRDebug.DebugPrint(1, "CXUSBAsync.Connect: TXKeepAlive");
-                }
-                catch (Exception ex)
-                {
-                    // The partial setup (timer, thread, handle) is undone before rethrowing.
-                    // Calling Disconnect re-enters USBLock, which Monitor allows on the same
-                    // thread.
-                    Disconnect();
-                    throw ex;
-                }
-            }
-        }
-
-        /// <summary>
-        /// Disconnect
-        /// Disconnect from device.
-        /// Disconnect device and clear receive buffer.
-        /// Stop read thread.
-        /// </summary>
-        public void Disconnect()
-        {
-            int i;
-
-            // The keep-alive timer is stopped first so it cannot fire during teardown.
-            lock (USBLock)
-            {
-                if (TXKeepAlive != null)
-                {
-                    TXKeepAlive.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
-                    TXKeepAlive.Dispose();
-                    TXKeepAlive = null;
-                }
-
-                // The close request is best effort. A failure is only logged, because the device
-                // may already be gone.
-                if (cx.Connected)
-                {
-                    try
-                    {
-                        cx.ControlRead(CXWinUsb.ControlType.Vendor, CXWinUsb.ControlRecipient.Device, 1, 0, 0);
-                    }
-                    catch (Exception ex)
-                    {
-                        SRDebug.DebugPrint(1, "CXUSBAsync.Disconnect: {0}", ex.Message);
-                    }
-                }
-            }
-
-            // The reader is joined outside USBLock because ReadThread takes USBLock for every
-            // completed read; holding the lock here could stall it until the 2000 ms limit. After
-            // that limit the thread is aborted.
-            if (ReadProc != null)
-            {
-                ReadShutdown.Set();
-                if (!ReadProc.Join(2000))
-                {
-                    ReadProc.Abort();
-                }
-                // Abort only requests termination, so this unbounded join waits until the finally
-                // block in ReadThread has run AbortInPipe and signalled shutdown.
-                ReadProc.Join();
-                ReadProc = null;
-            }
-
-            lock (USBLock)
-            {
-                RXList.Clear();
-                cx.Disconnect();
-
-                // The overlapped structures are disposed only after the reader has ended and the
-                // in pipe was aborted.
-                if (BGReaderOverlapped != null)
-                {
-                    for (i = 0; i < BGReaderOverlapped.Length; i++)
-                    {
-                        if (BGReaderOverlapped[i] != null)
-                            BGReaderOverlapped[i].Dispose();
-                    }
-                    BGReaderOverlapped = null;
-                }
-            }
-        }
-
-        // ---- I/O management -----------------------------------------------------
-        /// <summary>
-        /// TransmittData
-        /// Write data to device.
-        /// </summary>
-        /// <param name="Data">Data to write to USB device.</param>
-        public int TransmittData(byte[] Data, int count)
-        {
-            int ret = 0;
-
-            if (!TestDisconnect())
-                throw new CXException("CXUSBAsync.TransmittData: Device not connected.");
-
-            lock (USBLock)
-            {
-                ret = cx.WritePipe(Data, count);
-                // Any transmit counts as traffic and pushes the next keep-alive back by a full
-                // interval.
-                TXKeepAlive.Change(KeepAliveSendInterval, System.Threading.Timeout.Infinite);
-            }
-
-            return ret;
-        }
-
-        /// <summary>
-        /// ReceiveData
-        /// Receive data from USB device.
-        /// </summary>
-        /// <returns>Data read from device</returns>
-        public byte[] ReceiveData()
-        {
-            // Each pass re-checks the link, so a reader that exits during the wait becomes a "not
-            // connected" error instead of a hang.
-            while (true)
-            {
-                byte[] ReturnData;
-
-                if (!TestDisconnect()) 
-                    throw new CXException("CXUSBAsync.ReceiveData: Device not connected.");
-
-                lock (USBLock)
-                {
-                    // All queued chunks come back as one joined array, and the USB read boundaries
-                    // are not kept.
-                    if (RXList.Count != 0)
-                    {
-                        ReturnData = DeQueueReceiveData();
-                        // Reset and clear run under the same lock the reader holds while it adds a
-                        // chunk and sets RXSem. A chunk that arrives later sets RXSem again, so a
-                        // wakeup is never lost.
-                        RXSem.Reset();
-                        RXList.Clear();
-                        return ReturnData;
-                    }
-                }
-
-                // Each pass waits at most 5 s. With no data in that time the call throws.
-                if (!RXSem.WaitOne(5000, false))
-                    throw new CXException("CXUSBAsync.ReceiveData: Timeout waiting for data.");
-            }
-        }
-
-        /// <summary>
-        /// ReceiveAvailable
-        /// Returns data count available for Receive
-        /// </summary>
-        /// <returns>Count of data in buffer</returns>
-        public int ReceiveAvailable()
-        {
-            int ret = 0;
-
-            if (!TestDisconnect())
-                throw new CXException("CXUSBAsync.ReceiveAvailable: Device not connected.");
-
-            lock (USBLock)
-            {
-                // This counts queued read chunks, not bytes.
-                ret = RXList.Count;
-            }
-
-            return ret;
-        }
-
-        /// <summary>
-        /// DeQueueReceiveData
-        /// Dequeue all received data from our RX queue and return it together
-        /// Note that this requires RXList queue to be locked.
-        /// </summary>
-        /// <returns>Array of exited data</returns>
-        private byte[] DeQueueReceiveData()
-        {
-            byte[] ret = new byte[0];
-            int mloc = 0;
-            int i;
-
-            // Compute total RX data length
-            for (i = 0; i < RXList.Count; i++)
-            {
-                mloc += RXList[i].Length;
-            }
-            // Chunks of 64 and 12 bytes give one 76-byte array, with the second chunk starting at
-            // offset 64. An empty list gives a zero-length array.
-            Array.Resize(ref ret, mloc);
-
-            mloc = 0;
-            for (i = 0; i < RXList.Count; i++)
-            {
-                Array.Copy(RXList[i], 0, ret, mloc, RXList[i].Length);
-                mloc += RXList[i].Length;
-            }
-
-            return ret;
-        }
-
-        /// <summary>
-        /// ReadThread
-        /// Reads data from USB device and periodically writes data to device. Data is stored in
-        /// read queue. To stop this thread signal the shutdown signale (ReadShutdown). When the 
-        /// shutdown signal is set this thread will exit. 
-        /// </summary>
-        private void ReadThread()
-        {
-            byte[] RetData;
-            byte[] PipeData;
-            WaitHandle[] handles = new WaitHandle[2];
-            int Over = 0;
-
-            SRDebug.DebugPrint(1, "CXUSBAsync.ReadThread: Enter");
-            try
-            {
-                // The shutdown event sits in slot 0. WaitAny reports the lowest signalled index,
-                // so shutdown wins over a completed read.
-                handles[0] = ReadShutdown;
-
-                // All four reads are queued before the first wait. Each one is issued under
-                // USBLock because callers and the keep-alive timer use the same device object.
-                for (Over = 0; Over < BGReaderOverlapped.Length; Over++)
-                {
-                    BGReaderOverlapped[Over] = new CXWinUsb.CXOverlapped();
-                    lock (USBLock)
-                    {
-                        PipeData = cx.ReadPipeOverlapped(BGReaderOverlapped[Over]);
-                        if (PipeData.Length > 0)
-                        {
-                            SRDebug.DebugPrint(1, "CXUSBAsync.ReadThread: ReadPipeOverlapped = {0}", PipeData.Length);
-                        }
-                    }
-                }
-
-                Over = 0;
-
-                // Completions are taken round robin, 0,1,2,3,0 and on, in the order the reads were
-                // queued, so RXList keeps that order.
-                while (true)
-                {
-                    handles[1] = BGReaderOverlapped[Over].OverlappedEvent;
-
-                    // If the current slot gets no completion within 5 s, the thread ends, and
-                    // TestDisconnect then treats the link as down.
-                    int IDX = WaitHandle.WaitAny(handles, 5000);
-                    if (IDX == WaitHandle.WaitTimeout)
-                    {
-                        SRDebug.DebugPrint(1, "CXUSBAsync.ReadThread: Timeout");
-                        break;
-                    }
-                    if (IDX == 0)
-                    {
-                        SRDebug.DebugPrint(1, "CXUSBAsync.ReadThread: Shutdown");
-                        break;
-                    }
-
-                    lock (USBLock)
-                    {
-                        RetData = cx.GetOverlappedResult(BGReaderOverlapped[Over]);
-                        // A zero-length result counts as a failed read and ends the thread.
-                        if (RetData.Length == 0)
-                        {
-                            SRDebug.DebugPrint(1, "CXUSBAsync.ReadThread: Timeout2");
-                            break;
-                        }
-
-                        RXList.Add(RetData);
-                        // The event is set after the add and under the same lock, so ReceiveData
-                        // never sees RXSem without the data behind it.
-                        RXSem.Set();
-
-                        // The same slot is re-queued at once, so four reads stay outstanding.
-                        PipeData = cx.ReadPipeOverlapped(BGReaderOverlapped[Over]);
-                        if (PipeData.Length > 0)
-                        {
-                            SRDebug.DebugPrint(1, "CXUSBAsync.ReadThread: ReadPipeOverlapped = {0}", PipeData.Length);
-                        }
-                    }
-                    SRDebug.DebugPrint(2, "CXUSBAsync.ReadThread: Over = {0} Buffer = {1}", Over, RetData.Length);
-                    SRDebug.DebugDumpHex(3, "CXUSBAsync.ReadThread", RetData);
-
-                    Over++;
-                    if (Over >= BGReaderOverlapped.Length)
-                        Over = 0;
-                }
-            }
-            catch (ThreadAbortException ex)
-            {
-                // Just an exit from our read
-                SRDebug.DebugPrint(1, "CXUSBAsync.ReadThread: {0}", ex.Message);
-            }
-            catch (Exception ex)
-            {
-                SRDebug.DebugPrint(1, "CXUSBAsync.ReadThread: Exception: {0}", ex.ToString());
-            }
-            finally
-            {
-                try
-                {
-                    // Reads still pending on the in pipe are cancelled before Disconnect disposes
-                    // their overlapped structures.
-                    cx.AbortInPipe();
-                }
-                catch (Exception ex)
-                {
-                    SRDebug.DebugPrint(1, "CXUSBAsync.ReadThread: Finally Exception: {0}", ex.ToString());
-                }
-
-                // Shutdown is signalled on every exit path, so TestDisconnect sees the link as
-                // down whatever ended the thread.
-                ThreadExit();
-            }
-            SRDebug.DebugPrint(1, "CXUSBAsync.ReadThread: Exit");
-        }
-        /// <summary>
-        /// SendKeepAlive
-        /// Send keep alive message to firmware to keep alive connection.
-        /// </summary>
-        /// <param name="state"></param>
-        private void SendKeepAlive(Object state)
-        {
-            lock (USBLock)
-            {
-                if (cx.Connected)
-                {
-                    try
-                    {
-                        SRDebug.DebugPrint(1, "SendKeepAlive:");
-                        // The keep-alive is the single byte 0xF0, written raw without the framer.
-                        // It runs on a timer thread, so it takes USBLock like every other write.
-                        cx.WritePipe(new byte[] { 0xF0 });
-                        TXKeepAlive.Change(KeepAliveSendInterval, System.Threading.Timeout.Infinite);
-                    }
-                    catch (Exception ex)
-                    {
-                        SRDebug.DebugPrint(1, "SendKeepAlive: Exception: {0}", ex.ToString());
-                        // A failed keep-alive write stops the reader, so the next call sees the
-                        // link as down.
-                        ThreadExit();
-                    }
-                }
-            }
-        }
-    }
-
-    // =========================================================================
-    /// <summary>
-    /// CXCom
-    /// Communications base class for communicating with a device.
-    /// Communications are synchronous command response.
-    /// </summary>
-    // =========================================================================
-    public class CXBaseCom
-    {
-        // ---- constants ----------------------------------------------------------
-        private const ushort CMD_PING = 1;              // Ping command, tests device command response
-        private const ushort CMD_IDENTIFY = 2;          // Identify device
-
-        // ---- references ---------------------------------------------------------
-        public CXDevice ConnectedDevice { get { return (_ConnectedDevice); } }   // Currently connected device
-        public bool CacheEnable
-        {
-            get { return (_ResponseCache.Enabled); }
-            set { _ResponseCache.Enabled = value; }
-        }
-
-        // ---- Data Members -------------------------------------------------------
-        protected ResponseCache _ResponseCache = new ResponseCache();   // Allows for caching commands for faster access.
-
-        private CXInterface cx = new CXInterface();                     // Cy interface class
-        private CXFramer.CXFrameDecoder FrameParser = new CXFramer.CXFrameDecoder(); // Data parser
-        private Queue<SampleFrame> Samples = new Queue<SampleFrame>();  // Sample Q
-        private Queue<BaseFrame> Responses = new Queue<BaseFrame>();    // Response Q
-        private CXDevice _ConnectedDevice = null;                       // Connected device
-        /// <summary>
-        /// Running byte count of sample payloads since the queue was last handed out or reset.
-        /// </summary>
-        private int SamplesQSize = 0;                                   // Current sample buffer size
-
-        /// <summary>
-        /// CommandBase
-        /// Abstract base for classes that encode command data and decode response data.
-        /// </summary>
-        public abstract class CommandBase
-        {
-            internal abstract int PacketDecode(byte[] data, int idx);
-            internal abstract byte[] PacketEncode();
-        }
-
-        // ---- Public methods -----------------------------------------------------
-        /// <summary>
-        /// IsConnected
-        /// Returns connected state of device, T=connected, F=not connected
-        /// </summary>
-        public bool IsConnected()
-        {
-            return (cx.IsConnected());
-        }
-
-        /// <summary>
-        /// Connect(void)
-        /// Basic connection. Will use the first device in the list of 
-        /// devices. 
-        /// </summary>
-        public void Connect()
-        {
-            // An empty search string is the same one ListDevices() passes to list every device.
-            Connect("");
-        }
-
-        /// <summary>
-        /// Connect(search)
-        /// Connection based on search. Only device found in the search string
-        /// will be connected too. The first didevice found will be the 
-        /// connect device. 
-        /// </summary>
-        /// <param name="Search"></param>
-        public void Connect(string Search)
-        {
-            List<CXDevice> Found = cx.ListDevices(Search);
-            if (Found.Count == 0)
-                throw new CXException("CXBaseCom.Connect: No device found.");
-
-            Connect(Found[0]);
-        }
-
-        /// <summary>
-        /// ResetSampleBuffer
-        /// Resets the sample buffer.
-        /// </summary>
-        protected void ResetSampleBuffer()
-        {
-            FrameParser.Reset();
-            Samples.Clear();
-            SamplesQSize = 0;
-        }
-
-        /// <summary>
-        /// Connect(Device)
-        /// Connects a CX communications to a device through USB.
-        /// First will attempt to connect and then reset all internal buffers.
-        /// If an exception occures during connect, will disconnect from the
-        /// device.
-        /// Once internal buffers are cleared it will run the Identification
-        /// command.
-        /// </summary>
-        /// <param name="Device">Device to connect too</param>
-        public void Connect(CXDevice Device)
-        {
-            try
-            {
-                SRDebug.DebugPrint(1, "CXBaseCom.Connect: pre connect");
-                cx.Connect(Device);
-                SRDebug.DebugPrint(1, "CXBaseCom.Connect: post connect");
-                ResetSampleBuffer();
-                Responses.Clear();
-                // This is set before Identify so ConnectedDevice is valid during the first
-                // command.
-                _ConnectedDevice = Device;
-                SRDebug.DebugPrint(1, "CXBaseCom.Connect: pre verify");
-                // Identify goes through the response cache. If ProcString or SerialNumber differ
-                // from the listed device, the link is closed and the call returns without an
-                // exception.
-                if (!VerifyDevice(Identify(), Device))
-                {
-                    Disconnect();
-                }
-            }
-            catch (Exception ex)
-            {
-                // A failed connect closes the USB link before rethrowing.
-                cx.Disconnect();
-                throw ex;
-            }
-        }
-
-        /// <summary>
-        /// DeviceConnect
-        /// Connect to a USB Device.
-        /// </summary>
-        /// <param name="DevicePath"></param>
-        internal void DeviceConnect(string DevicePath)
-        {
-            try
-            {
-                cx.Connect(DevicePath);
-                FrameParser.Reset();
-                Samples.Clear();
-                Responses.Clear();
-                // Connecting by path skips Identify and verification, and the device record holds
-                // only the path.
-                _ConnectedDevice = new CXDevice(CXDevice.enDeviceInterface.USB);
-                _ConnectedDevice.USB_DevicePath = DevicePath;
-                SamplesQSize = 0;
-            }
-            catch (Exception ex)
-            {
-                cx.Disconnect();
-                throw ex;
-            }
-        }
-
-        /// <summary>
-        /// Disconnect
-        /// Disconnect from a connected device. This closes the USB connection and clears
-        /// all receive buffers and the response cache.
-        /// </summary>
-        public void Disconnect()
-        {
-            FrameParser.Reset();
-            Samples.Clear();
-            Responses.Clear();
-            _ResponseCache = new ResponseCache() { Enabled = _ResponseCache.Enabled };
-            cx.Disconnect();
-            _ConnectedDevice = null;
-        }
-
-        /// <summary>
-        /// ListDevices(search)
-        /// Returns a list of USB devices found. The search string
-        /// may include a serial number, or a device model.
-        /// 
-        /// Devices returned will be in descending revision order.
-        /// </summary>
-        /// <param name="search">Device search string</param>
-        /// <returns>List of devices found, ordered by revision number</returns>
-        public List<CXDevice> ListDevices(string search)
-        {
-            return (cx.ListDevices(search));
-        }
-
-        /// <summary>
-        /// ListDevices(void)
-        /// Returns a list of all USB devices found.
-        /// </summary>
-        /// <returns>List of devices, ordered by revision number</returns>
-        public List<CXDevice> ListDevices()
-        {
-            return (cx.ListDevices(""));
-        }
-
-        /// <summary>
-        /// ToString
-        /// ToString method override 
-        /// Returns a print string of the object
-        /// </summary>
-        /// <returns>Object as string</returns>
-        public override string ToString()
-        {
-            StringBuilder pb = new StringBuilder();
-            pb.AppendFormat("Connected     = {0}\n", cx.IsConnected());
-            pb.AppendFormat("Responses     = {0}\n", Responses.Count);
-            pb.AppendFormat("Samples       = {0}\n", Samples.Count);
-            pb.AppendFormat("ResponseCache = {0}\n", _ResponseCache.Enabled);
-
-            if (cx.IsConnected())
-            {
-                // ConnectedDevice is read only while connected.
-                pb.AppendFormat("ConnectedDevice:\n{0}", _ConnectedDevice.ToString());
-            }
-
-            if (_ResponseCache.Enabled)
-            {
-                pb.AppendFormat("ResponseCache:\n{0}", _ResponseCache.ToString());
-            }
-
-            return (pb.ToString());
-        }
-
-        // ---- Communication Command ----------------------------------------------
-
-        /// <summary>
-        /// SendCommand(Command, Data, Name)
-        /// Execute a command that is NOT cachable. Accepts the command ID, a string
-        /// used to identify the command for debug purposes, and a byte data string.
-        /// Data string may be null.
-        /// 
-        /// CommandString should be a N* byte pair command to write to the firmware.
-        /// This includes the command port (2 bytes) and a data string (N bytes). Note 
-        /// that a command data length of 0 is allowed (no data string).
-        /// 
-        /// An invalid response will throw CXException.
-        /// 
-        /// Returns the response packet only, stripped of command port
-        /// </summary>
-        /// <param name="Command">Command port</param>
-        /// <param name="Data">Command data, may be null</param>
-        /// <param name="Name">Command name for debugging</param>
-        /// <returns>Response data only (stripped of command port)</returns>
-        protected byte[] SendCommand(ushort Command, byte[] Data, string Name)
-        {
-            ResponseFrame RespFrame;
-
-            if (!IsConnected())
-                throw new CXException(Name + ": Device not connected.");
-
-            TransmittCommand(Command, Data);
-
-            RespFrame = ReceiveResponse() as ResponseFrame;
-            // The response must carry the command number sent. ReceiveResponse() without flags
-            // skips progress frames and throws on error frames.
-            if ((RespFrame == null) || (RespFrame.Response != Command))
-                throw new CXException(Name + ": Invalid response received.");
-            SRDebug.DebugPrintHex(2, Name, RespFrame.Payload);
-            return RespFrame.Payload;
-        }
-
-        /// <summary>
-        /// DeviceProgress
-        /// Progress callback delegate for SendCommand
-        /// Parameters are Progress, a number between 1 and 0, and context, a generic
-        /// context data object. The second return of TRUE indicates to cancel the command,
-        /// and the result will always be undefined.
-        /// </summary>
-        /// <param name="Progress">Progress number between 1..0, 1=complete</param>
-        /// <param name="Context">Generic context data</param>
-        /// <returns>0=continue, 1=cancel</returns>
-        public delegate bool DeviceProgress(double Progress, object Context);
-
-        /// <summary>
-        /// SendCommand
-        /// Same as the other version of SendCommand except this version has a progress callback that
-        /// is called when the device sends progress frames during the command run. This is used to 
-        /// provide progress information to the calling application.
-        /// </summary>
-        /// <param name="Command">Command to send</param>
-        /// <param name="Data">Optional data to send (may be null)</param>
-        /// <param name="Name">String name to print for debugging</param>
-        /// <returns>Response data, may be null on an error</returns>
-        protected byte[] SendCommand(ushort Command, byte[] Data, string Name, DeviceProgress ProgressCB, object Context)
-        {
-            BaseFrame RespFrame;
-
-            if (!IsConnected())
-                throw new CXException(Name + ": Device not connected.");
-
-            TransmittCommand(Command, Data);
-
-            while (true)
-            {
-                // Progress frames are returned here so the callback sees them. Error frames still
-                // throw inside ReceiveResponse.
-                RespFrame = ReceiveResponse(true, false);
-                if ((RespFrame == null) || ((RespFrame is ResponseFrame) && (((ResponseFrame)RespFrame).Response != Command)))
-                    throw new CXException(Name + ": Invalid response received.");
-
-                if (RespFrame is ResponseFrame)
-                {
-                    SRDebug.DebugPrintHex(2, Name, ((ResponseFrame)RespFrame).Payload);
-                    return ((ResponseFrame)RespFrame).Payload;
-                }
-                else if (RespFrame is ProgressFrame)
-                {
-                    if (ProgressCB != null)
-                    {
-                        if (ProgressCB(((ProgressFrame)RespFrame).Progress, Context))
-                        {
-                            // Cancel
-                        }
-                    }
-                }
-                else
-                {
-                    throw new CXException(Name + ": Invalid response received.");
-                }
-            }
-        }
-
-        /// <summary>
-        /// SendCommand(Command, Name, Cached)
-        /// Execute a cachable command with no data arguments. Accepts the command ID, a string
-        /// used to identify the command for debug purposes, and a cached response flag.
-        /// 
-        /// If the cached response flag is set, and the cache is enabled, this command will
-        /// check to see if the response is in cache and return the cached response instead of
-        /// actually communicating with the device.
-        /// 
-        /// CommandBase is an abstract type the defines a class for decoding response data.
-        /// The base command class creates entities of type COmmandBase.
-        /// 
-        /// All error checking is handled in this method. If an error is detected then CXException
-        /// is thrown.
-        /// </summary>
-        /// <typeparam name="Rout">CommandBase type</typeparam>
-        /// <param name="Command">Command port</param>
-        /// <param name="Name">Description name</param>
-        /// <param name="Cached">T=Check cache first, add response to cache</param>
-        /// <returns>Class with decode response data</returns>
-        protected Rout SendCommand<Rout>(ushort Command, string Name, bool Cached) where Rout : CXBaseCom.CommandBase, new()
-        {
-            return (SendCommand<Rout>(Command, (byte[])null, Name, Cached));
-        }
-
-        /// <summary>
-        /// SendCommand(Command, Data, Name, Cached)
-        /// Execute a cachable command with data arguments. Accepts the command ID, a string
-        /// used to identify the command for debug purposes, and a cached response flag.
-        /// 
-        /// If the cached response flag is set, and the cache is enabled, this command will
-        /// check to see if the response is in cache and return the cached response instead of
-        /// actually communicating with the device.
-        /// 
-        /// CommandBase is an abstract type the defines a class for decoding response data.
-        /// The base command class creates entities of type COmmandBase.
-        /// 
-        /// All error checking is handled in this method. If an error is detected then CXException
-        /// is thrown.
-        /// </summary>
-        /// <typeparam name="Rout">CommandBase type</typeparam>
-        /// <param name="Command">Command port</param>
-        /// <param name="Data">Command data</param>
-        /// <param name="Name">Description name</param>
-        /// <param name="Cached">T=Check cache first, add response to cache</param>
-        /// <returns>Class with decode response data</returns>
-        protected Rout SendCommand<Rout>(ushort Command, CommandBase Data, string Name, bool Cached) where Rout : CXBaseCom.CommandBase, new()
-        {
-            // Data must be non-null here. The no-data overload passes a null byte[] directly.
-            return (SendCommand<Rout>(Command, Data.PacketEncode(), Name, Cached));
-        }
-
-        /// <summary>
-        /// SendCommand(Command, Data, Name, Cached)
-        /// The real work horese of response cacheable commands.
-        /// </summary>
-        /// <typeparam name="Rout">CommandBase type</typeparam>
-        /// <param name="Command">Command port</param>
-        /// <param name="Data">Command data</param>
-        /// <param name="Name">Description name</param>
-        /// <param name="Cached">T=Check cache first, add response to cache</param>
-        /// <returns>Class with decode response data</returns>
-        protected Rout SendCommand<Rout>(ushort Command, byte[] Data, string Name, bool Cached) where Rout : CXBaseCom.CommandBase, new()
-        {
-            Rout retObj;
-            ResponseFrame RespFrame;
-
-            if (!IsConnected())
-                throw new CXException(Name + ": Device not connected.");
-
-            retObj = default(Rout);
-
-            // The cache is keyed by Name alone, not by Data, so calls with different Data under
-            // one name share an entry.
-            if (Cached)
-                retObj = _ResponseCache.GetCachedResponse(Name) as Rout;
-
-            // An entry of another type becomes null in the "as" cast, and the command is then sent
-            // to the device.
-            if (retObj != null)
-                return (retObj);
-
-            retObj = new Rout();
-
-            TransmittCommand(Command, Data);
-
-            RespFrame = ReceiveResponse() as ResponseFrame;
-            if ((RespFrame == null) || (RespFrame.Response != Command))
-                throw new CXException(Name + ": Invalid response received.");
-            SRDebug.DebugPrintHex(2, Name, RespFrame.Payload);
-            // Decoding comes before caching, so a response that fails to decode throws and is
-            // never cached.
-            retObj.PacketDecode(RespFrame.Payload, 0);
-
-            if (Cached)
-                _ResponseCache.SetCachedResponse(Name, retObj);
-
-            return retObj;
-        }
-
-        /// <summary>
-        /// FrameTransmitt
-        /// Encodes a command frame and transmitts it to the connected device. This method
-        /// returns immediately, and will not wait for a response.
-        /// 
-        /// This method is used internally to retrieve data in an asynchronous way.
-        /// </summary>
-        /// <param name="Command">Command port</param>
-        /// <param name="Payload">Data to send</param>
-        protected void TransmittCommand(ushort Command, byte[] Payload)
-        {
-            if (!IsConnected())
-                throw new CXException("CXBaseCom.TransmittCommand: Device not connected.");
-
-            CommandFrame cfr = new CommandFrame();
-            cfr.Command = Command;
-            cfr.Payload = Payload;
-            cx.TransmittData(CXFrameEncoder.EncodeFrame(cfr));
-        }
-
-        /// <summary>
-        /// Receive
-        /// Receives the next sample frame as a Queue of frames.
-        /// </summary>
-        /// <returns>Queue of received sample frames</returns>
-        internal Queue<SampleFrame> ReceiveSampleQ()
-        {
-            if (!IsConnected())
-                throw new CXException("CXBaseCom.ReceiveSampleQ: Device not connected.");
-
-            RunFrameParser();
-
-            // With no samples this returns null, not an empty queue.
-            if (Samples.Count == 0)
-                return null;
-
-            // The queue object itself is handed over and replaced with a new one, so the caller
-            // owns it, and the size count restarts at zero.
-            Queue<SampleFrame> RetSamples = Samples;
-            Samples = new Queue<SampleFrame>();
-            SamplesQSize = 0;
-            return RetSamples;
-        }
-
-        /// <summary>
-        /// ReceiveResponse
-        /// Receive a response to a command. May return null if there is no response available.
-        /// </summary>
-        /// <returns></returns>
-        internal BaseFrame ReceiveResponse()
-        {
-            return ReceiveResponse(false, false);
-        }
-
-        /// <summary>
-        /// ReceiveResponse
-        /// Direct response frame processing. The obove two methods handle the connected device
-        /// cases. 
-        /// </summary>
-        /// <param name="ReturnProgress">T=Return ProgressFrame, F=Progress frames are handled internally</param>
-        /// <returns>BaseFrame or null if no frame available</returns>
-        internal BaseFrame ReceiveResponse(bool ReturnProgress, bool ReturnError)
-        {
-            if (!IsConnected())
-                throw new CXException("CXBaseCom.ReceiveResponse: Device not connected.");
-
-            // The 5 s timeout counts from the last dequeued frame. A long command that keeps
-            // sending progress frames never times out here.
-            DateTime Start = DateTime.Now;
-            while (true)
-            {
-                RunFrameParser();
-
-                if (Responses.Count > 0)
-                {
-                    BaseFrame retResponse = Responses.Dequeue();
-
-                    if (retResponse is ResponseFrame)
-                    {
-                        return (retResponse);
-                    }
-                    else if (retResponse is ProgressFrame)
-                    {
-                        // Without ReturnProgress, progress frames are discarded and the wait goes
-                        // on.
-                        if (ReturnProgress)
-                            return (retResponse);
-                    }
-                    else if (retResponse is ErrorFrame)
-                    {
-                        if (ReturnError)
-                        {
-                            return (retResponse);
-                        }
-                        else
-                        {
-                            // A device-reported error becomes a CXException unless the caller
-                            // asked for error frames.
-                            throw new CXException("CXBaseCom.ReceiveResponse: Error response received, {0} : {1}.", ((ErrorFrame)retResponse).Code, ((ErrorFrame)retResponse).Message);
-                        }
-                    }
-                    else
-                        throw new CXException("CXBaseCom.ReceiveResponse: Invalid response received.");
-
-                    Start = DateTime.Now;
-                }
-                else
-                {
-                    // This blocks for data, and ReceiveData itself throws after 5 s with nothing
-                    // received.
-                    FrameParser.AddData(cx.ReceiveData());
-                }
-
-                TimeSpan OperationTime = DateTime.Now - Start;
-                if (OperationTime.TotalMilliseconds > 5000.0)
-                {
-                    throw new CXException("CXBaseCom.ReceiveResponse: Timeout waiting for response.");
-                }
-            }
-        }
-
-        /// <summary>
-        /// RunFrameParser
-        /// Runs the frame parser that reads in the all received data and processes it. This
-        /// method creates the response and sample Queues.
-        /// </summary>
-        private void RunFrameParser()
-        {
-            BaseFrame PollFrame;
-
-            while (true)
-            {
-                // What the reader has collected is drained before parsing. The loop ends when the
-                // parser has no buffered data or cannot yet form a frame.
-                if (cx.ReceiveAvailable())
-                {
-                    FrameParser.AddData(cx.ReceiveData());
-                }
-
-                if (FrameParser.BufferedData())
-                {
-                    PollFrame = FrameParser.Parse();
-                    // Null means the buffered bytes do not yet hold a complete frame.
-                    if (PollFrame == null)
-                        return;
-
-                    if (PollFrame is SampleFrame)
-                    {
-                        SamplesQSize += ((SampleFrame)PollFrame).Payload.Length;
-
-                        // Queue sample frame if we have queue space
-                        if (SamplesQSize <= 2000000)
-                        {
-                            Samples.Enqueue((SampleFrame)PollFrame);
-                        }
-                    }
-                    else
-                    {
-                        // Process response here
-                        Responses.Enqueue(PollFrame);
-                    }
-                }
-                else
-                    return;
-            }
-        }
-
-        /// <summary>
-        /// VerifyDevice
-        /// Called when the device is connected to verify the device ProcString and 
-        /// device serial number.
-        /// </summary>
-        /// <param name="id">Device identify decode data</param>
-        /// <param name="Device">Device searching for</param>
-        /// <returns>T=All good, F Error on search</returns>
-        private bool VerifyDevice(DeviceIdentify id, CXDevice Device)
-        {
-            if (id.ProcString != Device.ProcString)
-                return (false);
-
-            if (id.SerialNumber != Device.SerialNumber)
-                return (false);
-
-            return (true);
-        }
-
-        // ---- Ping command: Test device command ----------------------------------
-        public void Ping()
-        {
-            Ping(null);
-        }
-        /// <summary>
-        /// Ping
-        /// Sends a ping command to the device with data. Data should be a maximum of 56 bytes 
-        /// of data. The device will echo back a response of the inputed data. The contents
-        /// of the response is verified to make sure the data content matches the inputed data.
-        /// </summary>
-        /// <param name="TestData">Ping data</param>
-        public void Ping(byte[] TestData)
-        {
-            // Null TestData sends no payload and skips the echo check.
-            byte[] RespData = SendCommand(CMD_PING, TestData, "Ping");
-
-            if (TestData != null)
-            {
-                // The echo must match the sent data exactly in length and content.
-                if (RespData.Length != TestData.Length)
-                    throw new CXException("CXBaseCom.Ping: Response length did not match sent data length.");
-
-                for (int i = 0; i < TestData.Length; i++)
-                    if (RespData[i] != TestData[i])
-                        throw new CXException("CXBaseCom.Ping: Response data did not match sent data.");
-            }
-        }
-
-        /// <summary>
-        /// DeviceIdentify
-        /// Class to decode the DeviceIdentify response pacakge.
-        /// 
-        /// The decoded strings are used to create proper device name strings (Model)
-        /// for the devices.
-        /// </summary>
-        public class DeviceIdentify : CommandBase
-        {
-            /// <summary>
-            /// Model and Revision are derived from ProcString on every get.
-            /// </summary>
-            public string Model { get { return (CXProcNumber.ModelName(_ProcString)); } }
-            public string SerialNumber { get { return (_SerialNumber); } }
-            public int Revision { get { return (ProcNumber.Revision(_ProcString)); } }
-            public string FirmwareVersion { get { return (_FirmwareVersion); } }
-            public string ProcString { get { return (_ProcString); } }
 
             public override string ToString()
             {
-                StringBuilder pb = new StringBuilder();
+                StringBuilder sb = new StringBuilder();
 
-                pb.AppendFormat("Model           = {0}\n", this.Model);
-                pb.AppendFormat("SerialNumber    = {0}\n", _SerialNumber);
-                pb.AppendFormat("Revision        = {0}\n", this.Revision);
-                pb.AppendFormat("FirmwareVersion = {0}\n", _FirmwareVersion);
-                pb.AppendFormat("ProcString      = {0}\n", _ProcString);
+                sb.AppendFormat("Password = {0}\n", "********");
+                sb.AppendFormat("UserID   = {0}\n", _UserID.ToString());
 
-                return (pb.ToString());
+                return sb.ToString();
             }
-
-            public override bool Equals(object obj)
-            {
-                if (obj == null)
-                    return (false);
-
-                DeviceIdentify p = obj as DeviceIdentify;
-                // This uses the overloaded ==, which settles null by reference checks without
-                // calling Equals.
-                if (p == (DeviceIdentify)null)
-                    return (false);
-
-                if (_SerialNumber != p._SerialNumber)
-                    return (false);
-
-                if (_FirmwareVersion != p._FirmwareVersion)
-                    return (false);
-
-                if (_ProcString != p._ProcString)
-                    return (false);
-
-                return (true);
-            }
-
-            /// <summary>
-            /// The hash uses ProcString alone, which agrees with Equals because equal objects share
-            /// ProcString.
-            /// </summary>
-            public override int GetHashCode()
-            {
-                return (_ProcString.GetHashCode());
-            }
-
-            private string _SerialNumber = "";
-            private string _FirmwareVersion = "";
-            private string _ProcString = "";
 
             internal override int PacketDecode(byte[] data, int idx)
             {
-                PacketDecoder pd = new PacketDecoder();
-                byte Version;
-                int v1, v2, v3;
-
-                // The layout totals 53 bytes: a 1-byte version, a 32-byte proc string, a 16-byte
-                // serial, then 1 + 1 + 2 bytes of firmware version.
-                if (!pd.SetData(data, idx, 53))
-                    throw new CXException("DeviceIdentify.PacketDecode: Invalid parameter data length.");
-
-                Version = pd.Extract_U8();
-                if (Version != 0x01)
-                    throw new CXException("DeviceIdentify.PacketDecode: Unsupported packet format.");
-
-                _ProcString = pd.Extract_String(32);
-                _SerialNumber = pd.Extract_String(16);
-                v1 = pd.Extract_U8();
-                v2 = pd.Extract_U8();
-                v3 = pd.Extract_U16();
-                // Bytes 2 and 1 followed by a U16 of 37 give "2.1.37".
-                _FirmwareVersion = String.Format("{0}.{1}.{2}", v1, v2, v3);
-
-                return (53);
+                throw new CXException("LoginCommand.PacketDecode: Packet decoding not supported.");
             }
 
             internal override byte[] PacketEncode()
             {
-                throw new CXException("DeviceIdentify.PacketEncode: Packet encoding not supported.");
+                PacketEncoder pe = new PacketEncoder();
+                pe.Add((byte)1);
+                pe.Add((byte)_UserID);
+                // The password goes into a fixed 64-byte field.
+                pe.Add(_Password, 64);
+
+                return pe.ToArray();
             }
 
-            public static bool operator ==(DeviceIdentify T1, DeviceIdentify T2)
+            public enum LoginUser
             {
-                // Reference checks come first, so a null operand never reaches Equals.
-                if (Object.ReferenceEquals(T1, T2))
-                    return (true);
+                Guest = 0,
+                User = 1,
+                Admin = 2,
+                Core = 3
+            }
+            private string _Password = "";
+            private LoginUser _UserID = LoginUser.Guest;
+        }
 
-                if ((Object.ReferenceEquals(T1, null)) || (Object.ReferenceEquals(T2, null)))
-                    return (false);
+        internal class LoginResponse : CommandBase
+        {
+            public LoginStatus Status { get { return _Status; } set { _Status = value; } }
 
-                return (T1.Equals(T2));
+            public override string ToString()
+            {
+                StringBuilder sb = new StringBuilder();
+
+                sb.AppendFormat("Status = {0}\n", _Status.ToString());
+
+                return sb.ToString();
             }
 
-            public static bool operator !=(DeviceIdentify T1, DeviceIdentify T2)
+            internal override int PacketDecode(byte[] data, int idx)
             {
-                return (!(T1 == T2));
+                PacketDecoder p = new PacketDecoder();
+
+                if (!p.SetData(data, idx, 2))
+                    throw new CXException("LoginResponse.PacketDecode: Invalid packet data length.");
+
+                byte ver = p.Extract_U8();
+                if (ver != 1)
+                    throw new CXException("LoginResponse.PacketDecode: Unsupported packet format.");
+
+                _Status = (LoginStatus)p.Extract_U8();
+
+                return 2;
+            }
+
+            internal override byte[] PacketEncode()
+            {
+                throw new CXException("LoginResponse.PacketEncode: Packet encoding not supported.");
+            }
+
+            private LoginStatus _Status = LoginStatus.Denied;
+        }
+
+        internal class StreamEnableCommand : CommandBase
+        {
+            public override string ToString()
+            {
+                StringBuilder sb = new StringBuilder();
+
+                sb.AppendFormat("Enable = {0}\n", Enable);
+                sb.AppendFormat("Mode   = {0}\n", Mode.ToString());
+
+                return sb.ToString();
+            }
+
+            internal override int PacketDecode(byte[] data, int idx)
+            {
+                throw new CXException("StreamEnableCommand.PacketDecode: Packet decoding not supported.");
+            }
+
+            internal override byte[] PacketEncode()
+            {
+                PacketEncoder pe = new PacketEncoder();
+                pe.Add((byte)1);
+                pe.Add(Enable);
+                pe.Add((byte)Mode);
+
+                return pe.ToArray();
+            }
+
+            public bool Enable = false;
+            public SampleMode Mode = SampleMode.Normal;
+            public enum SampleMode
+            {
+                Normal = 0,
+                SelfTest1 = 1,
+                SelfTest2 = 2
             }
         }
 
-        /// <summary>
-        /// Identify
-        /// Called to identify the device ID and device firmware version, and return
-        /// a DeviceIdentify decode class.
-        /// </summary>
-        /// <returns>Decoded device identification</returns>
-        public DeviceIdentify Identify()
+        internal class BoolResponse : CommandBase
         {
-            DeviceIdentify Response;
-            
-            // With the cache enabled, the result is stored under this name, and later calls return
-            // it without querying the device.
-            Response = SendCommand<DeviceIdentify>(CMD_IDENTIFY, "CXBaseCom.DeviceIdentify", true);
+            public bool Result { get { return _Result; } set { _Result = value; } }
 
-            return (Response);
+            public override string ToString()
+            {
+                StringBuilder sb = new StringBuilder();
+
+                sb.AppendFormat("Result = {0}\n", _Result);
+
+                return sb.ToString();
+            }
+
+            internal override int PacketDecode(byte[] data, int idx)
+            {
+                PacketDecoder p = new PacketDecoder();
+
+                if (!p.SetData(data, idx, 2))
+                    throw new CXException("BoolResponse.PacketDecode: Invalid packet data length.");
+
+                byte ver = p.Extract_U8();
+                if (ver != 1)
+                    throw new CXException("BoolResponse.PacketDecode: Unsupported packet format.");
+
+                _Result = p.Extract_Bool();
+
+                return 2;
+            }
+
+            internal override byte[] PacketEncode()
+            {
+                throw new CXException("BoolResponse.PacketEncode: Packet encoding not supported.");
+            }
+
+            private bool _Result = false;
+        }
+        internal class DeviceCalibration
+        {
+            public string CalibrationDate
+            {
+                get { return CalDate; }
+            }
+            private string CalDate = StringFormatting.DateTimeString(DateTime.MinValue);
+            private SampleCalibrate AccelCal = null;
+            private SampleCalibrate TiltCal = null;
+
+            private enum CalTypes
+            {
+                Static = 0,
+                CalPoint6 = 1
+            }
+
+            public override string ToString()
+            {
+                StringBuilder sb = new StringBuilder();
+
+                return sb.ToString();
+            }
+            /// <summary>
+            /// Parses "key = value" lines, ignoring blank lines. Any line without exactly one '='
+            /// fails the parse, and so does a duplicate key. "Calibration" is required and lists
+            /// Accel and/or Tilt. Unknown entries in that list are ignored. A listed type that does
+            /// not parse fails the whole call.
+            /// </summary>
+            public bool ParseCalibration(string Cal)
+            {
+                IO.StringReader sr = new IO.StringReader(Cal);
+                Dictionary<string, string> dic = new Dictionary<string, string>();
+
+                // Cleared first, so a failed or partial parse leaves no calibration from an
+                // earlier call.
+                AccelCal = null;
+                TiltCal = null;
+
+                string s;
+                while ((s = sr.ReadLine()) != null)
+                {
+                    if (s.Trim() == "") continue;
+
+                    string[] ks = StringFormatting.SplitNTrim('=', s);
+                    if (ks.Length != 2) return false;
+                    if (dic.ContainsKey(ks[0])) return false;
+
+                    dic.Add(ks[0], ks[1]);
+                }
+
+                if (dic.ContainsKey("Date")) 
+                    CalDate = dic["Date"];
+                else
+                    CalDate = StringFormatting.DateTimeString(DateTime.MinValue);
+
+                if (!dic.ContainsKey("Calibration")) return false;
+
+                string[] Cals = StringFormatting.SplitNTrim(',', dic["Calibration"]);
+
+                bool DoAccel = false;
+                bool DoTilt = false;
+                foreach (string c in Cals)
+                {
+                    if (c == "Accel") DoAccel = true;
+                    else if (c == "Tilt") DoTilt = true;
+                }
+                if (DoAccel)
+                {
+                    if (!ParseAccel(dic)) return false;
+                }
+                if (DoTilt)
+                {
+                    if (!ParseTilt(dic)) return false;
+                }
+
+                return true;
+            }
+
+            private bool ParseAccel(Dictionary<string, string> keys)
+            {
+                int Count;
+
+                if (!SampleCalibrate.GetValue_int(keys, "Accel.Count", out Count)) return false;
+
+                SampleCalibrate cal = null;
+                int j = 0;
+                int i = 0;
+
+                // CalPoint is preferred, and the lowest-numbered CalPoint entry wins. Static is
+                // used only if no CalPoint exists. A missing Type key for any entry scanned fails
+                // the parse.
+                for (i = 0; i < Count; i++)
+                {
+                    j = i + 1;
+                    string key = string.Format("Accel.{0}.Type", j);
+                    if (!keys.ContainsKey(key))
+                        return false;
+
+                    if (keys[key] == "CalPoint")
+                    {
+                        cal = new AccelCalibrate_CalPoint();
+                        break;
+                    }
+                }
+                for (i = 0; i < Count && cal == null; i++)
+                {
+                    j = i + 1;
+                    string key = string.Format("Accel.{0}.Type", j);
+                    if (!keys.ContainsKey(key))
+                        return false;
+
+                    if (keys[key] == "Static")
+                    {
+                        cal = new AccelCalibrate_Static();
+                        break;
+                    }
+                }
+                if (cal == null) return false;
+
+                // j is the 1-based index of the chosen entry. It is left over from the loop that
+                // found it.
+                if (!cal.Parse(keys, j)) return false;
+
+                AccelCal = cal;
+
+                return true;
+            }
+
+            private bool ParseTilt(Dictionary<string, string> keys)
+            {
+                int Count;
+
+                if (!SampleCalibrate.GetValue_int(keys, "Tilt.Count", out Count)) return false;
+
+                SampleCalibrate cal = null;
+                int j = 0;
+                int i = 0;
+
+                for (i = 0; i < Count; i++)
+                {
+                    j = i + 1;
+                    string key = string.Format("Tilt.{0}.Type", j);
+                    if (!keys.ContainsKey(key))
+                        return false;
+
+                    if (keys[key] == "CalPoint")
+                    {
+                        cal = new TiltCalibrate_CalPoint();
+                        break;
+                    }
+                }
+                for (i = 0; i < Count && cal == null; i++)
+                {
+                    j = i + 1;
+                    string key = string.Format("Tilt.{0}.Type", j);
+                    if (!keys.ContainsKey(key))
+                        return false;
+
+                    if (keys[key] == "Static")
+                    {
+                        cal = new TiltCalibrate_Static();
+                        break;
+                    }
+                }
+                if (cal == null) return false;
+
+                if (!cal.Parse(keys, j)) return false;
+
+                TiltCal = cal;
+
+                return true;
+            }
+
+            /// <summary>
+            /// Copies the bookkeeping fields and runs each calibrator only when its data is valid.
+            /// When no calibrator is configured, the calibrated values stay 0 while their Valid
+            /// flags are still copied.
+            /// </summary>
+            internal Sample CalibrateSample(RawSample RSample)
+            {
+                Sample s = new Sample();
+
+                s._SampleNumber = RSample._SampleNumber;
+                s._TimeStamp = RSample._TimeStamp;
+
+                s._Reconstructed = RSample.Missing;
+
+                s._AccelerationValid = RSample._AccelerationValid;
+                if (RSample._AccelerationValid)
+                {
+                    if (AccelCal != null)
+                        AccelCal.Calibrate(RSample, s);
+                }
+
+                s._TiltValid = RSample._TiltValid;
+                if (RSample.TiltValid)
+                {
+                    if (TiltCal != null)
+                        TiltCal.Calibrate(RSample, s);
+                }
+
+                s._TemperatureValid = RSample._TemperatureValid;
+                s._Temperature = RSample._Temperature;
+
+                return s;
+            }
+        }
+        internal abstract class SampleCalibrate
+        {
+            public abstract bool Parse(Dictionary<string, string> keys, int index);
+            public abstract void Calibrate(RawSample RawData, Sample CalData);
+
+            public static bool GetValue_int(Dictionary<string, string> keys, string key, out int value)
+            {
+                value = 0;
+                if (!keys.ContainsKey(key)) return false;
+
+                return Int32.TryParse(keys[key], out value);
+            }
+
+            public static bool GetValue_double(Dictionary<string, string> keys, string key, out double value)
+            {
+                value = 0.0;
+                if (!keys.ContainsKey(key)) return false;
+
+                return Double.TryParse(keys[key], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
+            }
+
+            /// <summary>
+            /// Parses a comma list of numbers. A missing key or any unparsable item gives an empty
+            /// array and false.
+            /// </summary>
+            public static bool GetValue_double(Dictionary<string, string> keys, string key, out double[] value)
+            {
+                if (!keys.ContainsKey(key))
+                {
+                    value = new double[0];
+                    return false;
+                }
+
+                string[] Values = StringFormatting.SplitNTrim(',', keys[key]);
+                double[] Vals = new double[Values.Length];
+
+                for (int i = 0; i < Vals.Length; i++)
+                {
+                    if (!Double.TryParse(Values[i], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out Vals[i]))
+                    {
+                        value = new double[0];
+                        return false;
+                    }
+                }
+
+                value = Vals;
+                return true;
+            }
+
+        }
+        // Calibration Point Class
+        // Assume segmented linear function for the calibration curve
+        internal class AccelCalibrate_CalPoint : SampleCalibrate
+        {
+            private class SlopeOffset
+            {
+                public void SetHorizLine(double y)
+                {
+                    Slope = 0.0;
+                    Offset = y;
+                }
+                public void SetLine(double x1, double y1, double x2, double y2)
+                {
+                    Slope = (y2 - y1) / (x2 - x1);
+                    Offset = y1 - (Slope * x1);
+                }
+                public double ComputeY(double X)
+                {
+                    // y = mx + b
+                    return (Slope * X + Offset);
+                }
+
+                public double Slope = 0.0;
+                public double Offset = 0.0;
+
+                public override string ToString()
+                {
+                    StringBuilder sb = new StringBuilder();
+
+                    sb.AppendFormat("Slope  = {0}\n", Slope);
+                    sb.AppendFormat("Offset = {0}\n", Offset);
+
+                    return sb.ToString();
+                }
+
+            }
+            private class CalSegment
+            {
+                public double Temperature = 25;
+
+                public SlopeOffset XP1_X = new SlopeOffset(); 
+                public SlopeOffset XP1_Y = new SlopeOffset(); 
+                public SlopeOffset XP1_Z = new SlopeOffset(); 
+                public SlopeOffset XP2_X = new SlopeOffset();
+                public SlopeOffset XP2_Y = new SlopeOffset();
+                public SlopeOffset XP2_Z = new SlopeOffset();
+                public SlopeOffset XM1_X = new SlopeOffset();
+                public SlopeOffset XM1_Y = new SlopeOffset();
+                public SlopeOffset XM1_Z = new SlopeOffset();
+                public SlopeOffset XM2_X = new SlopeOffset();
+                public SlopeOffset XM2_Y = new SlopeOffset();
+                public SlopeOffset XM2_Z = new SlopeOffset();
+                public SlopeOffset YP1_X = new SlopeOffset();
+                public SlopeOffset YP1_Y = new SlopeOffset();
+                public SlopeOffset YP1_Z = new SlopeOffset();
+                public SlopeOffset YP2_X = new SlopeOffset();
+                public SlopeOffset YP2_Y = new SlopeOffset();
+                public SlopeOffset YP2_Z = new SlopeOffset();
+                public SlopeOffset YM1_X = new SlopeOffset();
+                public SlopeOffset YM1_Y = new SlopeOffset();
+                public SlopeOffset YM1_Z = new SlopeOffset();
+                public SlopeOffset YM2_X = new SlopeOffset();
+                public SlopeOffset YM2_Y = new SlopeOffset();
+                public SlopeOffset YM2_Z = new SlopeOffset();
+                public SlopeOffset ZP1_X = new SlopeOffset();
+                public SlopeOffset ZP1_Y = new SlopeOffset();
+                public SlopeOffset ZP1_Z = new SlopeOffset();
+                public SlopeOffset ZP2_X = new SlopeOffset();
+                public SlopeOffset ZP2_Y = new SlopeOffset();
+                public SlopeOffset ZP2_Z = new SlopeOffset();
+                public SlopeOffset ZM1_X = new SlopeOffset();
+                public SlopeOffset ZM1_Y = new SlopeOffset();
+                public SlopeOffset ZM1_Z = new SlopeOffset();
+                public SlopeOffset ZM2_X = new SlopeOffset();
+                public SlopeOffset ZM2_Y = new SlopeOffset();
+                public SlopeOffset ZM2_Z = new SlopeOffset();
+
+                /// <summary>
+                /// Each coefficient becomes a constant, for segments that lie outside the measured
+                /// temperature range.
+                /// </summary>
+                public void SetParameters(double Temp, caldata d)
+                {
+                    Temperature = Temp;
+
+                    XP1_X.SetHorizLine(d.XP1_X);
+                    XP1_Y.SetHorizLine(d.XP1_Y);
+                    XP1_Z.SetHorizLine(d.XP1_Z);
+                    XP2_X.SetHorizLine(d.XP2_X);
+                    XP2_Y.SetHorizLine(d.XP2_Y);
+                    XP2_Z.SetHorizLine(d.XP2_Z);
+                    XM1_X.SetHorizLine(d.XM1_X);
+                    XM1_Y.SetHorizLine(d.XM1_Y);
+                    XM1_Z.SetHorizLine(d.XM1_Z);
+                    XM2_X.SetHorizLine(d.XM2_X);
+                    XM2_Y.SetHorizLine(d.XM2_Y);
+                    XM2_Z.SetHorizLine(d.XM2_Z);
+                    YP1_X.SetHorizLine(d.YP1_X);
+                    YP1_Y.SetHorizLine(d.YP1_Y);
+                    YP1_Z.SetHorizLine(d.YP1_Z);
+                    YP2_X.SetHorizLine(d.YP2_X);
+                    YP2_Y.SetHorizLine(d.YP2_Y);
+                    YP2_Z.SetHorizLine(d.YP2_Z);
+                    YM1_X.SetHorizLine(d.YM1_X);
+                    YM1_Y.SetHorizLine(d.YM1_Y);
+                    YM1_Z.SetHorizLine(d.YM1_Z);
+                    YM2_X.SetHorizLine(d.YM2_X);
+                    YM2_Y.SetHorizLine(d.YM2_Y);
+                    YM2_Z.SetHorizLine(d.YM2_Z);
+                    ZP1_X.SetHorizLine(d.ZP1_X);
+                    ZP1_Y.SetHorizLine(d.ZP1_Y);
+                    ZP1_Z.SetHorizLine(d.ZP1_Z);
+                    ZP2_X.SetHorizLine(d.ZP2_X);
+                    ZP2_Y.SetHorizLine(d.ZP2_Y);
+                    ZP2_Z.SetHorizLine(d.ZP2_Z);
+                    ZM1_X.SetHorizLine(d.ZM1_X);
+                    ZM1_Y.SetHorizLine(d.ZM1_Y);
+                    ZM1_Z.SetHorizLine(d.ZM1_Z);
+                    ZM2_X.SetHorizLine(d.ZM2_X);
+                    ZM2_Y.SetHorizLine(d.ZM2_Y);
+                    ZM2_Z.SetHorizLine(d.ZM2_Z);
+                }
+                /// <summary>
+                /// Each coefficient becomes a line in temperature through the two calibration
+                /// points. The segment starts at d1's temperature.
+                /// </summary>
+                public void SetParameters(caldata d1, caldata d2)
+                {
+                    Temperature = d1.Temperature;
+
+                    XP1_X.SetLine(d1.Temperature, d1.XP1_X, d2.Temperature, d2.XP1_X);
+                    XP1_Y.SetLine(d1.Temperature, d1.XP1_Y, d2.Temperature, d2.XP1_Y);
+                    XP1_Z.SetLine(d1.Temperature, d1.XP1_Z, d2.Temperature, d2.XP1_Z);
+                    XP2_X.SetLine(d1.Temperature, d1.XP2_X, d2.Temperature, d2.XP2_X);
+                    XP2_Y.SetLine(d1.Temperature, d1.XP2_Y, d2.Temperature, d2.XP2_Y);
+                    XP2_Z.SetLine(d1.Temperature, d1.XP2_Z, d2.Temperature, d2.XP2_Z);
+                    XM1_X.SetLine(d1.Temperature, d1.XM1_X, d2.Temperature, d2.XM1_X);
+                    XM1_Y.SetLine(d1.Temperature, d1.XM1_Y, d2.Temperature, d2.XM1_Y);
+                    XM1_Z.SetLine(d1.Temperature, d1.XM1_Z, d2.Temperature, d2.XM1_Z);
+                    XM2_X.SetLine(d1.Temperature, d1.XM2_X, d2.Temperature, d2.XM2_X);
+                    XM2_Y.SetLine(d1.Temperature, d1.XM2_Y, d2.Temperature, d2.XM2_Y);
+                    XM2_Z.SetLine(d1.Temperature, d1.XM2_Z, d2.Temperature, d2.XM2_Z);
+                    YP1_X.SetLine(d1.Temperature, d1.YP1_X, d2.Temperature, d2.YP1_X);
+                    YP1_Y.SetLine(d1.Temperature, d1.YP1_Y, d2.Temperature, d2.YP1_Y);
+                    YP1_Z.SetLine(d1.Temperature, d1.YP1_Z, d2.Temperature, d2.YP1_Z);
+                    YP2_X.SetLine(d1.Temperature, d1.YP2_X, d2.Temperature, d2.YP2_X);
+                    YP2_Y.SetLine(d1.Temperature, d1.YP2_Y, d2.Temperature, d2.YP2_Y);
+                    YP2_Z.SetLine(d1.Temperature, d1.YP2_Z, d2.Temperature, d2.YP2_Z);
+                    YM1_X.SetLine(d1.Temperature, d1.YM1_X, d2.Temperature, d2.YM1_X);
+                    YM1_Y.SetLine(d1.Temperature, d1.YM1_Y, d2.Temperature, d2.YM1_Y);
+                    YM1_Z.SetLine(d1.Temperature, d1.YM1_Z, d2.Temperature, d2.YM1_Z);
+                    YM2_X.SetLine(d1.Temperature, d1.YM2_X, d2.Temperature, d2.YM2_X);
+                    YM2_Y.SetLine(d1.Temperature, d1.YM2_Y, d2.Temperature, d2.YM2_Y);
+                    YM2_Z.SetLine(d1.Temperature, d1.YM2_Z, d2.Temperature, d2.YM2_Z);
+                    ZP1_X.SetLine(d1.Temperature, d1.ZP1_X, d2.Temperature, d2.ZP1_X);
+                    ZP1_Y.SetLine(d1.Temperature, d1.ZP1_Y, d2.Temperature, d2.ZP1_Y);
+                    ZP1_Z.SetLine(d1.Temperature, d1.ZP1_Z, d2.Temperature, d2.ZP1_Z);
+                    ZP2_X.SetLine(d1.Temperature, d1.ZP2_X, d2.Temperature, d2.ZP2_X);
+                    ZP2_Y.SetLine(d1.Temperature, d1.ZP2_Y, d2.Temperature, d2.ZP2_Y);
+                    ZP2_Z.SetLine(d1.Temperature, d1.ZP2_Z, d2.Temperature, d2.ZP2_Z);
+                    ZM1_X.SetLine(d1.Temperature, d1.ZM1_X, d2.Temperature, d2.ZM1_X);
+                    ZM1_Y.SetLine(d1.Temperature, d1.ZM1_Y, d2.Temperature, d2.ZM1_Y);
+                    ZM1_Z.SetLine(d1.Temperature, d1.ZM1_Z, d2.Temperature, d2.ZM1_Z);
+                    ZM2_X.SetLine(d1.Temperature, d1.ZM2_X, d2.Temperature, d2.ZM2_X);
+                    ZM2_Y.SetLine(d1.Temperature, d1.ZM2_Y, d2.Temperature, d2.ZM2_Y);
+                    ZM2_Z.SetLine(d1.Temperature, d1.ZM2_Z, d2.Temperature, d2.ZM2_Z);
+                }
+                public caldata GetCalData(double Temp)
+                {
+                    caldata cal = new caldata();
+
+                    cal.Temperature = Temp;
+
+                    cal.XP1_X = XP1_X.ComputeY(Temp);
+                    cal.XP1_Y = XP1_Y.ComputeY(Temp);
+                    cal.XP1_Z = XP1_Z.ComputeY(Temp);
+                    cal.XP2_X = XP2_X.ComputeY(Temp);
+                    cal.XP2_Y = XP2_Y.ComputeY(Temp);
+                    cal.XP2_Z = XP2_Z.ComputeY(Temp);
+                    cal.XM1_X = XM1_X.ComputeY(Temp);
+                    cal.XM1_Y = XM1_Y.ComputeY(Temp);
+                    cal.XM1_Z = XM1_Z.ComputeY(Temp);
+                    cal.XM2_X = XM2_X.ComputeY(Temp);
+                    cal.XM2_Y = XM2_Y.ComputeY(Temp);
+                    cal.XM2_Z = XM2_Z.ComputeY(Temp);
+                    cal.YP1_X = YP1_X.ComputeY(Temp);
+                    cal.YP1_Y = YP1_Y.ComputeY(Temp);
+                    cal.YP1_Z = YP1_Z.ComputeY(Temp);
+                    cal.YP2_X = YP2_X.ComputeY(Temp);
+                    cal.YP2_Y = YP2_Y.ComputeY(Temp);
+                    cal.YP2_Z = YP2_Z.ComputeY(Temp);
+                    cal.YM1_X = YM1_X.ComputeY(Temp);
+                    cal.YM1_Y = YM1_Y.ComputeY(Temp);
+                    cal.YM1_Z = YM1_Z.ComputeY(Temp);
+                    cal.YM2_X = YM2_X.ComputeY(Temp);
+                    cal.YM2_Y = YM2_Y.ComputeY(Temp);
+                    cal.YM2_Z = YM2_Z.ComputeY(Temp);
+                    cal.ZP1_X = ZP1_X.ComputeY(Temp);
+                    cal.ZP1_Y = ZP1_Y.ComputeY(Temp);
+                    cal.ZP1_Z = ZP1_Z.ComputeY(Temp);
+                    cal.ZP2_X = ZP2_X.ComputeY(Temp);
+                    cal.ZP2_Y = ZP2_Y.ComputeY(Temp);
+                    cal.ZP2_Z = ZP2_Z.ComputeY(Temp);
+                    cal.ZM1_X = ZM1_X.ComputeY(Temp);
+                    cal.ZM1_Y = ZM1_Y.ComputeY(Temp);
+                    cal.ZM1_Z = ZM1_Z.ComputeY(Temp);
+                    cal.ZM2_X = ZM2_X.ComputeY(Temp);
+                    cal.ZM2_Y = ZM2_Y.ComputeY(Temp);
+                    cal.ZM2_Z = ZM2_Z.ComputeY(Temp);
+
+                    return cal;
+
+                }
+
+                public override string ToString()
+                {
+                    StringBuilder sb = new StringBuilder();
+
+                    sb.AppendFormat("Temperature = {0}\n", Temperature);
+                    sb.AppendFormat("XP1_X:\n{0}", XP1_X.ToString());
+                    sb.AppendFormat("XP1_Y:\n{0}", XP1_Y.ToString());
+                    sb.AppendFormat("XP1_Z:\n{0}", XP1_Z.ToString());
+                    sb.AppendFormat("XP2_X:\n{0}", XP2_X.ToString());
+                    sb.AppendFormat("XP2_Y:\n{0}", XP2_Y.ToString());
+                    sb.AppendFormat("XP2_Z:\n{0}", XP2_Z.ToString());
+                    sb.AppendFormat("XM1_X:\n{0}", XM1_X.ToString());
+                    sb.AppendFormat("XM1_Y:\n{0}", XM1_Y.ToString());
+                    sb.AppendFormat("XM1_Z:\n{0}", XM1_Z.ToString());
+                    sb.AppendFormat("XM2_X:\n{0}", XM2_X.ToString());
+                    sb.AppendFormat("XM2_Y:\n{0}", XM2_Y.ToString());
+                    sb.AppendFormat("XM2_Z:\n{0}", XM2_Z.ToString());
+                    sb.AppendFormat("YP1_X:\n{0}", YP1_X.ToString());
+                    sb.AppendFormat("YP1_Y:\n{0}", YP1_Y.ToString());
+                    sb.AppendFormat("YP1_Z:\n{0}", YP1_Z.ToString());
+                    sb.AppendFormat("YP2_X:\n{0}", YP2_X.ToString());
+                    sb.AppendFormat("YP2_Y:\n{0}", YP2_Y.ToString());
+                    sb.AppendFormat("YP2_Z:\n{0}", YP2_Z.ToString());
+                    sb.AppendFormat("YM1_X:\n{0}", YM1_X.ToString());
+                    sb.AppendFormat("YM1_Y:\n{0}", YM1_Y.ToString());
+                    sb.AppendFormat("YM1_Z:\n{0}", YM1_Z.ToString());
+                    sb.AppendFormat("YM2_X:\n{0}", YM2_X.ToString());
+                    sb.AppendFormat("YM2_Y:\n{0}", YM2_Y.ToString());
+                    sb.AppendFormat("YM2_Z:\n{0}", YM2_Z.ToString());
+                    sb.AppendFormat("ZP1_X:\n{0}", ZP1_X.ToString());
+                    sb.AppendFormat("ZP1_Y:\n{0}", ZP1_Y.ToString());
+                    sb.AppendFormat("ZP1_Z:\n{0}", ZP1_Z.ToString());
+                    sb.AppendFormat("ZP2_X:\n{0}", ZP2_X.ToString());
+                    sb.AppendFormat("ZP2_Y:\n{0}", ZP2_Y.ToString());
+                    sb.AppendFormat("ZP2_Z:\n{0}", ZP2_Z.ToString());
+                    sb.AppendFormat("ZM1_X:\n{0}", ZM1_X.ToString());
+                    sb.AppendFormat("ZM1_Y:\n{0}", ZM1_Y.ToString());
+                    sb.AppendFormat("ZM1_Z:\n{0}", ZM1_Z.ToString());
+                    sb.AppendFormat("ZM2_X:\n{0}", ZM2_X.ToString());
+                    sb.AppendFormat("ZM2_Y:\n{0}", ZM2_Y.ToString());
+                    sb.AppendFormat("ZM2_Z:\n{0}", ZM2_Z.ToString());
+
+                    return sb.ToString();
+                }
+            }
+            private class caldata
+            {
+                public double Temperature = 25;		// Temperature 
+                public double XP1_X = 0;		// Positive X Vector
+                public double XP1_Y = 0;
+                public double XP1_Z = 0;
+                public double XP2_X = 0;
+                public double XP2_Y = 0;
+                public double XP2_Z = 0;
+                public double XM1_X = 0;		// Negative X Vector
+                public double XM1_Y = 0;
+                public double XM1_Z = 0;
+                public double XM2_X = 0;
+                public double XM2_Y = 0;
+                public double XM2_Z = 0;
+                public double YP1_X = 0;		// Positive Y Vector
+                public double YP1_Y = 0;
+                public double YP1_Z = 0;
+                public double YP2_X = 0;
+                public double YP2_Y = 0;
+                public double YP2_Z = 0;
+                public double YM1_X = 0;		// Negative Y Vector
+                public double YM1_Y = 0;
+                public double YM1_Z = 0;
+                public double YM2_X = 0;
+                public double YM2_Y = 0;
+                public double YM2_Z = 0;
+                public double ZP1_X = 0;		// Positive Z Vector
+                public double ZP1_Y = 0;
+                public double ZP1_Z = 0;
+                public double ZP2_X = 0;
+                public double ZP2_Y = 0;
+                public double ZP2_Z = 0;
+                public double ZM1_X = 0;		// Negative Z Vector
+                public double ZM1_Y = 0;
+                public double ZM1_Z = 0;
+                public double ZM2_X = 0;
+                public double ZM2_Y = 0;
+                public double ZM2_Z = 0;
+                public override string ToString()
+                {
+                    StringBuilder sb = new StringBuilder();
+
+                    sb.AppendFormat("Temperature = {0}\n", Temperature);
+                    sb.AppendFormat("XP1_X = {0}\n", XP1_X);
+                    sb.AppendFormat("XP1_Y = {0}\n", XP1_Y);
+                    sb.AppendFormat("XP1_Z = {0}\n", XP1_Z);
+                    sb.AppendFormat("XP2_X = {0}\n", XP2_X);
+                    sb.AppendFormat("XP2_Y = {0}\n", XP2_Y);
+                    sb.AppendFormat("XP2_Z = {0}\n", XP2_Z);
+                    sb.AppendFormat("XM1_X = {0}\n", XM1_X);
+                    sb.AppendFormat("XM1_Y = {0}\n", XM1_Y);
+                    sb.AppendFormat("XM1_Z = {0}\n", XM1_Z);
+                    sb.AppendFormat("XM2_X = {0}\n", XM2_X);
+                    sb.AppendFormat("XM2_Y = {0}\n", XM2_Y);
+                    sb.AppendFormat("XM2_Z = {0}\n", XM2_Z);
+                    sb.AppendFormat("YP1_X = {0}\n", YP1_X);
+                    sb.AppendFormat("YP1_Y = {0}\n", YP1_Y);
+                    sb.AppendFormat("YP1_Z = {0}\n", YP1_Z);
+                    sb.AppendFormat("YP2_X = {0}\n", YP2_X);
+                    sb.AppendFormat("YP2_Y = {0}\n", YP2_Y);
+                    sb.AppendFormat("YP2_Z = {0}\n", YP2_Z);
+                    sb.AppendFormat("YM1_X = {0}\n", YM1_X);
+                    sb.AppendFormat("YM1_Y = {0}\n", YM1_Y);
+                    sb.AppendFormat("YM1_Z = {0}\n", YM1_Z);
+                    sb.AppendFormat("YM2_X = {0}\n", YM2_X);
+                    sb.AppendFormat("YM2_Y = {0}\n", YM2_Y);
+                    sb.AppendFormat("YM2_Z = {0}\n", YM2_Z);
+                    sb.AppendFormat("ZP1_X = {0}\n", ZP1_X);
+                    sb.AppendFormat("ZP1_Y = {0}\n", ZP1_Y);
+                    sb.AppendFormat("ZP1_Z = {0}\n", ZP1_Z);
+                    sb.AppendFormat("ZP2_X = {0}\n", ZP2_X);
+                    sb.AppendFormat("ZP2_Y = {0}\n", ZP2_Y);
+                    sb.AppendFormat("ZP2_Z = {0}\n", ZP2_Z);
+                    sb.AppendFormat("ZM1_X = {0}\n", ZM1_X);
+                    sb.AppendFormat("ZM1_Y = {0}\n", ZM1_Y);
+                    sb.AppendFormat("ZM1_Z = {0}\n", ZM1_Z);
+                    sb.AppendFormat("ZM2_X = {0}\n", ZM2_X);
+                    sb.AppendFormat("ZM2_Y = {0}\n", ZM2_Y);
+                    sb.AppendFormat("ZM2_Z = {0}\n", ZM2_Z);
+
+                    return sb.ToString();
+                }
+            }
+
+            private class AlignMatrix
+            {
+                public bool valid = false;
+
+                private double B11 = 0.0;
+                private double B12 = 0.0;
+                private double B13 = 0.0;
+                private double B21 = 0.0;
+                private double B22 = 0.0;
+                private double B23 = 0.0;
+                private double B31 = 0.0;
+                private double B32 = 0.0;
+                private double B33 = 0.0;
+
+                private double XOffset = 0.0;
+                private double YOffset = 0.0;
+                private double ZOffset = 0.0;
+                private double XSlope = 0.0;
+                private double YSlope = 0.0;
+                private double ZSlope = 0.0;
+
+
+                /// <summary>
+                /// Averages the two readings for each face. It then forms the column vectors Plus
+                /// minus Minus for each axis, normalizes and inverts the resulting 3×3 matrix by
+                /// cofactors, and finally takes the offset and half-span of each aligned axis. For
+                /// example, if aligned X+ is 3 and X- is -1, the offset is 1 and the slope is 2, so
+                /// a raw 3 maps to (3 - 1) / 2 = 1.
+                /// </summary>
+                public void BuildMatrix(caldata cal)
+                {
+                    double X1X = (cal.XP1_X + cal.XP2_X) / 2.0;
+                    double X1Y = (cal.XP1_Y + cal.XP2_Y) / 2.0;
+                    double X1Z = (cal.XP1_Z + cal.XP2_Z) / 2.0;
+                    double X2X = (cal.XM1_X + cal.XM2_X) / 2.0;
+                    double X2Y = (cal.XM1_Y + cal.XM2_Y) / 2.0;
+                    double X2Z = (cal.XM1_Z + cal.XM2_Z) / 2.0;
+
+                    double Y1X = (cal.YP1_X + cal.YP2_X) / 2.0;
+                    double Y1Y = (cal.YP1_Y + cal.YP2_Y) / 2.0;
+                    double Y1Z = (cal.YP1_Z + cal.YP2_Z) / 2.0;
+                    double Y2X = (cal.YM1_X + cal.YM2_X) / 2.0;
+                    double Y2Y = (cal.YM1_Y + cal.YM2_Y) / 2.0;
+                    double Y2Z = (cal.YM1_Z + cal.YM2_Z) / 2.0;
+
+                    double Z1X = (cal.ZP1_X + cal.ZP2_X) / 2.0;
+                    double Z1Y = (cal.ZP1_Y + cal.ZP2_Y) / 2.0;
+                    double Z1Z = (cal.ZP1_Z + cal.ZP2_Z) / 2.0;
+                    double Z2X = (cal.ZM1_X + cal.ZM2_X) / 2.0;
+                    double Z2Y = (cal.ZM1_Y + cal.ZM2_Y) / 2.0;
+                    double Z2Z = (cal.ZM1_Z + cal.ZM2_Z) / 2.0;
+
+                    double Vx = X1X - X2X;
+                    double Vy = X1Y - X2Y;
+                    double Vz = X1Z - X2Z;
+                    double Vtx = Y1X - Y2X;
+                    double Vty = Y1Y - Y2Y;
+                    double Vtz = Y1Z - Y2Z;
+                    double Tx = Z1X - Z2X;
+                    double Ty = Z1Y - Z2Y;
+                    double Tz = Z1Z - Z2Z;
+
+                    // Each magnitude is taken across one row (the X, Y or Z component of all three
+                    // face vectors), and each row is divided by its own magnitude. A zero row
+                    // gives NaN.
+                    double Vm = Math.Sqrt(Vx * Vx + Vtx * Vtx + Tx * Tx);
+                    double Vtm = Math.Sqrt(Vy * Vy + Vty * Vty + Ty * Ty);
+                    double Tm = Math.Sqrt(Vz * Vz + Vtz * Vtz + Tz * Tz);
+
+                    double Va = Math.Acos(Vx / Vm);
+                    double Vta = Math.Acos(Vty / Vtm);
+                    double Ta = Math.Acos(Tz / Tm);
+
+                    double V = (Vx / Vm);
+                    double Vt = (Vtx / Vm);
+                    double T = (Tx / Vm);
+
+                    double V_ = (Vy / Vtm);
+                    double Vt_ = (Vty / Vtm);
+                    double T_ = (Ty / Vtm);
+
+                    double V__ = (Vz / Tm);
+                    double Vt__ = (Vtz / Tm);
+                    double T__ = (Tz / Tm);
+
+                    // Determinant of the normalized matrix. If it is zero, every B coefficient
+                    // becomes infinite or NaN.
+                    double Det = (V * Vt_ * T__
+                                    + Vt * T_ * V__
+                                    + V_ * Vt__ * T
+                                    - T * Vt_ * V__
+                                    - V * T_ * Vt__
+                                    - V_ * Vt * T__);
+
+                    B11 = (Vt_ * T__ - Vt__ * T_) / Det;
+                    B12 = (T * Vt__ - Vt * T__) / Det;
+                    B13 = (Vt * T_ - T * Vt_) / Det;
+
+                    B21 = (V__ * T_ - T__ * V_) / Det;
+                    B22 = (V * T__ - V__ * T) / Det;
+                    B23 = (T * V_ - V * T_) / Det;
+
+                    B31 = (V_ * Vt__ - Vt_ * V__) / Det;
+                    B32 = (V__ * Vt - V * Vt__) / Det;
+                    B33 = (V * Vt_ - V_ * Vt) / Det;
+
+                    // The face averages are passed through the new matrix before the offsets are
+                    // taken, so the B coefficients must be set first.
+                    AlignData(X1X, X1Y, X1Z, out X1X, out X1Y, out X1Z);
+                    AlignData(X2X, X2Y, X2Z, out X2X, out X2Y, out X2Z);
+                    AlignData(Y1X, Y1Y, Y1Z, out Y1X, out Y1Y, out Y1Z);
+                    AlignData(Y2X, Y2Y, Y2Z, out Y2X, out Y2Y, out Y2Z);
+                    AlignData(Z1X, Z1Y, Z1Z, out Z1X, out Z1Y, out Z1Z);
+                    AlignData(Z2X, Z2Y, Z2Z, out Z2X, out Z2Y, out Z2Z);
+
+                    XOffset = (X1X + X2X) / 2;
+                    YOffset = (Y1Y + Y2Y) / 2;
+                    ZOffset = (Z1Z + Z2Z) / 2;
+
+                    XSlope = (X1X - X2X) / 2;
+                    YSlope = (Y1Y - Y2Y) / 2;
+                    ZSlope = (Z1Z - Z2Z) / 2;
+
+                    valid = true;
+                }
+
+                public void CalibrateData(double X, double Y, double Z, out double Xc, out double Yc, out double Zc)
+                {
+                    AlignData(X, Y, Z, out Xc, out Yc, out Zc);
+
+                    // A slope of zero, from identical plus and minus faces, produces infinities.
+                    Xc = (Xc - XOffset) / XSlope;
+                    Yc = (Yc - YOffset) / YSlope;
+                    Zc = (Zc - ZOffset) / ZSlope;
+
+                }
+
+                private void AlignData(double X, double Y, double Z, out double Xa, out double Ya, out double Za)
+                {
+                    Xa = (X * B11) + (Y * B12) + (Z * B13);
+                    Ya = (X * B21) + (Y * B22) + (Z * B23);
+                    Za = (X * B31) + (Y * B32) + (Z * B33);
+                }
+
+                public override string ToString()
+                {
+                    StringBuilder sb = new StringBuilder();
+
+                    sb.AppendFormat("B11     = {0}\n", B11);
+                    sb.AppendFormat("B12     = {0}\n", B12);
+                    sb.AppendFormat("B13     = {0}\n", B13);
+                    sb.AppendFormat("B21     = {0}\n", B21);
+                    sb.AppendFormat("B22     = {0}\n", B22);
+                    sb.AppendFormat("B23     = {0}\n", B23);
+                    sb.AppendFormat("B31     = {0}\n", B31);
+                    sb.AppendFormat("B32     = {0}\n", B32);
+                    sb.AppendFormat("B33     = {0}\n", B33);
+                    sb.AppendFormat("XOffset = {0}\n", XOffset);
+                    sb.AppendFormat("XSlope  = {0}\n", XSlope);
+                    sb.AppendFormat("YOffset = {0}\n", YOffset);
+                    sb.AppendFormat("YSlope  = {0}\n", YSlope);
+                    sb.AppendFormat("ZOffset = {0}\n", ZOffset);
+                    sb.AppendFormat("ZSlope  = {0}\n", ZSlope);
+
+                    return sb.ToString();
+                }
+            }
+
+            private List<CalSegment> Segments = new List<CalSegment>();
+            private AlignMatrix AlignmentMatrix = new AlignMatrix();
+            private double OldCalTemp = -100;
+
+            public override string ToString()
+            {
+                StringBuilder sb = new StringBuilder();
+
+                for (int i = 0; i < Segments.Count; i++)
+                {
+                    sb.AppendFormat("Segment[{0}]\n{1}\n", i, Segments[i].ToString());
+                }
+
+                return sb.ToString();
+            }
+            /// <summary>
+            /// Reads Accel.{index}.Points points. Each point needs Temperature and twelve X/Y/Z
+            /// triples keyed Accel.{index}.{point}.{X+|X-|Y+|Y-|Z+|Z-}.{1|2}, with points numbered
+            /// from 1. The points are sorted by temperature before the segments are built.
+            /// </summary>
+            public override bool Parse(Dictionary<string, string> keys, int index)
+            {
+                List<caldata> List = new List<caldata>();
+
+                Segments.Clear();
+                int Count;
+
+                if (!GetValue_int(keys, string.Format("Accel.{0}.Points", index), out Count)) return false;
+
+                for (int i = 0; i < Count; i++)
+                {
+                    caldata cal = new caldata();
+
+                    if (!GetValue_double(keys, string.Format("Accel.{0}.{1}.Temperature", index, i + 1), out cal.Temperature)) return false;
+
+                    if (!GetXYZ(keys, index, i + 1, "X+", 1, out cal.XP1_X, out cal.XP1_Y, out cal.XP1_Z)) return false;
+                    if (!GetXYZ(keys, index, i + 1, "X+", 2, out cal.XP2_X, out cal.XP2_Y, out cal.XP2_Z)) return false;
+                    if (!GetXYZ(keys, index, i + 1, "X-", 1, out cal.XM1_X, out cal.XM1_Y, out cal.XM1_Z)) return false;
+                    if (!GetXYZ(keys, index, i + 1, "X-", 2, out cal.XM2_X, out cal.XM2_Y, out cal.XM2_Z)) return false;
+                    if (!GetXYZ(keys, index, i + 1, "Y+", 1, out cal.YP1_X, out cal.YP1_Y, out cal.YP1_Z)) return false;
+                    if (!GetXYZ(keys, index, i + 1, "Y+", 2, out cal.YP2_X, out cal.YP2_Y, out cal.YP2_Z)) return false;
+                    if (!GetXYZ(keys, index, i + 1, "Y-", 1, out cal.YM1_X, out cal.YM1_Y, out cal.YM1_Z)) return false;
+                    if (!GetXYZ(keys, index, i + 1, "Y-", 2, out cal.YM2_X, out cal.YM2_Y, out cal.YM2_Z)) return false;
+                    if (!GetXYZ(keys, index, i + 1, "Z+", 1, out cal.ZP1_X, out cal.ZP1_Y, out cal.ZP1_Z)) return false;
+                    if (!GetXYZ(keys, index, i + 1, "Z+", 2, out cal.ZP2_X, out cal.ZP2_Y, out cal.ZP2_Z)) return false;
+                    if (!GetXYZ(keys, index, i + 1, "Z-", 1, out cal.ZM1_X, out cal.ZM1_Y, out cal.ZM1_Z)) return false;
+                    if (!GetXYZ(keys, index, i + 1, "Z-", 2, out cal.ZM2_X, out cal.ZM2_Y, out cal.ZM2_Z)) return false;
+
+                    List.Add(cal);
+                }
+
+                // At least one point is required, because the segment setup below indexes List[0].
+                if (List.Count == 0) return false;
+                List.Sort(Compare_caldata_Temp);
+
+                CalSegment s;
+
+                // Low temp segment
+                if (List[0].Temperature > -40.0)
+                {
+                    s = new CalSegment();
+                    s.SetParameters(-40, List[0]);
+                    Segments.Add(s);
+                }
+
+                // Temp interleaved segments
+                for (int i = 0; i < List.Count - 1; i++)
+                {
+                    s = new CalSegment();
+                    s.SetParameters(List[i], List[i + 1]);
+                    Segments.Add(s);
+                }
+
+                // High temp segment
+                if (List[List.Count - 1].Temperature < 85.0)
+                {
+                    s = new CalSegment();
+                    s.SetParameters(List[List.Count - 1].Temperature, List[List.Count - 1]);
+                    Segments.Add(s);
+                }
+                return true;
+            }
+
+            /// <summary>
+            /// Clamps the temperature to -40..85 °C and picks the last segment whose start
+            /// temperature is at or below it. The first segment also serves temperatures below
+            /// every start.
+            /// </summary>
+            private caldata GetCalData(double Temp)
+            {
+                if (Temp < -40.0) Temp = -40.0;
+                else if (Temp > 85.0) Temp = 85.0;
+
+                if (Segments.Count > 0)
+                {
+                    CalSegment s = Segments[0];
+
+                    for (int i = 1; i < Segments.Count; i++)
+                    {
+                        if (Temp >= Segments[i].Temperature)
+                            s = Segments[i];
+                    }
+                    return s.GetCalData(Temp);
+                }
+                else return null;
+            }
+
+            private int Compare_caldata_Temp(caldata x, caldata y)
+            {
+                if (x.Temperature - y.Temperature > 0) return 1;
+                else if (x.Temperature - y.Temperature < 0) return -1;
+                else return 0;
+            }
+
+            /// <summary>
+            /// The key must hold exactly three comma-separated numbers. Otherwise false is returned
+            /// and X, Y and Z stay 0.
+            /// </summary>
+            private bool GetXYZ(Dictionary<string, string> keys, int index, int Point, string Axis, int Face, out double X, out double Y, out double Z)
+            {
+                X = 0.0;
+                Y = 0.0;
+                Z = 0.0;
+
+                double[] Vals;
+                if (!GetValue_double(keys, string.Format("Accel.{0}.{1}.{2}.{3}", index, Point, Axis, Face), out Vals)) return false;
+
+                if (Vals.Length != 3) return false;
+
+                X = Vals[0];
+                Y = Vals[1];
+                Z = Vals[2];
+
+                return true;
+            }
+
+            /// <summary>
+            /// The matrix is rebuilt whenever the reported temperature changes, which can happen on
+            /// every sample. Without a valid temperature, it is built once from the value last held
+            /// in _Temperature.
+            /// </summary>
+            public override void Calibrate(RawSample RawData, Sample CalData)
+            {
+                if (RawData._TemperatureValid)
+                {
+                    if (OldCalTemp != RawData._Temperature)
+                    {
+                        // GetCalData returns null when no segments exist, and BuildMatrix then
+                        // dereferences null. Parse always adds at least one segment on success.
+                        AlignmentMatrix.BuildMatrix(GetCalData(RawData._Temperature));
+                        OldCalTemp = RawData._Temperature;
+                    }
+                }
+
+                if (RawData._AccelerationValid)
+                {
+                    if (!AlignmentMatrix.valid)
+                    {
+                        AlignmentMatrix.BuildMatrix(GetCalData(RawData._Temperature));
+                        OldCalTemp = RawData._Temperature;
+                    }
+
+                    AlignmentMatrix.CalibrateData(RawData._Acceleration_X, RawData._Acceleration_Y, RawData._Acceleration_Z,
+                        out CalData._Acceleration_X, out CalData._Acceleration_Y, out CalData._Acceleration_Z);
+                }
+            }
+
+        }
+        internal class AccelCalibrate_Static : SampleCalibrate
+        {
+            public override string ToString()
+            {
+                StringBuilder sb = new StringBuilder();
+
+                sb.AppendFormat("ZeroGOffset_X = {0}\n", ZeroGOffset_X);
+                sb.AppendFormat("Sensitivity_X = {0}\n", Sensitivity_X);
+                sb.AppendFormat("ZeroGOffset_Y = {0}\n", ZeroGOffset_Y);
+                sb.AppendFormat("Sensitivity_Y = {0}\n", Sensitivity_Y);
+                sb.AppendFormat("ZeroGOffset_Z = {0}\n", ZeroGOffset_Z);
+                sb.AppendFormat("Sensitivity_Z = {0}\n", Sensitivity_Z);
+
+                return sb.ToString();
+            }
+            /// <summary>
+            /// Accepts either a combined ZeroGOffset/Sensitivity pair for all axes or per-axis
+            /// _X/_Y/_Z keys. If only one combined key is present, the per-axis keys are still
+            /// required.
+            /// </summary>
+            public override bool Parse(Dictionary<string, string> keys, int index)
+            {
+                bool Combined = true;
+
+                bool rv = GetValue_double(keys, string.Format("Accel.{0}.ZeroGOffset", index), out ZeroGOffset_X);
+                if (!rv) Combined = false;
+                rv = GetValue_double(keys, string.Format("Accel.{0}.Sensitivity", index), out Sensitivity_X);
+                if (!rv) Combined = false;
+
+                if (Combined)
+                {
+                    ZeroGOffset_Y = ZeroGOffset_X;
+                    Sensitivity_Y = Sensitivity_X;
+                    ZeroGOffset_Z = ZeroGOffset_X;
+                    Sensitivity_Z = Sensitivity_X;
+                }
+                else
+                {
+                    if (!GetValue_double(keys, string.Format("Accel.{0}.ZeroGOffset_X", index), out ZeroGOffset_X)) return false;
+                    if (!GetValue_double(keys, string.Format("Accel.{0}.Sensitivity_X", index), out Sensitivity_X)) return false;
+                    if (!GetValue_double(keys, string.Format("Accel.{0}.ZeroGOffset_Y", index), out ZeroGOffset_Y)) return false;
+                    if (!GetValue_double(keys, string.Format("Accel.{0}.Sensitivity_Y", index), out Sensitivity_Y)) return false;
+                    if (!GetValue_double(keys, string.Format("Accel.{0}.ZeroGOffset_Z", index), out ZeroGOffset_Z)) return false;
+                    if (!GetValue_double(keys, string.Format("Accel.{0}.Sensitivity_Z", index), out Sensitivity_Z)) return false;
+                }
+                return true;
+            }
+
+            public override void Calibrate(RawSample RawData, Sample CalData)
+            {
+                if (RawData._AccelerationValid)
+                {
+                    CalData._Acceleration_X = (RawData._Acceleration_X - ZeroGOffset_X) / Sensitivity_X;
+                    CalData._Acceleration_Y = (RawData._Acceleration_Y - ZeroGOffset_Y) / Sensitivity_Y;
+                    CalData._Acceleration_Z = (RawData._Acceleration_Z - ZeroGOffset_Z) / Sensitivity_Z;
+                }
+            }
+
+            private double ZeroGOffset_X = 0.0;
+            private double Sensitivity_X = 1.0;
+            private double ZeroGOffset_Y = 0.0;
+            private double Sensitivity_Y = 1.0;
+            private double ZeroGOffset_Z = 0.0;
+            private double Sensitivity_Z = 1.0;
+        }
+        public class DeviceConfiguration : CommandBase
+        {
+            public enum IPAcquireMethod
+            {
+                Manual = 0,
+                DHCP
+            }
+
+            internal bool Valid = false;
+
+            public IPAcquireMethod IPAcquisition = IPAcquireMethod.DHCP;
+            public string IPAddress = "";
+            public string Gateway = "";
+            public string NetMask = "";
+            public UInt16 Port = 1234;
+
+            public override string ToString()
+            {
+                StringBuilder sb = new StringBuilder();
+
+                sb.AppendFormat("IPAcquisition = {0}\n", IPAcquisition.ToString());
+                sb.AppendFormat("IPAddress     = {0}\n", IPAddress);
+                sb.AppendFormat("Gateway       = {0}\n", Gateway);
+                sb.AppendFormat("NetMask       = {0}\n", NetMask);
+                sb.AppendFormat("Port          = {0}\n", Port);
+
+                return sb.ToString();
+            }
+
+            /// <summary>
+            /// An empty reply returns 0 with Valid false. Otherwise 16 bytes are expected: a
+            /// version byte, the method, three IPv4 addresses and a port.
+            /// </summary>
+            internal override int PacketDecode(byte[] data, int idx)
+            {
+                PacketDecoder p = new PacketDecoder();
+
+                if (((data.Length - idx) <= 0))
+                {
+                    Valid = false;
+                    return 0;
+                }
+
+                if (!p.SetData(data, idx, 16))
+                    throw new CXException("DeviceConfiguration.PacketDecode: Invalid packet data length.");
+
+                byte ver = p.Extract_U8();
+                if (ver != 1)
+                    throw new CXException("DeviceConfiguration.PacketDecode: Unsupported packet format.");
+
+                IPAcquisition = (IPAcquireMethod)p.Extract_U8();
+                IPAddress = string.Format("{0}.{1}.{2}.{3}",
+                    p.Extract_U8(), p.Extract_U8(), p.Extract_U8(), p.Extract_U8());
+                Gateway = string.Format("{0}.{1}.{2}.{3}",
+                    p.Extract_U8(), p.Extract_U8(), p.Extract_U8(), p.Extract_U8());
+                NetMask = string.Format("{0}.{1}.{2}.{3}",
+                    p.Extract_U8(), p.Extract_U8(), p.Extract_U8(), p.Extract_U8());
+                Port = p.Extract_U16();
+
+                Valid = true;
+                return 16;
+            }
+
+            /// <summary>
+            /// A blank address encodes as 0.0.0.0. An unparsable address gives an empty array,
+            /// which PacketEncode rejects. An IPv6 address gives 16 bytes, which is also rejected.
+            /// </summary>
+            private byte[] IPString2byte(string address)
+            {
+                if (address.Trim() == "") return new byte[4];
+
+                System.Net.IPAddress ipad;
+                if (!System.Net.IPAddress.TryParse(address, out ipad))
+                    return new byte[0];
+
+                return ipad.GetAddressBytes();
+            }
+
+            internal override byte[] PacketEncode()
+            {
+                byte[] ipad = IPString2byte(IPAddress);
+                byte[] gw = IPString2byte(Gateway);
+                byte[] nm = IPString2byte(NetMask);
+
+                if (ipad.Length != 4)
+                    throw new CXException("DeviceConfiguration.PacketEncode: Invalid IP Address.");
+                if (gw.Length != 4)
+                    throw new CXException("DeviceConfiguration.PacketEncode: Invalid Gateway Address.");
+                if (nm.Length != 4)
+                    throw new CXException("DeviceConfiguration.PacketEncode: Invalid Netmask.");
+
+                PacketEncoder pe = new PacketEncoder();
+                pe.Add((byte)1);
+                pe.Add((byte)IPAcquisition);
+
+                pe.Add(ipad);
+                pe.Add(gw);
+                pe.Add(nm);
+
+                pe.Add(Port);
+
+                return pe.ToArray();
+            }
+        }
+        public class DeviceStatus : CommandBase
+        {
+            public bool Operational = false;
+            public bool System_ID = false;
+            public bool System_ManufactureInfo = false;
+            public bool System_Name = false;
+            public bool System_UserAccount = false;
+            public bool System_AdminAccount = false;
+            public bool System_CoreAccount = false;
+            public bool System_Configuration = false;
+            public bool System_Other = false;
+
+            public bool Sensor_Detect = false;
+            public bool Sensor_ID = false;
+            public bool Sensor_Version = false;
+            public bool Sensor_ProcMismatch = false;
+            public bool Sensor_Other = false;
+
+            public override string ToString()
+            {
+                StringBuilder sb = new StringBuilder();
+
+                sb.AppendFormat("Operational            = {0}\n", Operational);
+
+                sb.AppendFormat("System_ID              = {0}\n", System_ID);
+                sb.AppendFormat("System_ManufactureInfo = {0}\n", System_ManufactureInfo);
+                sb.AppendFormat("System_Name            = {0}\n", System_Name);
+                sb.AppendFormat("System_UserAccount     = {0}\n", System_UserAccount);
+                sb.AppendFormat("System_AdminAccount    = {0}\n", System_AdminAccount);
+                sb.AppendFormat("System_CoreAccount     = {0}\n", System_CoreAccount);
+                sb.AppendFormat("System_Configuration   = {0}\n", System_Configuration);
+                sb.AppendFormat("System_Other           = {0}\n", System_Other);
+
+                sb.AppendFormat("Sensor_Detect          = {0}\n", Sensor_Detect);
+                sb.AppendFormat("Sensor_ID              = {0}\n", Sensor_ID);
+                sb.AppendFormat("Sensor_Version         = {0}\n", Sensor_Version);
+                sb.AppendFormat("Sensor_ProcMismatch    = {0}\n", Sensor_ProcMismatch);
+                sb.AppendFormat("Sensor_Other           = {0}\n", Sensor_Other);
+
+                return sb.ToString();
+            }
+
+            internal override int PacketDecode(byte[] data, int idx)
+            {
+                PacketDecoder p = new PacketDecoder();
+
+                if (!p.SetData(data, idx, 10))
+                    throw new CXException("DeviceStatus.PacketDecode: Invalid packet data length.");
+
+                byte ver = p.Extract_U8();
+                if (ver != 1)
+                    throw new CXException("DeviceStatus.PacketDecode: Unsupported packet format.");
+
+                Operational = p.Extract_Bool();
+
+                uint SystemStatus = p.Extract_U32();
+                uint SensorStatus = p.Extract_U32();
+
+                // A device bit that is set means a fault, so each flag is true when its bit is
+                // clear. The "Other" flags are true when no bits above the named ones are set.
+                System_ID = !BitBool(SystemStatus, 0);
+                System_ManufactureInfo = !BitBool(SystemStatus, 1);
+                System_Name = !BitBool(SystemStatus, 2);
+                System_UserAccount = !BitBool(SystemStatus, 3);
+                System_AdminAccount = !BitBool(SystemStatus, 4);
+                System_CoreAccount = !BitBool(SystemStatus, 5);
+                System_Configuration = !BitBool(SystemStatus, 6);
+
+                Sensor_Detect = !BitBool(SensorStatus, 0);
+                Sensor_ID = !BitBool(SensorStatus, 1);
+                Sensor_Version = !BitBool(SensorStatus, 2);
+                Sensor_ProcMismatch = !BitBool(SensorStatus, 3);
+
+                System_Other = ((SystemStatus & 0xFFFFFF80) == 0);
+                Sensor_Other = ((SensorStatus & 0xFFFFFFF0) == 0);
+
+                return 10;
+            }
+
+            private bool BitBool(uint Data, int bit)
+            {
+                uint Mask = (uint)(1 << bit);
+                return ((Data & Mask) != 0);
+            }
+
+            internal override byte[] PacketEncode()
+            {
+                throw new CXException("DeviceStatus.PacketEncode: Packet encoding not supported.");
+            }
+        }
+        public class ManufactureInfo : CommandBase
+        {
+            internal bool Valid = false;
+
+            public string ProcessorBoard_ProcNumber = "";
+            public DateTime ManufacturerDate = DateTime.UtcNow;
+
+
+            public override string ToString()
+            {
+                StringBuilder sb = new StringBuilder();
+
+                sb.AppendFormat("ProcessorBoard_ProcNumber = {0}\n", ProcessorBoard_ProcNumber);
+                sb.AppendFormat("ManufacturerDate          = {0}\n", StringFormatting.DateTimeString(ManufacturerDate));
+
+                return sb.ToString();
+            }
+            internal override int PacketDecode(byte[] data, int idx)
+            {
+                PacketDecoder p = new PacketDecoder();
+
+                if (((data.Length - idx) <= 0))
+                {
+                    Valid = false;
+                    return 0;
+                }
+
+                if (!p.SetData(data, idx, 66))
+                    throw new CXException("ManufactureInfo.PacketDecode: Invalid packet data length.");
+
+                byte ver = p.Extract_U8();
+                byte dummy = p.Extract_U8();
+                // Any version but 1 is rejected. The reserved byte after it is skipped.
+                if (ver != 1)
+                    throw new CXException("ManufactureInfo.PacketDecode: Unsupported packet format.");
+
+                ProcessorBoard_ProcNumber = p.Extract_String(32);
+                ManufacturerDate = p.Extract_DateTime(32);
+
+                Valid = true;
+                return 66;
+            }
+
+            internal override byte[] PacketEncode()
+            {
+                PacketEncoder pe = new PacketEncoder();
+
+                pe.Add((byte)1);
+                pe.Add((byte)0);
+                pe.Add(ProcessorBoard_ProcNumber, 32);
+                pe.Add(StringFormatting.DateTimeString(ManufacturerDate), 32);
+
+                return pe.ToArray();
+            }
+
+        }
+        internal class DeviceNameCommand : CommandBase
+        {
+            public string Name = "";
+
+            public override string ToString()
+            {
+                StringBuilder sb = new StringBuilder();
+
+                sb.AppendFormat("Name = {0}\n", Name);
+
+                return sb.ToString();
+            }
+            internal override int PacketDecode(byte[] data, int idx)
+            {
+                PacketDecoder p = new PacketDecoder();
+
+                if (((data.Length - idx) <= 0))
+                {
+                    Name = "";
+                    return 0;
+                }
+
+                if (!p.SetData(data, idx, 33))
+                    throw new CXException("DeviceNameCommand.PacketDecode: Invalid packet data length.");
+
+                byte ver = p.Extract_U8();
+                if (ver != 1)
+                    throw new CXException("DeviceNameCommand.PacketDecode: Unsupported packet format.");
+
+                Name = p.Extract_String(32);
+                return 33;
+            }
+
+            internal override byte[] PacketEncode()
+            {
+                PacketEncoder pe = new PacketEncoder();
+                pe.Add((byte)1);
+                // The name goes into a fixed 32-byte field, matching the 33-byte reply read by
+                // PacketDecode.
+                pe.Add(Name, 32);
+
+                return pe.ToArray();
+            }
+        }
+        internal class PasswordCommand : CommandBase
+        {
+            public string Password = "";
+            public PasswordUserID UserID = PasswordUserID.User;
+            public enum PasswordUserID
+            {
+                User = 1,
+                Admin = 2,
+                Core = 3
+            }
+
+            public override string ToString()
+            {
+                StringBuilder sb = new StringBuilder();
+
+                sb.AppendFormat("UserID   = {0}\n", UserID.ToString());
+                sb.AppendFormat("Password = {0}\n", "********");
+
+                return sb.ToString();
+            }
+
+            internal override int PacketDecode(byte[] data, int idx)
+            {
+                throw new CXException("PasswordCommand.PacketDecode: Packet decoding not supported.");
+            }
+
+            internal override byte[] PacketEncode()
+            {
+                PacketEncoder pe = new PacketEncoder();
+                pe.Add((byte)1);
+                pe.Add((byte)UserID);
+                pe.Add(Password, 64);
+
+                return pe.ToArray();
+            }
+        }
+        public class SensorInformation : CommandBase
+        {
+            public string ProcString = "";
+            public string FirmwareVersion = "";
+
+            public override string ToString()
+            {
+                StringBuilder sb = new StringBuilder();
+
+                sb.AppendFormat("ProcString      = {0}\n", ProcString);
+                sb.AppendFormat("FirmwareVersion = {0}\n", FirmwareVersion);
+
+                return sb.ToString();
+            }
+            internal override int PacketDecode(byte[] data, int idx)
+            {
+                PacketDecoder p = new PacketDecoder();
+
+                if (!p.SetData(data, idx, 37))
+                    throw new CXException("SensorInformation.PacketDecode: Invalid packet data length.");
+
+                byte ver = p.Extract_U8();
+                if (ver != 1)
+                    throw new CXException("SensorInformation.PacketDecode: Unsupported packet format.");
+
+                ProcString = p.Extract_String(32);
+                FirmwareVersion = string.Format("{0}.{1}.{2}", p.Extract_U8(), p.Extract_U8(), p.Extract_U16());
+
+                return 37;
+            }
+
+            internal override byte[] PacketEncode()
+            {
+                throw new CXException("SensorInformation.PacketEncode: Packet encoding not supported.");
+            }
+        }
+        internal class TiltCalibrate_Static : SampleCalibrate
+        {
+            public override string ToString()
+            {
+                StringBuilder sb = new StringBuilder();
+
+                sb.AppendFormat("ZeroGOffset_X = {0}\n", ZeroGOffset_X);
+                sb.AppendFormat("Sensitivity_X = {0}\n", Sensitivity_X);
+                sb.AppendFormat("ZeroGOffset_Y = {0}\n", ZeroGOffset_Y);
+                sb.AppendFormat("Sensitivity_Y = {0}\n", Sensitivity_Y);
+
+                return sb.ToString();
+            }
+            /// <summary>
+            /// Same layout as the acceleration static calibration, but for the two tilt axes only.
+            /// </summary>
+            public override bool Parse(Dictionary<string, string> keys, int index)
+            {
+                bool Combined = true;
+
+                bool rv = GetValue_double(keys, string.Format("Tilt.{0}.ZeroGOffset", index), out ZeroGOffset_X);
+                if (!rv) Combined = false;
+                rv = GetValue_double(keys, string.Format("Tilt.{0}.Sensitivity", index), out Sensitivity_X);
+                if (!rv) Combined = false;
+
+                if (Combined)
+                {
+                    ZeroGOffset_Y = ZeroGOffset_X;
+                    Sensitivity_Y = Sensitivity_X;
+                }
+                else
+                {
+                    if (!GetValue_double(keys, string.Format("Tilt.{0}.ZeroGOffset_X", index), out ZeroGOffset_X)) return false;
+                    if (!GetValue_double(keys, string.Format("Tilt.{0}.Sensitivity_X", index), out Sensitivity_X)) return false;
+                    if (!GetValue_double(keys, string.Format("Tilt.{0}.ZeroGOffset_Y", index), out ZeroGOffset_Y)) return false;
+                    if (!GetValue_double(keys, string.Format("Tilt.{0}.Sensitivity_Y", index), out Sensitivity_Y)) return false;
+                }
+                return true;
+            }
+
+            public override void Calibrate(RawSample RawData, Sample CalData)
+            {
+                if (RawData._TiltValid)
+                {
+                    // The normalized reading is treated as the sine of the angle and converted to
+                    // degrees. Values outside -1..1 give NaN.
+                    CalData._Tilt_X = CalibrateTilt((RawData._Tilt_X - ZeroGOffset_X) / Sensitivity_X);
+                    CalData._Tilt_Y = CalibrateTilt((RawData._Tilt_Y - ZeroGOffset_Y) / Sensitivity_Y);
+                }
+            }
+
+            private double CalibrateTilt(double Data)
+            {
+                return (Math.Asin(Data) * (180.0 / Math.PI));
+            }
+
+            private double ZeroGOffset_X = 0.0;
+            private double Sensitivity_X = 1.0;
+            private double ZeroGOffset_Y = 0.0;
+            private double Sensitivity_Y = 1.0;
+
+        }
+        // Calibration Point Class
+        internal class TiltCalibrate_CalPoint : SampleCalibrate
+        {
+            private class caldata
+            {
+                public double Temperature = 25;		// Temperature 
+                public double Angle = 10;
+
+                public double XM_0_X = 0;		// -X vector
+                public double XM_0_Y = 0;
+                public double XP_0_X = 0;		// +X vector
+                public double XP_0_Y = 0;
+                public double YM_0_X = 0;		// -Y vector
+                public double YM_0_Y = 0;
+                public double YP_0_X = 0;		// +Y vector
+                public double YP_0_Y = 0;
+                public double XM_10_X = 0;		// -X vector
+                public double XM_10_Y = 0;
+                public double XP_10_X = 0;		// +X vector
+                public double XP_10_Y = 0;
+                public double YM_10_X = 0;		// -Y vector
+                public double YM_10_Y = 0;
+                public double YP_10_X = 0;		// +Y vector
+                public double YP_10_Y = 0;
+                public override string ToString()
+                {
+                    StringBuilder sb = new StringBuilder();
+
+                    sb.AppendFormat("Temperature = {0}\n", Temperature);
+                    sb.AppendFormat("Angle       = {0}\n", Angle);
+                    sb.AppendFormat("XM_0_X      = {0}\n", XM_0_X);
+                    sb.AppendFormat("XM_0_Y      = {0}\n", XM_0_Y);
+                    sb.AppendFormat("XP_0_X      = {0}\n", XP_0_X);
+                    sb.AppendFormat("XP_0_Y      = {0}\n", XP_0_Y);
+                    sb.AppendFormat("YM_0_X      = {0}\n", YM_0_X);
+                    sb.AppendFormat("YM_0_Y      = {0}\n", YM_0_Y);
+                    sb.AppendFormat("YP_0_X      = {0}\n", YP_0_X);
+                    sb.AppendFormat("YP_0_Y      = {0}\n", YP_0_Y);
+                    sb.AppendFormat("XM_10_X     = {0}\n", XM_10_X);
+                    sb.AppendFormat("XM_10_Y     = {0}\n", XM_10_Y);
+                    sb.AppendFormat("XP_10_X     = {0}\n", XP_10_X);
+                    sb.AppendFormat("XP_10_Y     = {0}\n", XP_10_Y);
+                    sb.AppendFormat("YM_10_X     = {0}\n", YM_10_X);
+                    sb.AppendFormat("YM_10_Y     = {0}\n", YM_10_Y);
+                    sb.AppendFormat("YP_10_X     = {0}\n", YP_10_X);
+                    sb.AppendFormat("YP_10_Y     = {0}\n", YP_10_Y);
+
+                    return sb.ToString();
+                }
+            }
+
+            private class AlignMatrix
+            {
+                public bool valid = false;
+
+                private double B11 = 0.0;
+                private double B12 = 0.0;
+                private double B21 = 0.0;
+                private double B22 = 0.0;
+
+                private double XOffset = 0.0;
+                private double YOffset = 0.0;
+                private double XSlope = 0.0;
+                private double YSlope = 0.0;
+
+                /// <summary>
+                /// Builds a 2×2 alignment matrix from the averaged direction vectors of the 0/10
+                /// tilt positions. It inverts the normalized matrix using the determinant, V·S_ -
+                /// S·V_. The offsets are taken from the aligned midpoints. The slopes are the
+                /// change in aligned half-difference between the two positions, divided by
+                /// sin(Angle). For example, with Angle 10 the divisor is sin(10°), about 0.1736.
+                /// </summary>
+                public void BuildMatrix(caldata cal)
+                {
+                    // The X- and Y- displacement vectors are negated so that they point the same
+                    // way as X+ and Y+ before each pair is averaged.
+                    double Vmx = (cal.XM_10_X - cal.XM_0_X) * -1.0;
+                    double Vmy = (cal.XM_10_Y - cal.XM_0_Y) * -1.0;
+                    double Vpx = (cal.XP_10_X - cal.XP_0_X);
+                    double Vpy = (cal.XP_10_Y - cal.XP_0_Y);
+
+                    double Psx = (cal.YP_10_X - cal.YP_0_X);
+                    double Psy = (cal.YP_10_Y - cal.YP_0_Y);
+                    double Thx = (cal.YM_10_X - cal.YM_0_X) * -1.0;
+                    double Thy = (cal.YM_10_Y - cal.YM_0_Y) * -1.0;
+
+                    double Vx = (Vmx + Vpx) / 2;
+                    double Vy = (Vmy + Vpy) / 2;
+                    double Sx = (Thx + Psx) / 2;
+                    double Sy = (Thy + Psy) / 2;
+                    double Vm = Math.Sqrt(Vx * Vx + Sx * Sx);
+                    double Sm = Math.Sqrt(Vy * Vy + Sy * Sy);
+
+                    double Vs = Math.Acos(Vx / Vm);
+                    double Ss = Math.Acos(Sy / Sm);
+
+
+                    double V = Vx / Vm;
+                    double S = Sx / Vm;
+
+                    double V_ = Vy / Sm;
+                    double S_ = Sy / Sm;
+
+
+                    // A zero determinant, for example collinear calibration vectors, makes all
+                    // four coefficients infinite or NaN.
+                    double Det = V * S_ - S * V_;
+
+                    B11 = S_ / Det;
+                    B12 = S * -1.0 / Det;
+                    B21 = V_ * -1.0 / Det;
+                    B22 = V / Det;
+
+                    caldata data = AlignDataSet(cal);
+
+                    double PX = (data.XP_0_X + data.XM_0_X) / 2;
+                    double PY = (data.XP_0_Y + data.XM_0_Y) / 2;
+                    double SX = (data.YP_0_X + data.YM_0_X) / 2;
+                    double SY = (data.YP_0_Y + data.YM_0_Y) / 2;
+                    double V10X = (data.XP_10_X + data.XM_10_X) / 2;
+                    double V10Y = (data.XP_10_Y + data.XM_10_Y) / 2;
+                    double T10X = (data.YP_10_X + data.YM_10_X) / 2;
+                    double T10Y = (data.YP_10_Y + data.YM_10_Y) / 2;
+
+                    double XSlopeX = (data.XP_0_X - data.XM_0_X) / 2;
+                    double XSlopeY = (data.XP_0_Y - data.XM_0_Y) / 2;
+                    double SSlopeX = (data.YP_0_X - data.YM_0_X) / 2;
+                    double SSlopeY = (data.YP_0_Y - data.YM_0_Y) / 2;
+                    double V10SlopeX = (data.XP_10_X - data.XM_10_X) / 2;
+                    double V10SlopeY = (data.XP_10_Y - data.XM_10_Y) / 2;
+                    double T10SlopeX = (data.YP_10_X - data.YM_10_X) / 2;
+                    double T10SlopeY = (data.YP_10_Y - data.YM_10_Y) / 2;
+
+                    double XSlopeXDelta = V10SlopeX - XSlopeX;
+                    double XSlopeYDelta = V10SlopeY - XSlopeY;
+                    double SSlopeXDelta = T10SlopeX - SSlopeX;
+                    double SSlopeYDelta = T10SlopeY - SSlopeY;
+
+                    XOffset = (PX + SX + V10X + T10X) / 4;
+                    YOffset = (PY + SY + V10Y + T10Y) / 4;
+
+                    double Theta = Math.Sin(cal.Angle * (Math.PI / 180.0));
+                    XSlope = XSlopeXDelta / Theta;
+                    YSlope = SSlopeYDelta / Theta;
+
+                    valid = true;
+                }
+
+                private caldata AlignDataSet(caldata cal)
+                {
+                    caldata a = new caldata();
+
+                    a.Temperature = cal.Temperature;
+                    a.Angle = cal.Angle;
+
+                    AlignData(cal.XM_0_X, cal.XM_0_Y, out a.XM_0_X, out a.XM_0_Y);
+                    AlignData(cal.XP_0_X, cal.XP_0_Y, out a.XP_0_X, out a.XP_0_Y);
+                    AlignData(cal.YM_0_X, cal.YM_0_Y, out a.YM_0_X, out a.YM_0_Y);
+                    AlignData(cal.YP_0_X, cal.YP_0_Y, out a.YP_0_X, out a.YP_0_Y);
+                    AlignData(cal.XM_10_X, cal.XM_10_Y, out a.XM_10_X, out a.XM_10_Y);
+                    AlignData(cal.XP_10_X, cal.XP_10_Y, out a.XP_10_X, out a.XP_10_Y);
+                    AlignData(cal.YM_10_X, cal.YM_10_Y, out a.YM_10_X, out a.YM_10_Y);
+                    AlignData(cal.YP_10_X, cal.YP_10_Y, out a.YP_10_X, out a.YP_10_Y);
+
+                    return a;
+                }
+
+                public void CalibrateData(double Temp, double X, double Y, out double Xc, out double Yc)
+                {
+                    AlignData(X, Y, out Xc, out Yc);
+
+                    // Compensate gain for temperature
+                    double Offset = -.0000005 * Math.Pow(Temp, 3) - .00005 * Math.Pow(Temp, 2) + .0032 * Temp - .031;
+                    // The cubic gives a percentage, which is turned here into a multiplier around
+                    // 1.
+                    Offset = 1 + Offset / 100;
+
+                    double XSlopeT = XSlope * Offset;
+                    double YSlopeT = YSlope * Offset;
+
+                    Xc = (Xc - XOffset) / XSlopeT;
+                    Yc = (Yc - YOffset) / YSlopeT;
+
+                    // Asin returns NaN when the normalized value falls outside -1..1, so
+                    // out-of-range readings come out as NaN degrees.
+                    Xc = Math.Asin(Xc) * (180.0 / Math.PI);
+                    Yc = Math.Asin(Yc) * (180.0 / Math.PI);
+                }
+
+                private void AlignData(double X, double Y, out double Xa, out double Ya)
+                {
+                    Xa = (X * B11) + (Y * B12);
+                    Ya = (X * B21) + (Y * B22);
+                }
+
+                public override string ToString()
+                {
+                    StringBuilder sb = new StringBuilder();
+
+                    sb.AppendFormat("B11     = {0}\n", B11);
+                    sb.AppendFormat("B12     = {0}\n", B12);
+                    sb.AppendFormat("B21     = {0}\n", B21);
+                    sb.AppendFormat("B22     = {0}\n", B22);
+                    sb.AppendFormat("XOffset = {0}\n", XOffset);
+                    sb.AppendFormat("XSlope  = {0}\n", XSlope);
+                    sb.AppendFormat("YOffset = {0}\n", YOffset);
+                    sb.AppendFormat("YSlope  = {0}\n", YSlope);
+
+                    return sb.ToString();
+                }
+            }
+
+
+            private AlignMatrix AlignmentMatrix = new AlignMatrix();
+
+            /// <summary>
+            /// Needs Temperature, Angle and eight X/Y pairs under Tilt.{index}.{Axis}.{0|1}. The
+            /// matrix is built once at parse time and does not change with temperature.
+            /// </summary>
+            public override bool Parse(Dictionary<string, string> keys, int index)
+            {
+                caldata caldata = new caldata();
+
+                if (!GetValue_double(keys, string.Format("Tilt.{0}.Temperature", index), out caldata.Temperature)) return false;
+                if (!GetValue_double(keys, string.Format("Tilt.{0}.Angle", index), out caldata.Angle)) return false;
+
+                if (!GetXY(keys, index, "X-", 0, out caldata.XM_0_X, out caldata.XM_0_Y)) return false;
+                if (!GetXY(keys, index, "X+", 0, out caldata.XP_0_X, out caldata.XP_0_Y)) return false;
+                if (!GetXY(keys, index, "Y-", 0, out caldata.YM_0_X, out caldata.YM_0_Y)) return false;
+                if (!GetXY(keys, index, "Y+", 0, out caldata.YP_0_X, out caldata.YP_0_Y)) return false;
+                if (!GetXY(keys, index, "X-", 1, out caldata.XM_10_X, out caldata.XM_10_Y)) return false;
+                if (!GetXY(keys, index, "X+", 1, out caldata.XP_10_X, out caldata.XP_10_Y)) return false;
+                if (!GetXY(keys, index, "Y-", 1, out caldata.YM_10_X, out caldata.YM_10_Y)) return false;
+                if (!GetXY(keys, index, "Y+", 1, out caldata.YP_10_X, out caldata.YP_10_Y)) return false;
+
+                AlignmentMatrix.BuildMatrix(caldata);
+
+                return true;
+            }
+            private bool GetXY(Dictionary<string, string> keys, int index, string Axis, int Angle, out double X, out double Y)
+            {
+                X = 0.0;
+                Y = 0.0;
+
+                double[] Vals;
+                if (!GetValue_double(keys, string.Format("Tilt.{0}.{1}.{2}", index, Axis, Angle), out Vals)) return false;
+
+                if (Vals.Length != 2) return false;
+
+                X = Vals[0];
+                Y = Vals[1];
+                return true;
+            }
+            public override void Calibrate(RawSample RawData, Sample CalData)
+            {
+                // TiltValid is not checked against TemperatureValid. The gain correction uses
+                // whatever _Temperature holds, which is 0 °C when the sample carried no
+                // temperature.
+                if (RawData.TiltValid)
+                {
+                    AlignmentMatrix.CalibrateData(RawData._Temperature, RawData._Tilt_X, RawData._Tilt_Y,
+                        out CalData._Tilt_X, out CalData._Tilt_Y);
+                }
+            }
+        }
+        internal class MemoryReadCommand : CommandBase
+        {
+            private uint _Address = 0;
+
+            public uint Address
+            {
+                get { return _Address; }
+                set { _Address = value; }
+            }
+
+            private uint _Count = 0;
+
+            public uint Count
+            {
+                get { return _Count; }
+                set { _Count = value; }
+            }
+
+            public override string ToString()
+            {
+                StringBuilder sb = new StringBuilder();
+
+                sb.AppendFormat("Address = {0}\n", _Address);
+                sb.AppendFormat("Count   = {0}\n", _Count);
+
+                return sb.ToString();
+            }
+
+            internal override int PacketDecode(byte[] data, int idx)
+            {
+                throw new CXException("MemoryReadCommand.PacketDecode: Packet decoding not supported.");
+            }
+
+            internal override byte[] PacketEncode()
+            {
+                PacketEncoder pe = new PacketEncoder();
+                pe.Add((byte)1);
+                pe.Add(_Address);
+                pe.Add(_Count);
+                return pe.ToArray();
+            }
+        }
+        internal class MemoryReadResponse : CommandBase
+        {
+            private byte[] _Data = new byte[0];
+
+            public byte[] Data
+            {
+                get { return _Data; }
+                set { _Data = value; }
+            }
+
+            public override string ToString()
+            {
+                StringBuilder sb = new StringBuilder();
+
+                sb.AppendFormat("Data.Length = {0}\n", _Data.Length);
+
+                return sb.ToString();
+            }
+
+            internal override int PacketDecode(byte[] data, int idx)
+            {
+                int Count = data.Length - idx;
+
+                PacketDecoder PD = new PacketDecoder();
+
+                if (!PD.SetData(data, idx, Count))
+                    throw new CXException("MemoryReadResponse.PacketDecode: Invalid packet data length.");
+
+                _Data = PD.Extract_U8Array(Count);
+
+                return Count;
+            }
+
+            internal override byte[] PacketEncode()
+            {
+                throw new CXException("MemoryReadResponse.PacketEncode: Packet encoding not supported.");
+            }
+        }
+        internal class MemoryWriteCommand : CommandBase
+        {
+            private uint _Address = 0;
+
+            public uint Address
+            {
+                get { return _Address; }
+                set { _Address = value; }
+            }
+            private byte[] _Data = new byte[0];
+
+            public byte[] Data
+            {
+                get { return _Data; }
+                set { _Data = value; }
+            }
+
+            public override string ToString()
+            {
+                StringBuilder sb = new StringBuilder();
+
+                sb.AppendFormat("Address     = {0}\n", _Address);
+                sb.AppendFormat("Data.Length = {0}\n", _Data.Length);
+
+                return sb.ToString();
+            }
+
+            internal override int PacketDecode(byte[] data, int idx)
+            {
+                throw new CXException("MemoryWriteCommand.PacketDecode: Packet decoding not supported.");
+            }
+
+            internal override byte[] PacketEncode()
+            {
+                PacketEncoder pe = new PacketEncoder();
+                pe.Add((byte)1);
+                pe.Add(_Address);
+                pe.Add((uint)_Data.Length);
+                pe.Add(_Data);
+
+                return pe.ToArray();
+            }
+        }
+        public class RawSample
+        {
+            internal ulong _SampleNumber = 0;
+            internal DateTime _TimeStamp = DateTime.UtcNow;
+            internal bool _Missing = false;
+            internal UInt16 _PacketCount = 0;
+
+            internal bool _AccelerationValid = false;
+            internal uint _Acceleration_X = 0;
+            internal uint _Acceleration_Y = 0;
+            internal uint _Acceleration_Z = 0;
+
+            internal bool _TiltValid = false;
+            internal int _Tilt_X = 0;
+            internal int _Tilt_Y = 0;
+
+            internal bool _TemperatureValid = false;
+            internal double _Temperature = 0.0;
+
+            public ulong SampleNumber
+            {
+                get { return _SampleNumber; }
+            }
+            public DateTime TimeStamp
+            {
+                get { return _TimeStamp; }
+            }
+            public bool Missing
+            {
+                get { return _Missing; }
+            }
+            public bool AccelerationValid
+            {
+                get { return _AccelerationValid; }
+            }
+            public uint Acceleration_X
+            {
+                get { return _Acceleration_X; }
+            }
+            public uint Acceleration_Y
+            {
+                get { return _Acceleration_Y; }
+            }
+            public uint Acceleration_Z
+            {
+                get { return _Acceleration_Z; }
+            }
+            public bool TiltValid
+            {
+                get { return _TiltValid; }
+            }
+            public int Tilt_X
+            {
+                get { return _Tilt_X; }
+            }
+            public int Tilt_Y
+            {
+                get { return _Tilt_Y; }
+            }
+            public bool TemperatureValid
+            {
+                get { return _TemperatureValid; }
+            }
+            public double Temperature
+            {
+                get { return _Temperature; }
+            }
+
+            public override string ToString()
+            {
+                StringBuilder sb = new StringBuilder();
+
+                sb.AppendFormat("SampleNumber      = {0}\n", _SampleNumber);
+                sb.AppendFormat("TimeStamp         = {0}\n", _TimeStamp);
+                sb.AppendFormat("Missing           = {0}\n", _Missing);
+
+                if (_AccelerationValid)
+                {
+                    sb.AppendFormat("Acceleration_X    = {0}\n", _Acceleration_X);
+                    sb.AppendFormat("Acceleration_Y    = {0}\n", _Acceleration_Y);
+                    sb.AppendFormat("Acceleration_Z    = {0}\n", _Acceleration_Z);
+                }
+                if (_TiltValid)
+                {
+                    sb.AppendFormat("Tilt_X            = {0}\n", _Tilt_X);
+                    sb.AppendFormat("Tilt_Y            = {0}\n", _Tilt_Y);
+                }
+                if (_TemperatureValid)
+                {
+                    sb.AppendFormat("Temperature       = {0}\n", _Temperature);
+                }
+                return sb.ToString();
+            }
+        }
+        /// <summary>
+        /// Rebuilds RawSample objects from the device's 7-bit-clean sample byte stream. It checks
+        /// packets, fills in dropped ones and gives each sample a sequence number and a timestamp.
+        /// </summary>
+        internal class RawSampleParser
+        {
+            public void SetT0(DateTime StartTime)
+            {
+                T0 = StartTime;
+            }
+
+            public void Add(byte[] Data)
+            {
+                FrameData.Add(Data);
+            }
+            /// <summary>
+            /// Clears all framing, counter, hold-over and queue state. The next packet then becomes
+            /// the new baseline, with sample number 0 at the current UTC time.
+            /// </summary>
+            public void Reset()
+            {
+                FrameData.Clear();
+                FramePtr = 0;
+
+                T0 = DateTime.UtcNow;
+
+                SampleNumber = 0;
+
+                SampleGood = false;
+                LastPacketCount = 0;
+                LastAccelX = 0;
+                LastAccelY = 0;
+                LastAccelZ = 0;
+
+                LastTiltSampleNumber = 0;
+                TiltOk = false;
+                LastTiltX = 0;
+                LastTiltY = 0;
+
+                LastTempSampleNumber = 0;
+                TempOk = false;
+                LastTemp = 0;
+
+                WaitingForTemp.Clear();
+                Done.Clear();
+
+                PacketPtr = 0;
+            }
+            private RawSample ProcessPacket(byte[] data, int Count)
+            {
+                RawSample Sample = new RawSample();
+
+                // Four bytes is the smallest packet: a header, a two-byte counter and a checksum.
+                // Anything shorter is dropped.
+                if (Count < 4)
+                {
+                    SRDebug.DebugPrint(1, "RawSampleParser.ProcessPacket: Count = {0}", Count);
+                    return null;
+                }
+
+                // The checksum is the byte sum, wrapping mod 256, of everything except the last
+                // byte. Only its low 7 bits are compared, because the checksum byte itself must
+                // keep bit 7 clear.
+                byte Checksum = 0;
+                for (int i = 0; i < Count - 1; i++)
+                    Checksum += data[i];
+
+
+                if ((Checksum & (0x7F)) != data[Count - 1])
+                {
+                    SRDebug.DebugPrint(1, "RawSampleParser.ProcessPacket: checksum {0:X2} {1:X2}", Checksum, data[Count - 1]);
+                    return null;
+                }
+
+                bool AccelPresent = !((data[0] & 0x01) == 0);
+                bool TiltPresent = !((data[0] & 0x02) == 0);
+                bool TempPresent = !((data[0] & 0x04) == 0);
+
+                // PacketSize excludes the header byte at data[0] and the checksum byte. It is the
+                // 2 counter bytes plus each section present, counted in bytes: 7 for acceleration
+                // (3 × U16 plus an extra byte), 7 for tilt (2 × U24 plus an extra byte) and 2 for
+                // temperature.
+                int PacketSize = 3;		// MSB plus count bytes
+                if (AccelPresent) PacketSize += 7;
+                if (TiltPresent) PacketSize += 7;
+                if (TempPresent) PacketSize += 2;
+
+                PacketDecoder p = new PacketDecoder();
+
+                if (!p.SetData(data, 1, PacketSize))
+                {
+                    SRDebug.DebugPrint(1, "RawSampleParser.ProcessPacket: Decode {0} {1} {2} {3}", PacketSize, AccelPresent, TiltPresent, TempPresent);
+                    return null;
+                }
+
+                // The first two bytes after the header byte hold a 15-bit packet counter, and
+                // ParsePacket uses it to detect dropped packets.
+                Sample._PacketCount = p.Extract_U15();
+
+                if (AccelPresent)
+                {
+                    Sample._Acceleration_X = p.Extract_U16();
+                    Sample._Acceleration_Y = p.Extract_U16();
+                    Sample._Acceleration_Z = p.Extract_U16();
+                    byte exdata = p.Extract_U8();
+                    // Each 16-bit axis comes in with bits 7 and 15 missing, because every byte
+                    // after the header keeps its top bit clear (see ParseByte). The extra byte
+                    // supplies those bits: 0x01, 0x02 and 0x04 give bit 15 of X, Y and Z, and
+                    // 0x08, 0x10 and 0x20 give bit 7.
+                    if ((exdata & 0x01) != 0) Sample._Acceleration_X |= 0x008000;
+                    if ((exdata & 0x08) != 0) Sample._Acceleration_X |= 0x000080;
+                    if ((exdata & 0x02) != 0) Sample._Acceleration_Y |= 0x008000;
+                    if ((exdata & 0x10) != 0) Sample._Acceleration_Y |= 0x000080;
+                    if ((exdata & 0x04) != 0) Sample._Acceleration_Z |= 0x008000;
+                    if ((exdata & 0x20) != 0) Sample._Acceleration_Z |= 0x000080;
+                    Sample._AccelerationValid = true;
+                }
+                if (TiltPresent)
+                {
+                    uint Tilt_X = p.Extract_U24();
+                    uint Tilt_Y = p.Extract_U24();
+                    byte exdata = p.Extract_U8();
+                    // Tilt words have their bits 7, 15 and 23 restored from the extra byte. For X
+                    // these come from 0x10, 0x04 and 0x01, and for Y from 0x20, 0x08 and 0x02.
+                    // This must happen before TiltFixSign, which reads bit 23.
+                    if ((exdata & 0x01) != 0) Tilt_X |= 0x800000;
+                    if ((exdata & 0x04) != 0) Tilt_X |= 0x008000;
+                    if ((exdata & 0x10) != 0) Tilt_X |= 0x000080;
+                    if ((exdata & 0x02) != 0) Tilt_Y |= 0x800000;
+                    if ((exdata & 0x08) != 0) Tilt_Y |= 0x008000;
+                    if ((exdata & 0x20) != 0) Tilt_Y |= 0x000080;
+
+                    Sample._Tilt_X = TiltFixSign(Tilt_X);
+                    Sample._Tilt_Y = TiltFixSign(Tilt_Y);
+                    Sample._TiltValid = true;
+                }
+                if (TempPresent)
+                {
+                    UInt16 t = p.Extract_U15();
+                    // The temperature is 12-bit two's complement. Bit 11 is extended into the top
+                    // nibble, and the result is scaled by 1/16 °C. For example, 0x0FF0 becomes
+                    // 0xFFF0, which is -16, giving -1.0 °C.
+                    if ((t & 0x0800) != 0) t |= 0xF000;
+                    Sample._Temperature = (short)t / 16.0;
+                    Sample._TemperatureValid = true;
+                }
+                return Sample;
+            }
+
+            /// <summary>
+            /// Turns a 24-bit tilt word into a signed 32-bit value. Bit 22 set means the reading is
+            /// forced to the positive limit 0x3FFFFF. Otherwise bit 23 set means it is forced to
+            /// the negative limit. Otherwise bit 21 is the sign of a 22-bit two's-complement value
+            /// and is extended through bit 31. For example, 0x200001 becomes 0xFFE00001, which is
+            /// -2097151.
+            /// </summary>
+            private int TiltFixSign(uint Data)
+            {
+                bool AccelSign = ((Data & 0x400000) != 0);
+                bool TiltSign = ((Data & 0x800000) != 0);
+
+                uint Data32 = 0;
+
+                if (AccelSign)
+                    Data32 = 0x3FFFFF;
+                else if (TiltSign)
+                    Data32 = 0xFFC00000;
+                else if ((Data & 0x200000) == 0)
+                    Data32 = (0x3FFFFF & Data);
+                else
+                    Data32 = (0x3FFFFF & Data) | 0xFFC00000;
+
+                int rv = (Int32)Data32;
+
+                return rv;
+            }
+
+            private RawSample ParsePacket(byte[] Data, int Count)
+            {
+                RawSample Sample = ProcessPacket(Data, Count);
+                if (Sample != null)
+                {
+                    ushort Missed = 0;
+
+                    // The first good packet after Reset only sets the baseline, so no gap is ever
+                    // counted for it.
+                    if (!SampleGood)
+                        SampleGood = true;
+                    else
+                    {
+                        // The counter cycles through 0..0x3FFF. The expected value wraps to 0
+                        // after 0x3FFF, and a gap that crosses the wrap is measured across it. For
+                        // example, if 0x3FFE is expected and 2 arrives, the gap is 2 + 0x4000 -
+                        // 0x3FFE = 4.
+                        LastPacketCount += 1;
+                        if (LastPacketCount > 0X3FFF)
+                            LastPacketCount = 0;
+
+                        if (LastPacketCount != Sample._PacketCount)
+                        {
+                            if (Sample._PacketCount < LastPacketCount)
+                                Missed = (UInt16)(Sample._PacketCount + 0x4000 - LastPacketCount);
+                            else
+                                Missed = (UInt16)(Sample._PacketCount - LastPacketCount);
+                        }
+                    }
+                    if (Missed > 0)
+                        SRDebug.DebugPrint(1, "RawSampleParser.ParsePacket: Missed {0} {1} {2}", Missed, Sample._PacketCount, LastPacketCount);
+                    LastPacketCount = Sample._PacketCount;
+
+                    // Now recover missing samples
+                    for (int i = 0; i < Missed; i++)
+                    {
+                        RawSample S2 = new RawSample();
+
+                        S2._SampleNumber = SampleNumber++;
+                        S2._Missing = true;
+                        S2._TimeStamp = ComputeTimeStamp(S2._SampleNumber);
+                        S2._Acceleration_X = LastAccelX;
+                        S2._Acceleration_Y = LastAccelY;
+                        S2._Acceleration_Z = LastAccelZ;
+                        S2._AccelerationValid = true;
+
+                        if (TiltOk && (S2._SampleNumber - LastTiltSampleNumber) == 200)
+                        {
+                            LastTiltSampleNumber = S2._SampleNumber;
+                            S2._Tilt_X = LastTiltX;
+                            S2._Tilt_Y = LastTiltY;
+                            S2._TiltValid = true;
+                        }
+                        if (TempOk && (S2._SampleNumber - LastTempSampleNumber) == 2000)
+                        {
+                            LastTempSampleNumber = S2._SampleNumber;
+                            S2._Temperature = LastTemp;
+                            S2._TemperatureValid = true;
+                        }
+                        // Samples are held back until the first temperature arrives, so that every
+                        // sample released before then can be given that temperature.
+                        if (TempOk) Done.Enqueue(S2);
+                        else WaitingForTemp.Enqueue(S2);
+                    }
+
+                    // Now process the new sample
+                    Sample._SampleNumber = SampleNumber++;
+                    Sample._TimeStamp = ComputeTimeStamp(Sample._SampleNumber);
+                    LastAccelX = Sample._Acceleration_X;
+                    LastAccelY = Sample._Acceleration_Y;
+                    LastAccelZ = Sample._Acceleration_Z;
+                    if (Sample.TiltValid)
+                    {
+                        LastTiltX = Sample._Tilt_X;
+                        LastTiltY = Sample._Tilt_Y;
+                        LastTiltSampleNumber = Sample._SampleNumber;
+                        TiltOk = true;
+                    }
+                    if (Sample.TemperatureValid)
+                    {
+                        LastTemp = Sample.Temperature;
+                        LastTempSampleNumber = Sample._SampleNumber;
+                        // The first valid temperature stamps every queued sample with this value
+                        // and releases them in their original order, ahead of the current sample.
+                        if (!TempOk)
+                        {
+                            while (WaitingForTemp.Count > 0)
+                            {
+                                RawSample t = WaitingForTemp.Dequeue();
+                                t._Temperature = LastTemp;
+                                Done.Enqueue(t);
+                            }
+                        }
+                        TempOk = true;
+                    }
+                    if (TempOk) Done.Enqueue(Sample);
+                    else WaitingForTemp.Enqueue(Sample);
+                }
+                // At most one sample is returned per packet, even when gap recovery queued
+                // several. The rest stay in Done and come out on later calls.
+                return (Done.Count > 0) ? Done.Dequeue() : null;
+            }
+
+            private DateTime ComputeTimeStamp(ulong SampleNumber)
+            {
+                // Each sample is 5000 ticks (0.5 ms) after T0. For example, sample 2000 is stamped
+                // T0 + 1 s.
+                TimeSpan ts = new TimeSpan(5000 * (long)SampleNumber);
+
+                DateTime Ts = T0.Add(ts);
+
+                return Ts;
+            }
+
+            /// <summary>
+            /// Bytes with bit 7 set start a new packet. The packet collected so far is parsed when
+            /// the next start byte arrives, so the last packet in a stream is held until more data
+            /// comes. Bytes beyond the 50-byte buffer are dropped silently, and the checksum then
+            /// rejects the truncated packet.
+            /// </summary>
+            private RawSample ParseByte(byte Data)
+            {
+                RawSample sample = null;
+
+                if ((Data & 0x80) != 0)
+                {
+                    // Packet Start
+                    if (PacketPtr > 0)
+                    {
+                        sample = ParsePacket(Packet, PacketPtr);
+                        PacketPtr = 0;
+                    }
+                    if (PacketPtr < Packet.Length)
+                    {
+                        Packet[PacketPtr++] = Data;
+                    }
+                }
+                else
+                {
+                    if( PacketPtr < Packet.Length )
+                        Packet[PacketPtr++] = Data;
+                }
+                return sample;
+            }
+
+            /// <summary>
+            /// Feeds queued frame bytes through the packet parser and returns the first sample
+            /// produced, or null once every frame is used up. FramePtr moves past the byte that
+            /// completed the sample, so the next call resumes exactly where this one stopped.
+            /// </summary>
+            public RawSample GetSample()
+            {
+                while (FrameData.Count > 0)
+                {
+                    while (FramePtr < FrameData[0].Length)
+                    {
+                        RawSample sample = ParseByte(FrameData[0][FramePtr]);
+                        if (sample != null)
+                        {
+                            FramePtr += 1;
+                            return sample;
+                        }
+                        FramePtr += 1;
+                    }
+                    FrameData.RemoveAt(0);
+                    FramePtr = 0;
+                }
+                return null;
+            }
+
+            private List<byte[]> FrameData = new List<byte[]>();
+            private int FramePtr = 0;
+
+            private DateTime T0 = DateTime.UtcNow;
+            private ulong SampleNumber = 0;
+
+            private bool SampleGood = false;
+            private UInt16 LastPacketCount = 0;
+            private uint LastAccelX = 0;
+            private uint LastAccelY = 0;
+            private uint LastAccelZ = 0;
+
+            private ulong LastTiltSampleNumber = 0;
+            private bool TiltOk = false;
+            private int LastTiltX = 0;
+            private int LastTiltY = 0;
+
+            private ulong LastTempSampleNumber = 0;
+            private bool TempOk = false;
+            private double LastTemp = 0.0;
+
+            private Queue<RawSample> WaitingForTemp = new Queue<RawSample>();
+            private Queue<RawSample> Done = new Queue<RawSample>();
+
+            private byte[] Packet = new byte[50];
+            private int PacketPtr = 0;
+        }
+        public class Sample
+        {
+            internal ulong _SampleNumber = 0;
+            internal DateTime _TimeStamp = DateTime.UtcNow;
+            internal bool _Reconstructed = false;
+
+            internal bool _AccelerationValid = false;
+            internal double _Acceleration_X = 0;
+            internal double _Acceleration_Y = 0;
+            internal double _Acceleration_Z = 0;
+
+            internal bool _TiltValid = false;
+            internal double _Tilt_X = 0;
+            internal double _Tilt_Y = 0;
+
+            internal bool _TemperatureValid = false;
+            internal double _Temperature = 0;
+
+            public ulong SampleNumber
+            {
+                get { return _SampleNumber; }
+            }
+            public DateTime TimeStamp
+            {
+                get { return _TimeStamp; }
+            }
+            public bool Reconstructed
+            {
+                get { return _Reconstructed; }
+            }
+            public bool AccelerationValid
+            {
+                get { return _AccelerationValid; }
+            }
+            public double Acceleration_X
+            {
+                get { return _Acceleration_X; }
+            }
+            public double Acceleration_Y
+            {
+                get { return _Acceleration_Y; }
+            }
+            public double Acceleration_Z
+            {
+                get { return _Acceleration_Z; }
+            }
+            public bool TiltValid
+            {
+                get { return _TiltValid; }
+            }
+            public double Tilt_X
+            {
+                get { return _Tilt_X; }
+            }
+            public double Tilt_Y
+            {
+                get { return _Tilt_Y; }
+            }
+            public bool TemperatureValid
+            {
+                get { return _TemperatureValid; }
+            }
+            public double Temperature
+            {
+                get { return _Temperature; }
+            }
+            public override string ToString()
+            {
+                StringBuilder sb = new StringBuilder();
+
+                sb.AppendFormat("SampleNumber      = {0}\n", _SampleNumber);
+                sb.AppendFormat("TimeStamp         = {0}\n", _TimeStamp);
+                sb.AppendFormat("Reconstructed     = {0}\n", _Reconstructed);
+
+                if (_AccelerationValid)
+                {
+                    sb.AppendFormat("Acceleration_X    = {0}\n", _Acceleration_X);
+                    sb.AppendFormat("Acceleration_Y    = {0}\n", _Acceleration_Y);
+                    sb.AppendFormat("Acceleration_Z    = {0}\n", _Acceleration_Z);
+                }
+                if (_TiltValid)
+                {
+                    sb.AppendFormat("Tilt_X            = {0}\n", _Tilt_X);
+                    sb.AppendFormat("Tilt_Y            = {0}\n", _Tilt_Y);
+                }
+                if (_TemperatureValid)
+                {
+                    sb.AppendFormat("Temperature       = {0}\n", _Temperature);
+                }
+                return sb.ToString();
+            }
+        }
+
+        internal class FirmwareUpdateCommand : CommandBase
+        {
+            public bool StartFlag = false;
+            public bool FinishFlag = false;
+            public byte[] Data = new byte[0];
+
+            public override string ToString()
+            {
+                StringBuilder sb = new StringBuilder();
+
+                sb.AppendFormat("StartFlag   = {0}\n", StartFlag);
+                sb.AppendFormat("FinishFlag  = {0}\n", FinishFlag);
+                sb.AppendFormat("Data.Length = {0}\n", Data != null ? Data.Length : 0);
+
+                return sb.ToString();
+            }
+
+            internal override int PacketDecode(byte[] data, int idx)
+            {
+                throw new CXException("FirmwareUpdateCommand.PacketDecode: Packet decoding not supported.");
+            }
+
+            internal override byte[] PacketEncode()
+            {
+                byte Status = 0x00;
+
+                if (StartFlag) Status |= 0x01;
+                if (FinishFlag) Status |= 0x02;
+
+                PacketEncoder pe = new PacketEncoder();
+                pe.Add((byte)1);
+                pe.Add(Status);
+                pe.Add((UInt32)Data.Length);
+                // Data.Length is read before the null check, so a null Data throws on the line
+                // above.
+                if (Data != null) pe.Add(Data);
+
+                return pe.ToArray();
+            }
+        }
+
+
+
+
+        /// <summary>
+        /// Parsed calibration is cached. Failure returns null without caching, so the next call
+        /// retries the read.
+        /// </summary>
+        internal DeviceCalibration GetDeviceCalibration()
+        {
+            DeviceCalibration Cal = null;
+
+            Cal = _ResponseCache.GetCachedResponse("DeviceCalibration") as DeviceCalibration;
+
+            if (Cal != null)
+                return Cal;
+
+            Cal = new DeviceCalibration();
+
+            string cal = GetCalibration();
+            if (cal == null || !Cal.ParseCalibration(cal))
+                return null;
+
+            _ResponseCache.SetCachedResponse("DeviceCalibration", Cal);
+
+            return Cal;
+        }
+
+        public string GetCalibrationDate()
+        {
+            DeviceCalibration Cal = GetDeviceCalibration();
+            if (Cal == null)
+                throw new CXException("GetCalibrationDate: Could not get device calibration.");
+            return Cal.CalibrationDate;
+        }
+
+        internal LoginStatus Login(LoginCommand Command, string Name)
+        {
+            return SendCommand<LoginResponse>(CMD_LOGIN, Command, Name, false).Status;
+        }
+
+        public LoginStatus Login(LoginUserID UserID, string Password)
+        {
+            LoginCommand lc = new LoginCommand();
+            lc.UserID = (LoginCommand.LoginUser)UserID;
+            lc.Password = Password;
+            return Login(lc, "Login");
+        }
+
+        public LoginStatus Logout()
+        {
+            LoginCommand lc = new LoginCommand();
+            lc.UserID = LoginCommand.LoginUser.Guest;
+            lc.Password = "";
+            return Login(lc, "Logout");
+        }
+
+        RawSampleParser SampleParser = new RawSampleParser();
+
+        public bool StreamFlush()
+        {
+            if (!IsConnected())
+                throw new CXException("StreamFlush: Device not connected.");
+
+            // Pending frames are pulled and discarded so the parser starts from a clean state.
+            ReceiveSampleQ();
+            ResetSampleBuffer();
+            SampleParser.Reset();
+            return true;
+        }
+        internal bool StreamEnable(StreamEnableCommand.SampleMode Mode)
+        {
+            StreamEnableCommand cmd = new StreamEnableCommand();
+            cmd.Enable = true;
+            cmd.Mode = Mode;
+
+            // Old samples are discarded before streaming is turned on, so sample numbers and
+            // timestamps restart with the new stream.
+            ReceiveSampleQ();
+            ResetSampleBuffer();
+            SampleParser.Reset();
+            return SendCommand<BoolResponse>(CMD_STREAMENABLE, cmd, "StreamEnable", false).Result;
+        }
+
+        public bool StreamEnable()
+        {
+            return StreamEnable(StreamEnableCommand.SampleMode.Normal);
+        }
+
+        public bool StreamDisable()
+        {
+            StreamEnableCommand cmd = new StreamEnableCommand();
+            cmd.Enable = false;
+            
+            return SendCommand<BoolResponse>(CMD_STREAMENABLE, cmd, "StreamDisable", false).Result;
+        }
+
+        public DeviceStatus GetDeviceStatus()
+        {
+            return SendCommand<DeviceStatus>(CMD_GETDEVICESTATUS, "GetDeviceStatus", false);
+        }
+
+        public UInt32 ScratchPadSize()
+        {
+            return 0x10000;
+        }
+
+        DateTime ScratchWriteTime = DateTime.MinValue;
+
+        /// <summary>
+        /// Writes are spaced at least 2 s apart per call, measured from the previous call's start.
+        /// Data is sent in chunks of at most 8192 bytes at consecutive addresses, and the first
+        /// failed chunk stops the write.
+        /// </summary>
+        public bool SetScratchPad(UInt32 Address, byte[] Data)
+        {
+            // Added to throttle device
+            TimeSpan ts = DateTime.Now - ScratchWriteTime;
+            if (ts.TotalSeconds < 2.0)
+            {
+                System.Threading.Thread.Sleep((int)((2.0 - ts.TotalSeconds) * 1000));
+            }
+            ScratchWriteTime = DateTime.Now;
+
+            if (Data.Length <= 8192)
+                return ScratchPadWriteChunk(Address, Data);
+
+            int i = 0;
+            while (i < Data.Length)
+            {
+                byte[] data = new byte[Math.Min(Data.Length - i, 8192)];
+                Array.Copy(Data, i, data, 0, data.Length);
+
+                if (!ScratchPadWriteChunk(Address, data))
+                    return false;
+
+                i += data.Length;
+                Address += (uint)data.Length;
+            }
+            return true;
+        }
+
+        private bool ScratchPadWriteChunk(UInt32 Address, byte[] Data)
+        {
+            MemoryWriteCommand cmd = new MemoryWriteCommand();
+            cmd.Address = Address;
+            cmd.Data = Data;
+            return SendCommand<BoolResponse>(CMD_SETSCRATCHPAD, cmd, "SetScratchPad", false).Result;
+        }
+
+        public bool SetDeviceConfiguration(DeviceConfiguration Config)
+        {
+            return SendCommand<BoolResponse>(CMD_SETCONFIGURATION, Config, "SetDeviceConfiguration", false).Result;
+        }
+
+
+        public DeviceConfiguration GetDeviceConfiguration()
+        {
+            DeviceConfiguration c = SendCommand<DeviceConfiguration>(CMD_GETCONFIGURATION, "GetDeviceConfiguration", false);
+            return c.Valid ? c : null;
+        }
+
+        public bool DeviceReboot()
+        {
+            return SendCommand<BoolResponse>(CMD_REBOOT, "DeviceReboot", true).Result;
+        }
+
+        /// <summary>
+        /// Reads in chunks of at most 8192 bytes. Any empty chunk reply makes the whole result
+        /// empty.
+        /// </summary>
+        public byte[] GetScratchPad(UInt32 Address, UInt32 Count)
+        {
+            if (Count <= 8192)
+                return ScratchPadReadChunk(Address, Count);
+
+            byte[] Data = new byte[Count];
+
+            int i = 0;
+            while (i < Count)
+            {
+                byte[] data = ScratchPadReadChunk(Address, (UInt32)Math.Min(Count - i, 8192));
+                if (data.Length == 0) return new byte[0];
+
+                Array.Copy(data, 0, Data, i, data.Length);
+
+                i += data.Length;
+                Address += (uint)data.Length;
+            }
+            return Data;
+        }
+
+        private byte[] ScratchPadReadChunk(UInt32 Address, UInt32 Count)
+        {
+            MemoryReadCommand cmd = new MemoryReadCommand();
+            cmd.Address = Address;
+            cmd.Count = Count;
+            return SendCommand<MemoryReadResponse>(CMD_GETSCRATCHPAD, cmd, "GetScratchPad", false).Data;
+        }
+
+        /// <summary>
+        /// Sends the image in chunks of at most 8192 bytes. StartFlag is set only on the first
+        /// chunk and FinishFlag only on the last. A single chunk carries both flags.
+        /// </summary>
+        internal bool SensorFirmwareUpdate(byte[] Data)
+        {
+            FirmwareUpdateCommand cmd = new FirmwareUpdateCommand();
+
+            if (Data == null) return false;
+
+            if (Data.Length <= 8192)
+            {
+                cmd.StartFlag = true;
+                cmd.FinishFlag = true;
+                cmd.Data = Data;
+
+                return SensorFirmwareUpdate(cmd);
+            }
+
+            int i = 0;
+
+            cmd.StartFlag = true;
+
+            while (i < Data.Length)
+            {
+                cmd.Data = new byte[Math.Min(Data.Length - i, 8192)];
+                Array.Copy(Data, i, cmd.Data, 0, cmd.Data.Length);
+
+                i += cmd.Data.Length;
+                cmd.FinishFlag = (i >= Data.Length) ? true : false;
+
+                if (!SensorFirmwareUpdate(cmd))
+                    return false;
+
+                cmd.StartFlag = false;
+
+            }
+            return true;
+        }
+
+        private bool SensorFirmwareUpdate(FirmwareUpdateCommand Update)
+        {
+            return SendCommand<BoolResponse>(CMD_SENSORFIRMWAREUPDATE, Update, "SensorFirmwareUpdate", false).Result;
+        }
+
+        /// <summary>
+        /// The calibration block starts with an 8-byte header: CRC16 (2), magic 0xBEEF (2) and text
+        /// length (4). It is followed by Length bytes of text. The CRC covers bytes 2..Length+7,
+        /// that is, the magic, the length and the text. Lengths above 0x80000 are refused.
+        /// </summary>
+        internal string GetCalibration()
+        {
+
+            // get first bytes and make sure that they are valid
+            PacketDecoder p = new PacketDecoder();
+
+            p.SetData(CalibrationRead(0, 8));
+
+            UInt16 crc16 = p.Extract_U16();
+            uint Length;
+
+            if (p.Extract_U16() != 0xBEEF)
+                return null;
+
+            Length = p.Extract_U32();
+            if (Length > 0x080000)
+                return null;
+
+            // The header is read again as part of the full read, so that the CRC range lines up
+            // with offset 2 of this buffer.
+            byte[] CalData = CalibrationRead(0, Length + 8);
+            if (CalData.Length != Length + 8)
+                return null;
+
+            if (crc16 != CRC16.ComputeCRC16(CalData, 2, (int)Length + 6))
+                return null;
+
+            // Data is Valid
+            p.SetData(CalData, 8, (int)Length);
+            string Cal = p.Extract_String((int)Length);
+            return Cal;
+        }
+        internal byte[] CalibrationRead(UInt32 Address, UInt32 Count)
+        {
+            if (Count <= 8192)
+                return CalibrationReadChunk(Address, Count);
+
+            byte[] Data = new byte[Count];
+
+            int i = 0;
+            while (i < Count)
+            {
+                byte[] data = CalibrationReadChunk(Address, (UInt32)Math.Min(Count - i, 8192));
+                if (data.Length == 0) return new byte[0];
+
+                Array.Copy(data, 0, Data, i, data.Length);
+
+                i += data.Length;
+                Address += (uint)data.Length;
+            }
+            return Data;
+        }
+
+        private byte[] CalibrationReadChunk(UInt32 Address, UInt32 Count)
+        {
+            MemoryReadCommand cmd = new MemoryReadCommand();
+            cmd.Address = Address;
+            cmd.Count = Count;
+            return SendCommand<MemoryReadResponse>(CMD_GETCALIBRATION, cmd, "CalibrationRead", false).Data;
+        }
+
+        public SensorInformation GetSensorInformation()
+        {
+            return SendCommand<SensorInformation>(CMD_GETSENSORINFORMATION, "GetSensorInformation", false);
+        }
+
+        public List<Sample> GetSamples()
+        {
+            List<RawSample> raw = GetRawSamples();
+            List<Sample> ret = new List<Sample>();
+
+            DeviceCalibration Cal = GetDeviceCalibration();
+            if( Cal == null )
+                throw new CXException("GetSamples: Could not get device calibration.");
+
+            foreach (RawSample sample in raw)
+            {
+                ret.Add(Cal.CalibrateSample(sample));
+            }
+            return ret;
+        }
+
+        /// <summary>
+        /// Only frame format 0 is understood. Any other format throws, and frames dequeued before
+        /// it stay in the parser.
+        /// </summary>
+        public List<RawSample> GetRawSamples()
+        {
+            Queue<CXFramer.SampleFrame> Sf = ReceiveSampleQ();
+
+            List<RawSample> fixedSamples = new List<RawSample>();
+
+            if (Sf != null)
+            {
+                while (Sf.Count > 0)
+                {
+                    CXFramer.SampleFrame fixedSample = Sf.Dequeue();
+
+                    if (fixedSample.Format != 0)
+                        throw new CXException("GetRawSamples: Unsupported packet format.");
+
+                    SampleParser.Add(fixedSample.Payload);
+                }
+                RawSample s;
+                while (true)
+                {
+                    s = SampleParser.GetSample();
+                    if (s == null) break;
+
+                    fixedSamples.Add(s);
+                }
+            }
+            return fixedSamples;
+        }
+
+        public ManufactureInfo GetManufactureInfo()
+        {
+            ManufactureInfo retMfg = SendCommand<ManufactureInfo>(CMD_GETMANUFACTUREINFO, "GetManufactureInfo", false);
+            return retMfg.Valid ? retMfg : null;
+        }
+        public bool SetDeviceName(string Name)
+        {
+            DeviceNameCommand cmd = new DeviceNameCommand();
+            cmd.Name = Name;
+            return SendCommand<BoolResponse>(CMD_SETNAME, cmd, "SetDeviceName", false).Result;
+        }
+        public string GetDeviceName()
+        {
+            return SendCommand<DeviceNameCommand>(CMD_GETNAME, "GetDeviceName", false).Name;
+        }
+
+        public bool SystemUpdate(string FileName)
+        {
+            byte[] data = new byte[20000];
+            for (int i = 0; i < data.Length; i++)
+            {
+                data[i] = (byte)(i / 8192);
+            }
+
+            data = AddHeader(data);
+
+            Console.WriteLine("FirmwareUpdate = {0}", FirmwareUpdate(data));
+
+            data = new byte[1 * 8192 + 1];
+            for (int i = 0; i < data.Length; i++)
+            {
+                data[i] = (byte)(i / 8192);
+            }
+
+            data = AddHeader(data);
+
+            Console.WriteLine("SensorFirmwareUpdate = {0}", SensorFirmwareUpdate(data));
+            return true;
+        }
+
+        /// <summary>
+        /// Layout: bytes 0–3 are a big-endian CRC32, bytes 4–7 are fixed marker bytes, bytes 8–11
+        /// are the big-endian payload length, and the payload follows. The CRC is computed with the
+        /// first four bytes still zero.
+        /// </summary>
+        private byte[] AddHeader(byte[] InData)
+        {
+            byte[] data = new byte[InData.Length + 12];
+
+            Array.Copy(InData, 0, data, 12, InData.Length);
+
+            data[4] = 0x53;
+            data[5] = 0x65;
+            data[6] = 0x6E;
+            data[7] = 0x73;
+            data[8] = (byte)((InData.Length >> 24) & 0xFF);
+            data[9] = (byte)((InData.Length >> 16) & 0xFF);
+            data[10] = (byte)((InData.Length >> 8) & 0xFF);
+            data[11] = (byte)((InData.Length >> 0) & 0xFF);
+
+            UInt32 CRC = CRC32.ComputeCRC32(data, 4);
+
+            data[0] = (byte)((CRC >> 24) & 0xFF);
+            data[1] = (byte)((CRC >> 16) & 0xFF);
+            data[2] = (byte)((CRC >> 8) & 0xFF);
+            data[3] = (byte)((CRC >> 0) & 0xFF);
+
+            return data;
+        }
+        internal bool SetPassword(PasswordCommand Command, string Name)
+        {
+            return SendCommand<BoolResponse>(CMD_SETPASSWORD, Command, Name, false).Result;
+        }
+
+        public bool SetPassword(LoginUserID UserID, string Password)
+        {
+            PasswordCommand pc = new PasswordCommand();
+            pc.UserID = (PasswordCommand.PasswordUserID)UserID;
+            pc.Password = Password;
+            return SetPassword(pc, "SetPassword");
+        }
+
+        /// <summary>
+        /// Same chunking and flag order as SensorFirmwareUpdate, sent with the main firmware
+        /// command.
+        /// </summary>
+        internal bool FirmwareUpdate(byte[] Data)
+        {
+            FirmwareUpdateCommand cmd = new FirmwareUpdateCommand();
+
+            if (Data == null) return false;
+
+            if (Data.Length <= 8192)
+            {
+                cmd.StartFlag = true;
+                cmd.FinishFlag = true;
+                cmd.Data = Data;
+
+                return FirmwareUpdate(cmd);
+            }
+
+            int i = 0;
+
+            cmd.StartFlag = true;
+
+            while (i < Data.Length)
+            {
+                cmd.Data = new byte[Math.Min(Data.Length - i, 8192)];
+                Array.Copy(Data, i, cmd.Data, 0, cmd.Data.Length);
+
+                i += cmd.Data.Length;
+                cmd.FinishFlag = (i >= Data.Length) ? true : false;
+
+                if (!FirmwareUpdate(cmd))
+                    return false;
+
+                cmd.StartFlag = false;
+
+            }
+            return true;
+        }
+
+        private bool FirmwareUpdate(FirmwareUpdateCommand Update)
+        {
+            return SendCommand<BoolResponse>(CMD_FIRMWAREUPDATE, Update, "FirmwareUpdate", false).Result;
         }
     }
 }
