@@ -46,25 +46,25 @@ namespace Dormelia.CX
         public static Dictionary<string, List<string>> ParseSearchTerms(string terms)
         {
             Dictionary<string, List<string>> termsDict = new Dictionary<string, List<string>>();
-            string[] t1Array = terms.Split(new char[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
-            foreach (string t1 in t1Array)
+            string[] termStrings = terms.Split(new char[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
+            foreach (string term in termStrings)
             {
-                string[] kv = t1.Split(new char[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] kv = term.Split(new char[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
                 if (kv.Length == 2)
                 {
-                    string t2K = kv[0].Trim().ToUpperInvariant();
-                    string[] t2V = kv[1].Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+                    string key = kv[0].Trim().ToUpperInvariant();
+                    string[] valueStrings = kv[1].Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                     List<string> termValues = new List<string>();
-                    foreach (string t2 in t2V)
-                        termValues.Add(t2.Trim().ToUpperInvariant());
+                    foreach (string value in valueStrings)
+                        termValues.Add(value.Trim().ToUpperInvariant());
 
-                    if (termsDict.ContainsKey(t2K))
+                    if (termsDict.ContainsKey(key))
                     {
-                        termsDict[t2K].AddRange(termValues);
+                        termsDict[key].AddRange(termValues);
                     }
                     else
                     {
-                        termsDict.Add(t2K, termValues);
+                        termsDict.Add(key, termValues);
                     }
                 }
             }
@@ -81,82 +81,82 @@ namespace Dormelia.CX
         {
             List<CXDevice> Devices = devs;
 
-            List<CXDevice> l3 = new List<CXDevice>();
+            List<CXDevice> filtered = new List<CXDevice>();
             if (st.ContainsKey("MODEL"))
             {
                 foreach (CXDevice d in Devices)
                     foreach (string searchModel in st["MODEL"])
                         if (d.Model == searchModel)
                         {
-                            l3.Add(d);
+                            filtered.Add(d);
                             break;
                         }
             }
             else
             {
-                l3 = Devices;
+                filtered = Devices;
             }
 
-            Devices = l3;
-            l3 = new List<CXDevice>();
+            Devices = filtered;
+            filtered = new List<CXDevice>();
             if (st.ContainsKey("SERIAL"))
             {
                 foreach (CXDevice d in Devices)
                     foreach (string searchSerial in st["SERIAL"])
                         if (d.SerialNumber == searchSerial)
                         {
-                            l3.Add(d);
+                            filtered.Add(d);
                             break;
                         }
             }
             else
             {
-                l3 = Devices;
+                filtered = Devices;
             }
 
-            Devices = l3;
-            l3 = new List<CXDevice>();
+            Devices = filtered;
+            filtered = new List<CXDevice>();
             if (st.ContainsKey("PROC"))
             {
                 foreach (CXDevice d in Devices)
                     foreach (string searchProc in st["PROC"])
                         if (d.ProcString == searchProc)
                         {
-                            l3.Add(d);
+                            filtered.Add(d);
                             break;
                         }
             }
             else
             {
-                l3 = Devices;
+                filtered = Devices;
             }
 
             // remove duplicates
-            Devices = l3;
-            l3 = new List<CXDevice>();
+            Devices = filtered;
+            filtered = new List<CXDevice>();
             foreach (CXDevice d in Devices)
             {
                 // Contains uses the overridden Equals, so only devices alike in name, serial,
                 // proc, interface and address collapse to one.
-                if (l3.Contains(d))
+                if (filtered.Contains(d))
                     continue;
-                l3.Add(d);
+                filtered.Add(d);
             }
 
             // test that the processor string is in our list
-            Devices = l3;
-            l3 = new List<CXDevice>();
+            Devices = filtered;
+            filtered = new List<CXDevice>();
             foreach (CXDevice d in Devices)
             {
                 // Runs last, so a device whose proc is not supported is dropped even if the search
                 // terms named it.
                 if (CXProcNumber.Supported(d.ProcString))
                 {
-                    l3.Add(d);
+                    filtered.Add(d);
                 }
             }
 
-            return l3;
+            return filtered;
         }
 
         public static string SearchTermsToString(Dictionary<string, List<string>> st)
