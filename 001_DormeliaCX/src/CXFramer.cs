@@ -79,7 +79,7 @@ namespace Dormelia.CX
 				PacketEncoder Enc = new PacketEncoder();
 
 				// Add type of frame..
-				Enc.Add((byte)0);
+				Enc.Add(BaseFrame.FrameType_Command);
 
 				// Add the command and length
 				Enc.Add((UInt16)InFrame.Command);
@@ -226,9 +226,6 @@ namespace Dormelia.CX
 								// Check for at least some bytes..
 								if (Frame.Count >= 3)
 								{
-									// Remember frame number
-									Byte Nr = Frame[0];
-
 									// Extract checksum from frame
 									CheckSum -= (UInt16)(Frame[Frame.Count - 1] + Frame[Frame.Count - 2]);
 
@@ -239,29 +236,29 @@ namespace Dormelia.CX
 										switch (Frame[0])
 										{
 											// Command frame
-											case 0:
+											case BaseFrame.FrameType_Command:
 												// Frame[0] is the type byte; unknown types leave Frm
 												// null and the frame is silently dropped.
 												Frm = new CommandFrame();
 												break;
 
 											// Response frame
-											case 1:
+											case BaseFrame.FrameType_Response:
 												Frm = new ResponseFrame();
 												break;
 
 											// Progress frame
-											case 2:
+											case BaseFrame.FrameType_Progress:
 												Frm = new ProgressFrame();
 												break;
 
 											// Error frame
-											case 3:
+											case BaseFrame.FrameType_Error:
 												Frm = new ErrorFrame();
 												break;
 
 											// Sample frame
-											case 4:
+											case BaseFrame.FrameType_Sample:
 												Frm = new SampleFrame();
 												break;
 										}
@@ -549,7 +546,7 @@ namespace Dormelia.CX
 				Checksum = Dec.Extract_U16();
 
 				// Now create the progress number
-				Progress = (double)Len / (double)Total;
+				Progress = (double)Len / Total;
 
 				// This command is okay
 				return true;
