@@ -494,7 +494,7 @@ namespace Dormelia.CX
                         SRDebug.DebugPrint(1, "SendKeepAlive:");
                         // The keep-alive is the single byte 0xF0, written raw without the framer.
                         // It runs on a timer thread, so it takes USBLock like every other write.
-                        cx.WritePipe(new byte[] { 0xF0 });
+                        cx.WritePipe(new byte[] { CXFrameEncoder.ALIVE_BYTE });
                         TXKeepAlive.Change(KeepAliveSendInterval, System.Threading.Timeout.Infinite);
                     }
                     catch (Exception ex)
@@ -1271,13 +1271,9 @@ namespace Dormelia.CX
         /// <returns>Decoded device identification</returns>
         public DeviceIdentify Identify()
         {
-            DeviceIdentify Response;
-            
             // With the cache enabled, the result is stored under this name, and later calls return
             // it without querying the device.
-            Response = SendCommand<DeviceIdentify>(CMD_IDENTIFY, "CXBaseCom.DeviceIdentify", true);
-
-            return (Response);
+            return (SendCommand<DeviceIdentify>(CMD_IDENTIFY, "CXBaseCom.DeviceIdentify", true));
         }
     }
 }
