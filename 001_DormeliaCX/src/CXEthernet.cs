@@ -134,10 +134,10 @@ namespace Dormelia.CX
             }
 
             // scan the address space specified, parse out the responses
-            List<CXDevice> d = ScanDevices(addrs);
+            List<CXDevice> Devices = ScanDevices(addrs);
 
             // process user search terms
-            return CXBaseInterface.ProcessSearch(st, d);
+            return CXBaseInterface.ProcessSearch(st, Devices);
         }
         #endregion
 
