@@ -36,8 +36,8 @@ namespace Dormelia.CX
 
     // =========================================================================
     /// <summary>
-    /// CXUSB
-    /// Utilizes WinUSBCX to provide an asynchronous class for communication to a 
+    /// CXUSBAsync
+    /// Utilizes CXWinUsb to provide an asynchronous class for communication to a 
     /// device.
     /// </summary>
     // =========================================================================
@@ -511,7 +511,7 @@ namespace Dormelia.CX
 
     // =========================================================================
     /// <summary>
-    /// CXCom
+    /// CXBaseCom
     /// Communications base class for communicating with a device.
     /// Communications are synchronous command response.
     /// </summary>
@@ -933,7 +933,7 @@ namespace Dormelia.CX
         }
 
         /// <summary>
-        /// FrameTransmitt
+        /// TransmittCommand
         /// Encodes a command frame and transmitts it to the connected device. This method
         /// returns immediately, and will not wait for a response.
         /// 
@@ -953,7 +953,7 @@ namespace Dormelia.CX
         }
 
         /// <summary>
-        /// Receive
+        /// ReceiveSampleQ
         /// Receives the next sample frame as a Queue of frames.
         /// </summary>
         /// <returns>Queue of received sample frames</returns>

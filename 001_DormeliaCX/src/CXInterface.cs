@@ -90,7 +90,7 @@ namespace Dormelia.CX
         }
         #endregion
 
-        #region public method Diconnect
+        #region public method Disconnect
         /// <summary>
         /// Disconnect from the current CX device.
         /// </summary>
