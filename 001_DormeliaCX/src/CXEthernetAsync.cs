@@ -1,8 +1,6 @@
 using Dormelia.Utils;
 using System;
-using System.IO;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;

@@ -2,8 +2,6 @@ using Dormelia.Utils;
 using System;
 using System.Collections.Generic;
 using System.Text;
-using System.Security.Cryptography.X509Certificates;
-using System.Timers;
 
 namespace Dormelia.CX
 {
