@@ -36,8 +36,8 @@ namespace Dormelia.CX
 
     // =========================================================================
     /// <summary>
-    /// CXUSB
-    /// Utilizes WinUSBCX to provide an asynchronous class for communication to a 
+    /// CXUSBAsync
+    /// Utilizes CXWinUsb to provide an asynchronous class for communication to a 
     /// device.
     /// </summary>
     // =========================================================================
@@ -494,7 +494,7 @@ namespace Dormelia.CX
                         SRDebug.DebugPrint(1, "SendKeepAlive:");
                         // The keep-alive is the single byte 0xF0, written raw without the framer.
                         // It runs on a timer thread, so it takes USBLock like every other write.
-                        cx.WritePipe(new byte[] { 0xF0 });
+                        cx.WritePipe(new byte[] { CXFrameEncoder.ALIVE_BYTE });
                         TXKeepAlive.Change(KeepAliveSendInterval, System.Threading.Timeout.Infinite);
                     }
                     catch (Exception ex)
@@ -511,7 +511,7 @@ namespace Dormelia.CX
 
     // =========================================================================
     /// <summary>
-    /// CXCom
+    /// CXBaseCom
     /// Communications base class for communicating with a device.
     /// Communications are synchronous command response.
     /// </summary>
@@ -933,7 +933,7 @@ namespace Dormelia.CX
         }
 
         /// <summary>
-        /// FrameTransmitt
+        /// TransmittCommand
         /// Encodes a command frame and transmitts it to the connected device. This method
         /// returns immediately, and will not wait for a response.
         /// 
@@ -953,7 +953,7 @@ namespace Dormelia.CX
         }
 
         /// <summary>
-        /// Receive
+        /// ReceiveSampleQ
         /// Receives the next sample frame as a Queue of frames.
         /// </summary>
         /// <returns>Queue of received sample frames</returns>
@@ -1271,13 +1271,9 @@ namespace Dormelia.CX
         /// <returns>Decoded device identification</returns>
         public DeviceIdentify Identify()
         {
-            DeviceIdentify Response;
-            
             // With the cache enabled, the result is stored under this name, and later calls return
             // it without querying the device.
-            Response = SendCommand<DeviceIdentify>(CMD_IDENTIFY, "CXBaseCom.DeviceIdentify", true);
-
-            return (Response);
+            return (SendCommand<DeviceIdentify>(CMD_IDENTIFY, "CXBaseCom.DeviceIdentify", true));
         }
     }
 }
