@@ -2261,23 +2261,21 @@ namespace Dormelia.CX
             /// </summary>
             private int TiltFixSign(uint Data)
             {
-                bool AccelSign = ((Data & 0x400000) != 0);
-                bool TiltSign = ((Data & 0x800000) != 0);
+                bool PositiveLimit = ((Data & 0x400000) != 0);
+                bool NegativeLimit = ((Data & 0x800000) != 0);
 
                 uint Data32 = 0;
 
-                if (AccelSign)
+                if (PositiveLimit)
                     Data32 = 0x3FFFFF;
-                else if (TiltSign)
+                else if (NegativeLimit)
                     Data32 = 0xFFC00000;
                 else if ((Data & 0x200000) == 0)
                     Data32 = (0x3FFFFF & Data);
                 else
                     Data32 = (0x3FFFFF & Data) | 0xFFC00000;
 
-                int rv = (Int32)Data32;
-
-                return rv;
+                return (Int32)Data32;
             }
 
             private RawSample ParsePacket(byte[] Data, int Count)
