@@ -2946,20 +2946,20 @@ namespace Dormelia.CX
         /// </summary>
         public List<RawSample> GetRawSamples()
         {
-            Queue<CXFramer.SampleFrame> Sf = ReceiveSampleQ();
+            Queue<CXFramer.SampleFrame> frames = ReceiveSampleQ();
 
-            List<RawSample> fixedSamples = new List<RawSample>();
+            List<RawSample> samples = new List<RawSample>();
 
-            if (Sf != null)
+            if (frames != null)
             {
-                while (Sf.Count > 0)
+                while (frames.Count > 0)
                 {
-                    CXFramer.SampleFrame fixedSample = Sf.Dequeue();
+                    CXFramer.SampleFrame frame = frames.Dequeue();
 
-                    if (fixedSample.Format != 0)
+                    if (frame.Format != 0)
                         throw new CXException("GetRawSamples: Unsupported packet format.");
 
-                    SampleParser.Add(fixedSample.Payload);
+                    SampleParser.Add(frame.Payload);
                 }
                 RawSample s;
                 while (true)
@@ -2967,10 +2967,10 @@ namespace Dormelia.CX
                     s = SampleParser.GetSample();
                     if (s == null) break;
 
-                    fixedSamples.Add(s);
+                    samples.Add(s);
                 }
             }
-            return fixedSamples;
+            return samples;
         }
 
         public ManufactureInfo GetManufactureInfo()
