@@ -2314,33 +2314,33 @@ namespace Dormelia.CX
                     // Now recover missing samples
                     for (int i = 0; i < Missed; i++)
                     {
-                        RawSample S2 = new RawSample();
+                        RawSample Recovered = new RawSample();
 
-                        S2._SampleNumber = SampleNumber++;
-                        S2._Missing = true;
-                        S2._TimeStamp = ComputeTimeStamp(S2._SampleNumber);
-                        S2._Acceleration_X = LastAccelX;
-                        S2._Acceleration_Y = LastAccelY;
-                        S2._Acceleration_Z = LastAccelZ;
-                        S2._AccelerationValid = true;
+                        Recovered._SampleNumber = SampleNumber++;
+                        Recovered._Missing = true;
+                        Recovered._TimeStamp = ComputeTimeStamp(Recovered._SampleNumber);
+                        Recovered._Acceleration_X = LastAccelX;
+                        Recovered._Acceleration_Y = LastAccelY;
+                        Recovered._Acceleration_Z = LastAccelZ;
+                        Recovered._AccelerationValid = true;
 
-                        if (TiltOk && (S2._SampleNumber - LastTiltSampleNumber) == 200)
+                        if (TiltOk && (Recovered._SampleNumber - LastTiltSampleNumber) == 200)
                         {
-                            LastTiltSampleNumber = S2._SampleNumber;
-                            S2._Tilt_X = LastTiltX;
-                            S2._Tilt_Y = LastTiltY;
-                            S2._TiltValid = true;
+                            LastTiltSampleNumber = Recovered._SampleNumber;
+                            Recovered._Tilt_X = LastTiltX;
+                            Recovered._Tilt_Y = LastTiltY;
+                            Recovered._TiltValid = true;
                         }
-                        if (TempOk && (S2._SampleNumber - LastTempSampleNumber) == 2000)
+                        if (TempOk && (Recovered._SampleNumber - LastTempSampleNumber) == 2000)
                         {
-                            LastTempSampleNumber = S2._SampleNumber;
-                            S2._Temperature = LastTemp;
-                            S2._TemperatureValid = true;
+                            LastTempSampleNumber = Recovered._SampleNumber;
+                            Recovered._Temperature = LastTemp;
+                            Recovered._TemperatureValid = true;
                         }
                         // Samples are held back until the first temperature arrives, so that every
                         // sample released before then can be given that temperature.
-                        if (TempOk) Done.Enqueue(S2);
-                        else WaitingForTemp.Enqueue(S2);
+                        if (TempOk) Done.Enqueue(Recovered);
+                        else WaitingForTemp.Enqueue(Recovered);
                     }
 
                     // Now process the new sample
