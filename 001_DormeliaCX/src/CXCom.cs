@@ -982,7 +982,7 @@ namespace Dormelia.CX
             /// </summary>
             public override bool Parse(Dictionary<string, string> keys, int index)
             {
-                List<caldata> List = new List<caldata>();
+                List<caldata> Points = new List<caldata>();
 
                 Segments.Clear();
                 int Count;
@@ -1008,36 +1008,36 @@ namespace Dormelia.CX
                     if (!GetXYZ(keys, index, i + 1, "Z-", 1, out cal.ZM1_X, out cal.ZM1_Y, out cal.ZM1_Z)) return false;
                     if (!GetXYZ(keys, index, i + 1, "Z-", 2, out cal.ZM2_X, out cal.ZM2_Y, out cal.ZM2_Z)) return false;
 
-                    List.Add(cal);
+                    Points.Add(cal);
                 }
 
-                // At least one point is required, because the segment setup below indexes List[0].
-                if (List.Count == 0) return false;
-                List.Sort(Compare_caldata_Temp);
+                // At least one point is required, because the segment setup below indexes Points[0].
+                if (Points.Count == 0) return false;
+                Points.Sort(Compare_caldata_Temp);
 
                 CalSegment s;
 
                 // Low temp segment
-                if (List[0].Temperature > -40.0)
+                if (Points[0].Temperature > -40.0)
                 {
                     s = new CalSegment();
-                    s.SetParameters(-40, List[0]);
+                    s.SetParameters(-40, Points[0]);
                     Segments.Add(s);
                 }
 
                 // Temp interleaved segments
-                for (int i = 0; i < List.Count - 1; i++)
+                for (int i = 0; i < Points.Count - 1; i++)
                 {
                     s = new CalSegment();
-                    s.SetParameters(List[i], List[i + 1]);
+                    s.SetParameters(Points[i], Points[i + 1]);
                     Segments.Add(s);
                 }
 
                 // High temp segment
-                if (List[List.Count - 1].Temperature < 85.0)
+                if (Points[Points.Count - 1].Temperature < 85.0)
                 {
                     s = new CalSegment();
-                    s.SetParameters(List[List.Count - 1].Temperature, List[List.Count - 1]);
+                    s.SetParameters(Points[Points.Count - 1].Temperature, Points[Points.Count - 1]);
                     Segments.Add(s);
                 }
                 return true;
