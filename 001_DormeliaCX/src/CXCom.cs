@@ -2387,9 +2387,7 @@ namespace Dormelia.CX
                 // T0 + 1 s.
                 TimeSpan ts = new TimeSpan(5000 * (long)SampleNumber);
 
-                DateTime Ts = T0.Add(ts);
-
-                return Ts;
+                return T0.Add(ts);
             }
 
             /// <summary>
@@ -2887,8 +2885,7 @@ namespace Dormelia.CX
 
             // Data is Valid
             p.SetData(CalData, 8, (int)Length);
-            string Cal = p.Extract_String((int)Length);
-            return Cal;
+            return p.Extract_String((int)Length);
         }
         internal byte[] CalibrationRead(UInt32 Address, UInt32 Count)
         {
