@@ -1793,13 +1793,13 @@ namespace Dormelia.CX
                     AlignData(X, Y, out Xc, out Yc);
 
                     // Compensate gain for temperature
-                    double Offset = -.0000005 * Math.Pow(Temp, 3) - .00005 * Math.Pow(Temp, 2) + .0032 * Temp - .031;
+                    double Gain = -.0000005 * Math.Pow(Temp, 3) - .00005 * Math.Pow(Temp, 2) + .0032 * Temp - .031;
                     // The cubic gives a percentage, which is turned here into a multiplier around
                     // 1.
-                    Offset = 1 + Offset / 100;
+                    Gain = 1 + Gain / 100;
 
-                    double XSlopeT = XSlope * Offset;
-                    double YSlopeT = YSlope * Offset;
+                    double XSlopeT = XSlope * Gain;
+                    double YSlopeT = YSlope * Gain;
 
                     Xc = (Xc - XOffset) / XSlopeT;
                     Yc = (Yc - YOffset) / YSlopeT;
