@@ -982,7 +982,7 @@ namespace Dormelia.CX
             /// </summary>
             public override bool Parse(Dictionary<string, string> keys, int index)
             {
-                List<caldata> List = new List<caldata>();
+                List<caldata> Points = new List<caldata>();
 
                 Segments.Clear();
                 int Count;
@@ -1008,36 +1008,36 @@ namespace Dormelia.CX
                     if (!GetXYZ(keys, index, i + 1, "Z-", 1, out cal.ZM1_X, out cal.ZM1_Y, out cal.ZM1_Z)) return false;
                     if (!GetXYZ(keys, index, i + 1, "Z-", 2, out cal.ZM2_X, out cal.ZM2_Y, out cal.ZM2_Z)) return false;
 
-                    List.Add(cal);
+                    Points.Add(cal);
                 }
 
-                // At least one point is required, because the segment setup below indexes List[0].
-                if (List.Count == 0) return false;
-                List.Sort(Compare_caldata_Temp);
+                // At least one point is required, because the segment setup below indexes Points[0].
+                if (Points.Count == 0) return false;
+                Points.Sort(Compare_caldata_Temp);
 
                 CalSegment s;
 
                 // Low temp segment
-                if (List[0].Temperature > -40.0)
+                if (Points[0].Temperature > -40.0)
                 {
                     s = new CalSegment();
-                    s.SetParameters(-40, List[0]);
+                    s.SetParameters(-40, Points[0]);
                     Segments.Add(s);
                 }
 
                 // Temp interleaved segments
-                for (int i = 0; i < List.Count - 1; i++)
+                for (int i = 0; i < Points.Count - 1; i++)
                 {
                     s = new CalSegment();
-                    s.SetParameters(List[i], List[i + 1]);
+                    s.SetParameters(Points[i], Points[i + 1]);
                     Segments.Add(s);
                 }
 
                 // High temp segment
-                if (List[List.Count - 1].Temperature < 85.0)
+                if (Points[Points.Count - 1].Temperature < 85.0)
                 {
                     s = new CalSegment();
-                    s.SetParameters(List[List.Count - 1].Temperature, List[List.Count - 1]);
+                    s.SetParameters(Points[Points.Count - 1].Temperature, Points[Points.Count - 1]);
                     Segments.Add(s);
                 }
                 return true;
@@ -1793,13 +1793,13 @@ namespace Dormelia.CX
                     AlignData(X, Y, out Xc, out Yc);
 
                     // Compensate gain for temperature
-                    double Offset = -.0000005 * Math.Pow(Temp, 3) - .00005 * Math.Pow(Temp, 2) + .0032 * Temp - .031;
+                    double Gain = -.0000005 * Math.Pow(Temp, 3) - .00005 * Math.Pow(Temp, 2) + .0032 * Temp - .031;
                     // The cubic gives a percentage, which is turned here into a multiplier around
                     // 1.
-                    Offset = 1 + Offset / 100;
+                    Gain = 1 + Gain / 100;
 
-                    double XSlopeT = XSlope * Offset;
-                    double YSlopeT = YSlope * Offset;
+                    double XSlopeT = XSlope * Gain;
+                    double YSlopeT = YSlope * Gain;
 
                     Xc = (Xc - XOffset) / XSlopeT;
                     Yc = (Yc - YOffset) / YSlopeT;
@@ -2261,23 +2261,21 @@ namespace Dormelia.CX
             /// </summary>
             private int TiltFixSign(uint Data)
             {
-                bool AccelSign = ((Data & 0x400000) != 0);
-                bool TiltSign = ((Data & 0x800000) != 0);
+                bool PositiveLimit = ((Data & 0x400000) != 0);
+                bool NegativeLimit = ((Data & 0x800000) != 0);
 
                 uint Data32 = 0;
 
-                if (AccelSign)
+                if (PositiveLimit)
                     Data32 = 0x3FFFFF;
-                else if (TiltSign)
+                else if (NegativeLimit)
                     Data32 = 0xFFC00000;
                 else if ((Data & 0x200000) == 0)
                     Data32 = (0x3FFFFF & Data);
                 else
                     Data32 = (0x3FFFFF & Data) | 0xFFC00000;
 
-                int rv = (Int32)Data32;
-
-                return rv;
+                return (Int32)Data32;
             }
 
             private RawSample ParsePacket(byte[] Data, int Count)
@@ -2316,33 +2314,33 @@ namespace Dormelia.CX
                     // Now recover missing samples
                     for (int i = 0; i < Missed; i++)
                     {
-                        RawSample S2 = new RawSample();
+                        RawSample Recovered = new RawSample();
 
-                        S2._SampleNumber = SampleNumber++;
-                        S2._Missing = true;
-                        S2._TimeStamp = ComputeTimeStamp(S2._SampleNumber);
-                        S2._Acceleration_X = LastAccelX;
-                        S2._Acceleration_Y = LastAccelY;
-                        S2._Acceleration_Z = LastAccelZ;
-                        S2._AccelerationValid = true;
+                        Recovered._SampleNumber = SampleNumber++;
+                        Recovered._Missing = true;
+                        Recovered._TimeStamp = ComputeTimeStamp(Recovered._SampleNumber);
+                        Recovered._Acceleration_X = LastAccelX;
+                        Recovered._Acceleration_Y = LastAccelY;
+                        Recovered._Acceleration_Z = LastAccelZ;
+                        Recovered._AccelerationValid = true;
 
-                        if (TiltOk && (S2._SampleNumber - LastTiltSampleNumber) == 200)
+                        if (TiltOk && (Recovered._SampleNumber - LastTiltSampleNumber) == 200)
                         {
-                            LastTiltSampleNumber = S2._SampleNumber;
-                            S2._Tilt_X = LastTiltX;
-                            S2._Tilt_Y = LastTiltY;
-                            S2._TiltValid = true;
+                            LastTiltSampleNumber = Recovered._SampleNumber;
+                            Recovered._Tilt_X = LastTiltX;
+                            Recovered._Tilt_Y = LastTiltY;
+                            Recovered._TiltValid = true;
                         }
-                        if (TempOk && (S2._SampleNumber - LastTempSampleNumber) == 2000)
+                        if (TempOk && (Recovered._SampleNumber - LastTempSampleNumber) == 2000)
                         {
-                            LastTempSampleNumber = S2._SampleNumber;
-                            S2._Temperature = LastTemp;
-                            S2._TemperatureValid = true;
+                            LastTempSampleNumber = Recovered._SampleNumber;
+                            Recovered._Temperature = LastTemp;
+                            Recovered._TemperatureValid = true;
                         }
                         // Samples are held back until the first temperature arrives, so that every
                         // sample released before then can be given that temperature.
-                        if (TempOk) Done.Enqueue(S2);
-                        else WaitingForTemp.Enqueue(S2);
+                        if (TempOk) Done.Enqueue(Recovered);
+                        else WaitingForTemp.Enqueue(Recovered);
                     }
 
                     // Now process the new sample
@@ -2389,9 +2387,7 @@ namespace Dormelia.CX
                 // T0 + 1 s.
                 TimeSpan ts = new TimeSpan(5000 * (long)SampleNumber);
 
-                DateTime Ts = T0.Add(ts);
-
-                return Ts;
+                return T0.Add(ts);
             }
 
             /// <summary>
@@ -2889,8 +2885,7 @@ namespace Dormelia.CX
 
             // Data is Valid
             p.SetData(CalData, 8, (int)Length);
-            string Cal = p.Extract_String((int)Length);
-            return Cal;
+            return p.Extract_String((int)Length);
         }
         internal byte[] CalibrationRead(UInt32 Address, UInt32 Count)
         {
@@ -2948,20 +2943,20 @@ namespace Dormelia.CX
         /// </summary>
         public List<RawSample> GetRawSamples()
         {
-            Queue<CXFramer.SampleFrame> Sf = ReceiveSampleQ();
+            Queue<CXFramer.SampleFrame> frames = ReceiveSampleQ();
 
-            List<RawSample> fixedSamples = new List<RawSample>();
+            List<RawSample> samples = new List<RawSample>();
 
-            if (Sf != null)
+            if (frames != null)
             {
-                while (Sf.Count > 0)
+                while (frames.Count > 0)
                 {
-                    CXFramer.SampleFrame fixedSample = Sf.Dequeue();
+                    CXFramer.SampleFrame frame = frames.Dequeue();
 
-                    if (fixedSample.Format != 0)
+                    if (frame.Format != 0)
                         throw new CXException("GetRawSamples: Unsupported packet format.");
 
-                    SampleParser.Add(fixedSample.Payload);
+                    SampleParser.Add(frame.Payload);
                 }
                 RawSample s;
                 while (true)
@@ -2969,10 +2964,10 @@ namespace Dormelia.CX
                     s = SampleParser.GetSample();
                     if (s == null) break;
 
-                    fixedSamples.Add(s);
+                    samples.Add(s);
                 }
             }
-            return fixedSamples;
+            return samples;
         }
 
         public ManufactureInfo GetManufactureInfo()
