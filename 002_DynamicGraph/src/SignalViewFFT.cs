@@ -105,10 +105,10 @@ namespace DynamicGraph
                 // j is the signal's index within the set and must match the index of its FFT
                 // queue.
                 int j = -1;
-                foreach (Signal chart in set.Signals)
+                foreach (Signal signal in set.Signals)
                 {
                     j++;
-                    if (chart.Enabled)
+                    if (signal.Enabled)
                     {
                         // Perform FFT
                         timestampedDouble[] returnVal = null;
@@ -156,15 +156,15 @@ namespace DynamicGraph
                         {
                             try
                             {
-                                lock (chart)
+                                lock (signal)
                                 {
                                     // A selection too small to transform also skips the remaining
                                     // signals in that set.
-                                    if ((set.Summary.End - set.Summary.Start) * chart.DataLength < TOO_SMALL_TO_FFT)
+                                    if ((set.Summary.End - set.Summary.Start) * signal.DataLength < TOO_SMALL_TO_FFT)
                                     {
                                         break;
                                     }
-                                    returnVal = chart.FFT(set.Summary.Start, set.Summary.End);
+                                    returnVal = signal.FFT(set.Summary.Start, set.Summary.End);
                                 }
                             }
                             catch (Exception e)
@@ -181,8 +181,8 @@ namespace DynamicGraph
                         {
                             // Converts frequency limits to bin indices, e.g. 100 Hz at a 1000 Hz
                             // sample rate with 512 bins gives bin 102.
-                            low = (int)(cutoff_min / (chart.Hertz / 2) * returnVal.Length);
-                            high = (int)(cutoff_max / (chart.Hertz / 2) * returnVal.Length);
+                            low = (int)(cutoff_min / (signal.Hertz / 2) * returnVal.Length);
+                            high = (int)(cutoff_max / (signal.Hertz / 2) * returnVal.Length);
                             if (high < low)
                             {
                                 int temp = high;
@@ -207,7 +207,7 @@ namespace DynamicGraph
                         // (ranges of the original y-range are scaled down to to fit in our x-axis
                         // like 0:300, 0:100, 0:50 mapped into some x = 0:100 to make graphing easier)
 
-                        float frequency_stride = (float)(chart.Hertz / 2 / returnVal.Length) * INVERSEWIDTH;
+                        float frequency_stride = (float)(signal.Hertz / 2 / returnVal.Length) * INVERSEWIDTH;
 
                         float x_pos = inset_left;
                         int k = 0;
@@ -221,7 +221,7 @@ namespace DynamicGraph
                                 maximum_pulse = scribbles[scribbles.Count - 1][k].Y;
                             k++;
                         }
-                        pens.Add(chart.GraphPen);
+                        pens.Add(signal.GraphPen);
                     }
                 }
             }

@@ -97,9 +97,8 @@ namespace DynamicGraph
             double Ymin = double.MaxValue;
             // Ymax and Ymin come from every set's MinMax, even for signals that are disabled and
             // never counted.
-            foreach (SignalSet ss in sets)
+            foreach (SignalSet set in sets)
             {
-                SignalSet set = ss;
                 if (set.MinMax.max > Ymax) Ymax = set.MinMax.max;
                 if (set.MinMax.min < Ymin) Ymin = set.MinMax.min;
             }
@@ -136,9 +135,8 @@ namespace DynamicGraph
                 // A List of values -- one for each signal in this bin
                 List<ColumnData> signalData = new List<ColumnData>();
 
-                foreach(SignalSet ss in sets)
+                foreach(SignalSet set in sets)
                 {
-                    SignalSet set = ss;
                     foreach (Signal signal in set.Signals)
                     {
                         if (signal.Enabled)

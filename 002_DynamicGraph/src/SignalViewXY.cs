@@ -115,16 +115,14 @@ namespace DynamicGraph
             // set's stored range (or its cap), enabled or not.
             if (useDynamicScaling)
             {
-                foreach (SignalSet signalset in sets)
+                foreach (SignalSet set in sets)
                 {
-                    SignalSet set = signalset;
-                    foreach (Signal Signal in set.Signals)
+                    foreach (Signal signal in set.Signals)
                     {
-                        Signal chart = Signal;
-                        if (chart.Enabled)
+                        if (signal.Enabled)
                         {
-                            if (chart.MinMax.max > maximum_acceleration) maximum_acceleration = chart.MinMax.max;
-                            if (chart.MinMax.min < minimum_acceleration) minimum_acceleration = chart.MinMax.min;
+                            if (signal.MinMax.max > maximum_acceleration) maximum_acceleration = signal.MinMax.max;
+                            if (signal.MinMax.min < minimum_acceleration) minimum_acceleration = signal.MinMax.min;
                         }
                     }
                 }
@@ -244,25 +242,23 @@ namespace DynamicGraph
             // check to see that we had valid signals to plot
             bool haveTheDataToPlotIt = false;
             List<Point> Scribble = new List<Point>(16384);
-            foreach (SignalSet signalset in sets)
+            foreach (SignalSet set in sets)
             {
-                SignalSet set = signalset;
-                foreach (Signal Signal in set.Signals)
+                foreach (Signal signal in set.Signals)
                 {
-                    Signal chart = Signal;
-                    if (chart.Enabled)
+                    if (signal.Enabled)
                     {
-                        long lstart = (long)(set.Summary.Start * chart.Duration);
-                        long lend = (long)(set.Summary.End * chart.Duration);
+                        long lstart = (long)(set.Summary.Start * signal.Duration);
+                        long lend = (long)(set.Summary.End * signal.Duration);
                         haveTheDataToPlotIt = true;
 
-                        long sample_length2 = (long)(set.Summary.Length * chart.Duration);
+                        long sample_length2 = (long)(set.Summary.Length * signal.Duration);
                         if ((!sets[0].Summary.Enabled && sample_length2 < 5000 * 10000))
                             sample_length2 = 5000 * 10000;
 
                         // Stride is the sample spacing in 100 ns ticks, e.g. 1000 Hz gives 10000.
-                        float stride = (float)(10000000.0 / chart.Hertz);
-                        float inverse_stride = (float)(chart.Hertz / 10000000.0);// the scaling factor by which the x-axis works
+                        float stride = (float)(10000000.0 / signal.Hertz);
+                        float inverse_stride = (float)(signal.Hertz / 10000000.0);// the scaling factor by which the x-axis works
                         // Pixels per sample: the plot width divided by the number of samples in
                         // the shown span.
                         float width_factor = view_width / (sample_length2 * inverse_stride);
@@ -275,9 +271,9 @@ namespace DynamicGraph
 
                         // The signal is locked while its selected data is copied and turned into
                         // points.
-                        lock (chart)
+                        lock (signal)
                         {
-                            timestampedDouble[] tempData = chart.SelectedData(set.Summary.Start, set.Summary.End);
+                            timestampedDouble[] tempData = signal.SelectedData(set.Summary.Start, set.Summary.End);
                             for (int i = 0; i < tempData.Length; i++)
                             {
                                 double y_value = tempData[i].data;
@@ -325,7 +321,7 @@ namespace DynamicGraph
                             // DrawLines throws when given fewer than two points, e.g. for a
                             // constant single-pixel trace. The message is written to the console,
                             // and that signal is left undrawn.
-                            graphics.DrawLines(chart.GraphPen, Scribble.ToArray());
+                            graphics.DrawLines(signal.GraphPen, Scribble.ToArray());
                         }
                         catch (Exception e)
                         {
@@ -380,10 +376,9 @@ namespace DynamicGraph
             if (mouse_x >= inset_left && mouse_x <= inset_left + view_width)
             {
                 text = "Starting at " + time.ToString("0.000") + "s:";
-                foreach (SignalSet signalset in sets)
+                foreach (SignalSet set in sets)
                 {
                     bool commaflag = true;
-                    SignalSet set = signalset;
                     text += "\r\n" + set.Name + ": ";
                     foreach (Signal signal in set.Signals)
                     {
