@@ -182,9 +182,9 @@ namespace DynamicGraph
             {
                 while (min_yy < max_yy)
                 {
-                    s = ((float)min_yy).ToString(yTickFactors.form);
+                    s = min_yy.ToString(yTickFactors.form);
                     size = graphics.MeasureString(s, Fonts.Small);
-                    float yy = (float)(inset_bottom - ((float)min_yy - minimum_acceleration) / y_range * view_height);
+                    float yy = (float)(inset_bottom - (min_yy - minimum_acceleration) / y_range * view_height);
                     if (yy < inset_bottom) {
                         graphics.DrawLine(TickLinePen, inset_left, yy, inset_left + view_width, yy);
                         graphics.DrawString(s, Fonts.Small, TickTextBrush, inset_left - size.Width - 5, yy - size.Height / 2);
@@ -194,14 +194,14 @@ namespace DynamicGraph
             }
 
             // X-Axis tick factors
-            float remainder = (float)sample_length / TimeSpan.TicksPerSecond;
-            yTickFactors = GetTickFactors(view_width, remainder);
+            float span = (float)sample_length / TimeSpan.TicksPerSecond;
+            SignalView.TickFactors xTickFactors = GetTickFactors(view_width, span);
 
             // Seconds cut off before the selection start. Ticks start at the next multiple of
             // incr, e.g. cutoff 2.3 and incr 1 gives a first label of 3s at x 0.7.
             float cutoff = (float)(sets[0].DurationInSeconds * sets[0].Summary.selection.Start);
             // 1-based tick marks
-            float ticks = ((int)(cutoff / yTickFactors.incr) + 1) * yTickFactors.incr;
+            float ticks = ((int)(cutoff / xTickFactors.incr) + 1) * xTickFactors.incr;
 
             // 0-based tick marks
             float x = ticks - cutoff;
@@ -213,25 +213,25 @@ namespace DynamicGraph
                 x = 0;
             }
 
-            while (x <= remainder)
+            while (x <= span)
             {
-                s = ticks.ToString(yTickFactors.form) + "s";
+                s = ticks.ToString(xTickFactors.form) + "s";
                 size = graphics.MeasureString(s, Fonts.Small);
-                float x_pos = (float)(inset_left + x / remainder * view_width);
-                // An empty selection gives a zero remainder; x / remainder is then not finite, so
+                float x_pos = (float)(inset_left + x / span * view_width);
+                // An empty selection gives a zero span; x / span is then not finite, so
                 // the grid line is skipped.
-                if (remainder != 0)
+                if (span != 0)
                     graphics.DrawLine(TickLinePen, x_pos, inset_bottom, x_pos, inset_bottom - view_height);
                 graphics.DrawString(s, Fonts.Small, TickTextBrush, x_pos - size.Width / 2, inset_bottom + size.Height);
 
-                x += yTickFactors.incr;
-                ticks += (float)yTickFactors.incr;
+                x += xTickFactors.incr;
+                ticks += xTickFactors.incr;
             }
 
             // The zero line is drawn only when zero lies above the bottom edge of the plot.
-            float ZERO = (float)(inset_bottom - (0.0 - minimum_acceleration) / y_range * view_height);
-            if (ZERO < inset_bottom)
-                graphics.DrawLine(ZeroLinePen, inset_left, ZERO, inset_left + view_width, ZERO);
+            float zero_y = (float)(inset_bottom - (0.0 - minimum_acceleration) / y_range * view_height);
+            if (zero_y < inset_bottom)
+                graphics.DrawLine(ZeroLinePen, inset_left, zero_y, inset_left + view_width, zero_y);
 
             // set a clipping region so the lines don't spill out of the graph area
             Region previous_clip = graphics.Clip;
@@ -252,16 +252,16 @@ namespace DynamicGraph
                         long lend = (long)(set.Summary.End * signal.Duration);
                         haveTheDataToPlotIt = true;
 
-                        long sample_length2 = (long)(set.Summary.Length * signal.Duration);
-                        if ((!sets[0].Summary.Enabled && sample_length2 < 5000 * 10000))
-                            sample_length2 = 5000 * 10000;
+                        long signal_sample_length = (long)(set.Summary.Length * signal.Duration);
+                        if ((!sets[0].Summary.Enabled && signal_sample_length < 5000 * 10000))
+                            signal_sample_length = 5000 * 10000;
 
                         // Stride is the sample spacing in 100 ns ticks, e.g. 1000 Hz gives 10000.
-                        float stride = (float)(10000000.0 / signal.Hertz);
-                        float inverse_stride = (float)(signal.Hertz / 10000000.0);// the scaling factor by which the x-axis works
+                        float stride = (float)(TimeSpan.TicksPerSecond / signal.Hertz);
+                        float inverse_stride = (float)(signal.Hertz / TimeSpan.TicksPerSecond);// the scaling factor by which the x-axis works
                         // Pixels per sample: the plot width divided by the number of samples in
                         // the shown span.
-                        float width_factor = view_width / (sample_length2 * inverse_stride);
+                        float width_factor = view_width / (signal_sample_length * inverse_stride);
                         
                         float x_pos = inset_left;
                         bool first = true;
@@ -273,10 +273,10 @@ namespace DynamicGraph
                         // points.
                         lock (signal)
                         {
-                            timestampedDouble[] tempData = signal.SelectedData(set.Summary.Start, set.Summary.End);
-                            for (int i = 0; i < tempData.Length; i++)
+                            timestampedDouble[] data = signal.SelectedData(set.Summary.Start, set.Summary.End);
+                            for (int i = 0; i < data.Length; i++)
                             {
-                                double y_value = tempData[i].data;
+                                double y_value = data[i].data;
 
                                 // NaN repeats the last point. Negative infinity is pinned to the
                                 // top edge and positive infinity to the bottom edge.
@@ -313,7 +313,7 @@ namespace DynamicGraph
                                     break;
                                 x_pos += width_factor;
                             }
-                            tempData = null;    // to minimize memory usage
+                            data = null;    // to minimize memory usage
                             GC.Collect();       // to minimize memory usage
                         }
                         try
@@ -370,7 +370,7 @@ namespace DynamicGraph
             float visible = (float)(sets[0].DurationInSeconds * sets[0].Summary.selection.Length);
             // Maps the pixel to a time within the visible selection, e.g. the middle pixel of a 10
             // s view starting at 2 s gives 7 s.
-            float percentage = ((float)mouse_x - INSET_LEFT) / view_width;
+            float percentage = (mouse_x - INSET_LEFT) / view_width;
             float time = percentage * visible + cutoff;
 
             if (mouse_x >= inset_left && mouse_x <= inset_left + view_width)
@@ -386,7 +386,7 @@ namespace DynamicGraph
                         {
                             // Sample index in proportion to time over the whole set's duration;
                             // the index is checked against RawData before use.
-                            long located = (long)((double)time / set.DurationInSeconds * (double)signal.DataLength);
+                            long located = (long)(time / set.DurationInSeconds * signal.DataLength);
                             if (located >= 0 && located < signal.RawData.Count && signal.Enabled)
                             {
                                 if (commaflag) commaflag = false;
