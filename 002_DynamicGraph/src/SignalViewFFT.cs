@@ -111,7 +111,7 @@ namespace DynamicGraph
                     if (signal.Enabled)
                     {
                         // Perform FFT
-                        timestampedDouble[] returnVal = null;
+                        timestampedDouble[] spectrum = null;
 
                         // While a set is collecting, the spectrum comes from the live FFT queue
                         // and only once that queue is full. A queue that is not full yet ends the
@@ -135,10 +135,9 @@ namespace DynamicGraph
                                         List<timestampedDouble> FFTTimestampedData = new List<timestampedDouble>();
                                         foreach (double d in FFTData)
                                         {
-                                            double temp = (double)d;
-                                            FFTTimestampedData.Add(new timestampedDouble(0, temp));
+                                            FFTTimestampedData.Add(new timestampedDouble(0, d));
                                         }
-                                        returnVal = FFTTimestampedData.ToArray();
+                                        spectrum = FFTTimestampedData.ToArray();
                                     }
                                 }
                                 catch (Exception e)
@@ -164,7 +163,7 @@ namespace DynamicGraph
                                     {
                                         break;
                                     }
-                                    returnVal = signal.FFT(set.Summary.Start, set.Summary.End);
+                                    spectrum = signal.FFT(set.Summary.Start, set.Summary.End);
                                 }
                             }
                             catch (Exception e)
@@ -181,40 +180,40 @@ namespace DynamicGraph
                         {
                             // Converts frequency limits to bin indices, e.g. 100 Hz at a 1000 Hz
                             // sample rate with 512 bins gives bin 102.
-                            low = (int)(cutoff_min / (signal.Hertz / 2) * returnVal.Length);
-                            high = (int)(cutoff_max / (signal.Hertz / 2) * returnVal.Length);
+                            low = (int)(cutoff_min / (signal.Hertz / 2) * spectrum.Length);
+                            high = (int)(cutoff_max / (signal.Hertz / 2) * spectrum.Length);
                             if (high < low)
                             {
                                 int temp = high;
                                 high = low;
                                 low = temp;
                             }
-                            if (high >= returnVal.Length) high = returnVal.Length - 1;
-                            if (low > returnVal.Length) low = returnVal.Length;     // above Nyquist: no points
+                            if (high >= spectrum.Length) high = spectrum.Length - 1;
+                            if (low > spectrum.Length) low = spectrum.Length;     // above Nyquist: no points
                             scribbles.Add(new PointF[high - low + 1]);
                         }
                         else
                         {
                             low = 0;
-                            high = returnVal.Length - 1;
-                            scribbles.Add(new PointF[returnVal.Length]);
+                            high = spectrum.Length - 1;
+                            scribbles.Add(new PointF[spectrum.Length]);
                         }
 
                         // Calculate 1:1 Ratio
-                        float WIDTH = (float)(cutoff_max - cutoff_min) / view_width;
-                        float INVERSEWIDTH = (float)1 / WIDTH;
+                        float hertz_per_pixel = (float)(cutoff_max - cutoff_min) / view_width;
+                        float pixels_per_hertz = 1 / hertz_per_pixel;
                         // The 1:1 Ratio is the scaling factor by which the x-axis WORKS
                         // (ranges of the original y-range are scaled down to to fit in our x-axis
                         // like 0:300, 0:100, 0:50 mapped into some x = 0:100 to make graphing easier)
 
-                        float frequency_stride = (float)(signal.Hertz / 2 / returnVal.Length) * INVERSEWIDTH;
+                        float frequency_stride = (float)(signal.Hertz / 2 / spectrum.Length) * pixels_per_hertz;
 
                         float x_pos = inset_left;
                         int k = 0;
                         for (int i = low; i <= high; i++)
                         {
                             scribbles[scribbles.Count - 1][k].X = x_pos;
-                            scribbles[scribbles.Count - 1][k].Y = (float)(returnVal[i].data);
+                            scribbles[scribbles.Count - 1][k].Y = (float)(spectrum[i].data);
                             x_pos += frequency_stride;
 
                             if (scribbles[scribbles.Count - 1][k].Y > maximum_pulse)
@@ -256,18 +255,18 @@ namespace DynamicGraph
             }
 
             // Display the X-axis tics
-            float xFrequencies_per_tick = 10;
+            float xTick_count = 10;
             if (thumbnail)
             {
-                xFrequencies_per_tick = 2;
+                xTick_count = 2;
             }
 
             // The frequency axis is split into a fixed number of equal ticks: 10, or 2 in a
             // thumbnail. The first label is one step above the lower cutoff.
-            float displayedX_per_tick = (float)(cutoff_max - cutoff_min) / xFrequencies_per_tick;
+            float displayedX_per_tick = (float)(cutoff_max - cutoff_min) / xTick_count;
             float xDisplayedValue = (float)cutoff_min + displayedX_per_tick;
-            float xPosition = (int)Math.Floor(view_width / xFrequencies_per_tick);
-            float xPositionAmount = xPosition;
+            float xPosition_per_tick = (int)Math.Floor(view_width / xTick_count);
+            float xPositionAmount = xPosition_per_tick;
 
             string specialFormat;
             // More decimals are shown as the step between labels shrinks.
@@ -278,26 +277,26 @@ namespace DynamicGraph
             else
                 specialFormat = "0Hz";
 
-            for (int i3 = 0; i3 < xFrequencies_per_tick; i3++)
+            for (int i3 = 0; i3 < xTick_count; i3++)
             {
-                graphics.DrawLine(TickLinePen, xPositionAmount + inset_left, 40, xPositionAmount + inset_left, inset_bottom + 5);
+                graphics.DrawLine(TickLinePen, xPositionAmount + inset_left, INSET_TOP, xPositionAmount + inset_left, inset_bottom + 5);
 
                 s = xDisplayedValue.ToString(specialFormat);
                 size = graphics.MeasureString(s, Fonts.Small);
                 graphics.DrawString(s, Fonts.Small, TextBrush, xPositionAmount + inset_left - size.Width / 2, inset_bottom + 5 + 6);
 
-                xDisplayedValue += (float)displayedX_per_tick;
-                xPositionAmount += xPosition;
+                xDisplayedValue += displayedX_per_tick;
+                xPositionAmount += xPosition_per_tick;
             }
 
             // If nothing is there don't continue on..
             if (scribbles.Count == 0)
             {
-                string secondTempString = "Waiting on sufficient data for FFT";
-                SizeF secondTempSize = graphics.MeasureString(secondTempString, Fonts.Small);
-                graphics.DrawString(secondTempString, Fonts.Small, Brushes.Blue, 
-                    (this.size.Width - secondTempSize.Width) / 2,
-                    (this.size.Height - secondTempSize.Height) / 2);
+                string waitingText = "Waiting on sufficient data for FFT";
+                SizeF waitingSize = graphics.MeasureString(waitingText, Fonts.Small);
+                graphics.DrawString(waitingText, Fonts.Small, Brushes.Blue, 
+                    (this.size.Width - waitingSize.Width) / 2,
+                    (this.size.Height - waitingSize.Height) / 2);
             }
             else
             {
