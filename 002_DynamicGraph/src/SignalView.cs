@@ -290,7 +290,7 @@ namespace DynamicGraph
 			float numberOfTicks = (float) Math.Ceiling( extent / 100.0F );
 			float incr;
 
-			bool useDefault = false;
+			bool found = false;
 
 			// Small ranges take the largest step in incrs that still gives enough ticks. Range 2
 			// with 5 ticks skips 1 (2 ticks) and 0.5 (4 ticks) and takes 0.25 (8 ticks), with
@@ -303,13 +303,13 @@ namespace DynamicGraph
 					{
 						tickFactors.incr = incrs[ i ];
 						tickFactors.form = iforms[ i ];
-						useDefault = true; 
+						found = true; 
 						break;
 					}
 				}
 
 				// A range too small even for 0.0001 steps falls back to 0.00005.
-				if ( !useDefault )
+				if ( !found )
 				{
 					tickFactors.incr = 0.00005F;
 					tickFactors.form = "0.00000";
@@ -338,12 +338,12 @@ namespace DynamicGraph
 					if ( range / dividers[ i ] >= numberOfTicks )
 					{
 						tickFactors.incr = dividers[ i ];
-						useDefault = true;
+						found = true;
 						break;
 					}
 				}
 				// Falls back to a step of 1 when even that gives too few ticks.
-				if ( !useDefault ) tickFactors.incr = 1.0F;
+				if ( !found ) tickFactors.incr = 1.0F;
 				tickFactors.form = "0";			
 			}
 			return tickFactors;
