@@ -125,10 +125,10 @@ namespace DynamicGraph
             // One entry per bin
             List<List<ColumnData>> values = new List<List<ColumnData>>();
             // max_count is the tallest single column across all bins and scales every bar height.
-            // max_bins is the most enabled signals counted in one bin and sets how many columns
+            // max_columns is the most enabled signals counted in one bin and sets how many columns
             // share a bar's width.
             long max_count = 0;
-            long max_bins = 0;
+            long max_columns = 0;
 
             for (int binNo = 0; binNo < histogramBars; binNo++)
             {
@@ -170,7 +170,7 @@ namespace DynamicGraph
 
                         // This runs for disabled signals too, but the list only grows for enabled
                         // ones.
-                        if (signalData.Count > max_bins) max_bins = signalData.Count;
+                        if (signalData.Count > max_columns) max_columns = signalData.Count;
 
                     }
 
@@ -182,9 +182,9 @@ namespace DynamicGraph
             //
             float GAP = 0.01f*width;
             float barWidth = (width / (histogramBars)) - GAP;
-            // If no signal is enabled, max_bins is 0 and this division gives infinity. Nothing is
+            // If no signal is enabled, max_columns is 0 and this division gives infinity. Nothing is
             // drawn in that case, because every bin list is empty.
-            float signalWidth = barWidth / (max_bins);
+            float signalWidth = barWidth / (max_columns);
             float pos = offsetX+GAP;
             foreach (List<ColumnData> signalData in values)
             {
@@ -194,11 +194,9 @@ namespace DynamicGraph
                     // the per-bin gap moves the position.
                     if (max_count != 0)
                     {
-                        float x1 = pos;
-                        float wid = signalWidth;
-                        float h = ((float)cd.count) / ((float)max_count) * height;
+                        float h = ((float)cd.count) / max_count * height;
                         float y1 = offsetY - h;
-                        canvas.FillRectangle(cd.brush, x1, y1, wid, h);
+                        canvas.FillRectangle(cd.brush, pos, y1, signalWidth, h);
                         pos += signalWidth;
                     }
                 }
