@@ -11,8 +11,8 @@ namespace DynamicGraph
     class SignalViewInclination : SignalView
     {
         // some fonts that are too low resolution for overall use
-        private static Font fontIncl1 = new Font(Fonts.fontFamily, 24, FontStyle.Regular, GraphicsUnit.Pixel);
-        private static Font fontIncl2 = new Font(Fonts.fontFamily, 18, FontStyle.Bold, GraphicsUnit.Pixel);
+        private static Font fontInclLarge = new Font(Fonts.fontFamily, 24, FontStyle.Regular, GraphicsUnit.Pixel);
+        private static Font fontInclBold = new Font(Fonts.fontFamily, 18, FontStyle.Bold, GraphicsUnit.Pixel);
         private static SolidBrush guageEdgeBrush = new SolidBrush(Color.DimGray);
         private static SolidBrush guageBackBrush = new SolidBrush(Color.FromArgb(21, 5, 37));
         private static Pen needlePen = new Pen(Color.OrangeRed, 3);
@@ -88,15 +88,14 @@ namespace DynamicGraph
             g.DrawArc(TextPen, ellipseRect, 0, (float)(anglesToDraw[0] * 180.0 / Math.PI));
             g.DrawArc(TextPen, ellipseRect, 0, (float)(-anglesToDraw[0] * 180.0 / Math.PI));
             // Tick marks run from radius - 2 to radius + 3, and labels start at radius + 5.
-            double textRadius = radius - 2.0;
-            double tickLength = radius + 3.0;
+            double tickInnerRadius = radius - 2.0;
+            double tickOuterRadius = radius + 3.0;
             double tickTextRadius = radius + 5.0;
             int i = 0;
-            foreach (double angle in anglesToDraw)
+            foreach (double t in anglesToDraw)
             {
-                double t = (double)angle;
-                PointF textStart = new PointF((float)(center.X + Math.Cos(t) * textRadius), (float)(center.Y + Math.Sin(t) * textRadius));
-                PointF tickEnd = new PointF((float)(center.X + Math.Cos(t) * tickLength), (float)(center.Y + Math.Sin(t) * tickLength));
+                PointF textStart = new PointF((float)(center.X + Math.Cos(t) * tickInnerRadius), (float)(center.Y + Math.Sin(t) * tickInnerRadius));
+                PointF tickEnd = new PointF((float)(center.X + Math.Cos(t) * tickOuterRadius), (float)(center.Y + Math.Sin(t) * tickOuterRadius));
                 g.DrawLine(TextPen, textStart, tickEnd);
                 SizeF textSize = g.MeasureString(tickStrings[i], Fonts.Small);
                 textStart = new PointF((float)(center.X + Math.Cos(t) * tickTextRadius),
@@ -121,11 +120,11 @@ namespace DynamicGraph
                 // write the angle of the first needle
                 double angleDegrees = needles[0].angle * 180.0 / Math.PI;
                 string s = angleDegrees.ToString(isForce ? "0.0" : "0.000");
-                SizeF textSize = g.MeasureString(s, fontIncl1);
+                SizeF textSize = g.MeasureString(s, fontInclLarge);
                 s += "°";
-                g.DrawString(s, fontIncl1, TextBrush, center.X - textSize.Width / 2.0f, center.Y - textSize.Height / 2.0f + 0.3f * (float)radius);
-                textSize = g.MeasureString(axisName, fontIncl2);
-                g.DrawString(axisName, fontIncl2, TextBrush, center.X - textSize.Width / 2.0f, center.Y - textSize.Height / 2.0f - 0.3f * (float)radius);
+                g.DrawString(s, fontInclLarge, TextBrush, center.X - textSize.Width / 2.0f, center.Y - textSize.Height / 2.0f + 0.3f * (float)radius);
+                textSize = g.MeasureString(axisName, fontInclBold);
+                g.DrawString(axisName, fontInclBold, TextBrush, center.X - textSize.Width / 2.0f, center.Y - textSize.Height / 2.0f - 0.3f * (float)radius);
             }
             // draw needles
             foreach (NeedleData n in needles)
@@ -203,19 +202,19 @@ namespace DynamicGraph
             string label = "Inclination";
             if (!thumbnail)
             {
-                SizeF textSize = g.MeasureString(label, fontIncl1);
-                g.DrawString(label, fontIncl1, TextBrush,
+                SizeF textSize = g.MeasureString(label, fontInclLarge);
+                g.DrawString(label, fontInclLarge, TextBrush,
                     (size.Width - textSize.Width) / 2.0f,
                     size.Height * 0.1f - textSize.Height);
             }
             // The gauge radius is a quarter of the width, with centres at 1/8 and 5/8 of the width
             // and 55% of the height. A width of 400 gives radius 100 and centres at x = 50 and x =
             // 250. The arcs open to the right, so the near-edge centre still fits.
-            float s2 = size.Width / 4.0f;
+            float radius = size.Width / 4.0f;
             float cy = size.Height / 2.0f;
             // sets must be non-empty here. Only the first set decides the scale for both gauges.
-            DrawAngleGuage(g, "X axis", new PointF(s2 * 0.5f, cy * 1.1f), s2, xNeedles,thumbnail,sets[0].InclinationIsForce);
-            DrawAngleGuage(g, "Y axis", new PointF(s2 * 2.5f, cy * 1.1f), s2, yNeedles, thumbnail, sets[0].InclinationIsForce);
+            DrawAngleGuage(g, "X axis", new PointF(radius * 0.5f, cy * 1.1f), radius, xNeedles,thumbnail,sets[0].InclinationIsForce);
+            DrawAngleGuage(g, "Y axis", new PointF(radius * 2.5f, cy * 1.1f), radius, yNeedles, thumbnail, sets[0].InclinationIsForce);
         }
         /// <summary>
         /// Update the displayed value under the cursor based on mouse position
