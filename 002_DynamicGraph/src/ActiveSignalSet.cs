@@ -58,8 +58,7 @@ namespace DynamicGraph
         /// </summary>
         private int ComputeMaxQueue(double hertz)
         {
-            int max = fftMaxWindowSize;
-            return max;
+            return fftMaxWindowSize;
         }
         /// <summary>
         /// Extrema come from signal.MinMax instead of a scan of the raw data, and the range cap is
@@ -102,8 +101,8 @@ namespace DynamicGraph
         /// </summary>
         public bool AppendSignals(List<List<timestampedDouble>> added_signals)
         {
-            bool b = signals.Count == added_signals.Count;
-            if (b)
+            bool countsMatch = signals.Count == added_signals.Count;
+            if (countsMatch)
             {
                 int i = 0;
                 
@@ -127,7 +126,7 @@ namespace DynamicGraph
                 if (rangeCapped)
                     minmax.Limit(rangeCap);
             }
-            return b;
+            return countsMatch;
         }
         /// <summary>
         /// Return a copy of signal set that only includes the range of data currently selected by the summary.
@@ -149,15 +148,15 @@ namespace DynamicGraph
             ActiveSignalSet set = new ActiveSignalSet(Name);
             xStart = summary.Start + xStart * summary.Length;
             xEnd = summary.Start + xEnd * summary.Length;
-            double yEnd2 = yStart * this.MinMax.Range + this.MinMax.min;
-            double yStart2 = yEnd * this.MinMax.Range + this.MinMax.min;
+            double yLow = yStart * this.MinMax.Range + this.MinMax.min;
+            double yHigh = yEnd * this.MinMax.Range + this.MinMax.min;
             set.RangeCapped = false;
             set.StartTime = startTime + (long)((float)(duration) * xStart);
             // Must come before AddSignal so the new queues get this window size rather than the
             // default.
             set.fftMaxWindowSize = this.fftMaxWindowSize;
             foreach (Signal signal in signals)
-                set.AddSignal(signal.Subset((float)xStart, (float)xEnd, yEnd2, yStart2));
+                set.AddSignal(signal.Subset((float)xStart, (float)xEnd, yLow, yHigh));
             return set;
         }
     }
