@@ -43,7 +43,7 @@ namespace DynamicGraph
             get
             {
                 DateTime t = new DateTime(StartTime);
-                double ds = (double)Duration / 10000000.0;
+                double ds = (double)Duration / TimeSpan.TicksPerSecond;
                 TimeSpan ts = new TimeSpan(0, 0, (int)ds);
                 if (Collecting)
                     return name + " " + t.ToShortDateString() + " " + t.ToLongTimeString() + " (recording)";
@@ -71,7 +71,7 @@ namespace DynamicGraph
         /// <summary>
         /// For example, 30,000,000 ticks gives 3.0 seconds.
         /// </summary>
-        public double DurationInSeconds { get { return (double)duration / 10000000.0; } }
+        public double DurationInSeconds { get { return (double)duration / TimeSpan.TicksPerSecond; } }
         protected SummaryControl summary = null;          // view widget controlling data selection
         /// <summary>
         /// The signal count picks the channel pair: with fewer than six signals, signals 0 and 1
@@ -254,12 +254,12 @@ namespace DynamicGraph
             set.Monitoring = monitoring;
             xStart = summary.Start + xStart * summary.Length;
             xEnd = summary.Start + xEnd * summary.Length;
-            double yEnd2 = yStart * minmax.Range + minmax.min;
-            double yStart2 = yEnd * minmax.Range + minmax.min;
+            double yLow = yStart * minmax.Range + minmax.min;
+            double yHigh = yEnd * minmax.Range + minmax.min;
             set.RangeCapped = false;
             set.StartTime = startTime + (long)((float)(duration) * xStart);
             foreach (Signal signal in signals)
-                set.AddSignal(signal.Subset((float)xStart, (float)xEnd, yEnd2, yStart2));
+                set.AddSignal(signal.Subset((float)xStart, (float)xEnd, yLow, yHigh));
             return set;
         }
 
