@@ -183,7 +183,7 @@ namespace DynamicGraph
                 rawData.AddRange(data);
                 foreach (timestampedDouble d in data)
                     minmax.Update(d);
-                duration = (long)(rawData.Count * 10000000.0 / hertz);
+                duration = (long)(rawData.Count * TimeSpan.TicksPerSecond / hertz);
             }
         }
 
@@ -202,7 +202,7 @@ namespace DynamicGraph
             signal.rawData = new List<timestampedDouble>(SelectedData(start, end));
             foreach (timestampedDouble d in signal.rawData)
                 signal.minmax.Update(d);
-            signal.duration = (long)(signal.rawData.Count * 10000000.0 / hertz);
+            signal.duration = (long)(signal.rawData.Count * TimeSpan.TicksPerSecond / hertz);
             return signal;
         }
 
