@@ -349,18 +349,18 @@ namespace DynamicGraph
 					// and UpdateProgress clamps it.
 					caller.InvokeUpdateProgress( 0.125 + (i + 1) / 6.0 );
 
-					Dormelia.Utils.SnsrChannel signal = new Dormelia.Utils.SnsrChannel( s.Name );
-					signal.Encoding = Dormelia.Utils.SnsrChannel.enEncoding.SnsrDouble;
-					signal.SampleRate = s.Hertz;
+					Dormelia.Utils.SnsrChannel channel = new Dormelia.Utils.SnsrChannel( s.Name );
+					channel.Encoding = Dormelia.Utils.SnsrChannel.enEncoding.SnsrDouble;
+					channel.SampleRate = s.Hertz;
 					// The channel start time is the first sample's tick count, so every signal
 					// needs at least one sample; an empty one throws and ends the save through the
 					// catch.
-					signal.TimeStamp = new DateTime( s.RawData[0].timeStamp );
+					channel.TimeStamp = new DateTime( s.RawData[0].timeStamp );
 
 					foreach ( timestampedDouble d in s.RawData )
-						signal.Data.Add( d.data );
+						channel.Data.Add( d.data );
                 
-					block.Channels.Add( signal );
+					block.Channels.Add( channel );
 				i++;
 				}
 
@@ -451,7 +451,7 @@ namespace DynamicGraph
 				{
 					// This runs from 0 up to (maxCount-1)/maxCount, e.g. 399/400 = 0.9975 for the
 					// last row; InvokeFinished later sets the bar to full.
-					double progress = ( (double) i ) / ( (double) maxCount );
+					double progress = ( (double) i ) / maxCount;
 					caller.InvokeUpdateProgress( progress );
 
 					// Timestamps are taken from the first signal rather than the clock,
