@@ -215,23 +215,23 @@ namespace DynamicGraph
                 else if (binWidth > 0.1) cformat = "0.0000";
 
                 string to = "to";
-                SizeF tosz = canvas.MeasureString(to, Fonts.Small);
+                SizeF toSize = canvas.MeasureString(to, Fonts.Small);
 
                 for (int i = 0; i < histogramBars; i++)
                 {
                     string start = y_ranges[i].min.ToString(cformat);
-                    SizeF s1 = canvas.MeasureString(start, Fonts.Small);
+                    SizeF startSize = canvas.MeasureString(start, Fonts.Small);
                     string end = y_ranges[i].max.ToString(cformat);
-                    SizeF s2 = canvas.MeasureString(end, Fonts.Small);
+                    SizeF endSize = canvas.MeasureString(end, Fonts.Small);
 
                     // This must match the drawing loop's layout, where each bar is preceded by one
                     // GAP. With i=0, barWidth=37.2 and GAP=2.8, the centre is at 18.6 + 2.8 =
                     // 21.4.
                     float center = (i + 0.5f) * barWidth + (i + 1)* GAP;
 
-                    canvas.DrawString(start, Fonts.Small, TextBrush, offsetX + center - s1.Width / 2f, offsetY + 5);
-                    canvas.DrawString(to, Fonts.Small, TextBrush, offsetX + center - tosz.Width / 2f, offsetY + 5 + s1.Height);
-                    canvas.DrawString(end, Fonts.Small, TextBrush, offsetX + center - s2.Width / 2f, offsetY + 5 + tosz.Height + s1.Height);
+                    canvas.DrawString(start, Fonts.Small, TextBrush, offsetX + center - startSize.Width / 2f, offsetY + 5);
+                    canvas.DrawString(to, Fonts.Small, TextBrush, offsetX + center - toSize.Width / 2f, offsetY + 5 + startSize.Height);
+                    canvas.DrawString(end, Fonts.Small, TextBrush, offsetX + center - endSize.Width / 2f, offsetY + 5 + toSize.Height + startSize.Height);
 
                 }
                 canvas.DrawLine(AxisPen, offsetX, offsetY, offsetX + width, offsetY);
