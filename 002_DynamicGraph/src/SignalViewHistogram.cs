@@ -97,9 +97,8 @@ namespace DynamicGraph
             double Ymin = double.MaxValue;
             // Ymax and Ymin come from every set's MinMax, even for signals that are disabled and
             // never counted.
-            foreach (SignalSet ss in sets)
+            foreach (SignalSet set in sets)
             {
-                SignalSet set = ss;
                 if (set.MinMax.max > Ymax) Ymax = set.MinMax.max;
                 if (set.MinMax.min < Ymin) Ymin = set.MinMax.min;
             }
@@ -126,19 +125,18 @@ namespace DynamicGraph
             // One entry per bin
             List<List<ColumnData>> values = new List<List<ColumnData>>();
             // max_count is the tallest single column across all bins and scales every bar height.
-            // max_bins is the most enabled signals counted in one bin and sets how many columns
+            // max_columns is the most enabled signals counted in one bin and sets how many columns
             // share a bar's width.
             long max_count = 0;
-            long max_bins = 0;
+            long max_columns = 0;
 
             for (int binNo = 0; binNo < histogramBars; binNo++)
             {
                 // A List of values -- one for each signal in this bin
                 List<ColumnData> signalData = new List<ColumnData>();
 
-                foreach(SignalSet ss in sets)
+                foreach(SignalSet set in sets)
                 {
-                    SignalSet set = ss;
                     foreach (Signal signal in set.Signals)
                     {
                         if (signal.Enabled)
@@ -172,7 +170,7 @@ namespace DynamicGraph
 
                         // This runs for disabled signals too, but the list only grows for enabled
                         // ones.
-                        if (signalData.Count > max_bins) max_bins = signalData.Count;
+                        if (signalData.Count > max_columns) max_columns = signalData.Count;
 
                     }
 
@@ -184,9 +182,9 @@ namespace DynamicGraph
             //
             float GAP = 0.01f*width;
             float barWidth = (width / (histogramBars)) - GAP;
-            // If no signal is enabled, max_bins is 0 and this division gives infinity. Nothing is
+            // If no signal is enabled, max_columns is 0 and this division gives infinity. Nothing is
             // drawn in that case, because every bin list is empty.
-            float signalWidth = barWidth / (max_bins);
+            float signalWidth = barWidth / (max_columns);
             float pos = offsetX+GAP;
             foreach (List<ColumnData> signalData in values)
             {
@@ -196,11 +194,9 @@ namespace DynamicGraph
                     // the per-bin gap moves the position.
                     if (max_count != 0)
                     {
-                        float x1 = pos;
-                        float wid = signalWidth;
-                        float h = ((float)cd.count) / ((float)max_count) * height;
+                        float h = ((float)cd.count) / max_count * height;
                         float y1 = offsetY - h;
-                        canvas.FillRectangle(cd.brush, x1, y1, wid, h);
+                        canvas.FillRectangle(cd.brush, pos, y1, signalWidth, h);
                         pos += signalWidth;
                     }
                 }
@@ -219,23 +215,23 @@ namespace DynamicGraph
                 else if (binWidth > 0.1) cformat = "0.0000";
 
                 string to = "to";
-                SizeF tosz = canvas.MeasureString(to, Fonts.Small);
+                SizeF toSize = canvas.MeasureString(to, Fonts.Small);
 
                 for (int i = 0; i < histogramBars; i++)
                 {
                     string start = y_ranges[i].min.ToString(cformat);
-                    SizeF s1 = canvas.MeasureString(start, Fonts.Small);
+                    SizeF startSize = canvas.MeasureString(start, Fonts.Small);
                     string end = y_ranges[i].max.ToString(cformat);
-                    SizeF s2 = canvas.MeasureString(end, Fonts.Small);
+                    SizeF endSize = canvas.MeasureString(end, Fonts.Small);
 
                     // This must match the drawing loop's layout, where each bar is preceded by one
                     // GAP. With i=0, barWidth=37.2 and GAP=2.8, the centre is at 18.6 + 2.8 =
                     // 21.4.
                     float center = (i + 0.5f) * barWidth + (i + 1)* GAP;
 
-                    canvas.DrawString(start, Fonts.Small, TextBrush, offsetX + center - s1.Width / 2f, offsetY + 5);
-                    canvas.DrawString(to, Fonts.Small, TextBrush, offsetX + center - tosz.Width / 2f, offsetY + 5 + s1.Height);
-                    canvas.DrawString(end, Fonts.Small, TextBrush, offsetX + center - s2.Width / 2f, offsetY + 5 + tosz.Height + s1.Height);
+                    canvas.DrawString(start, Fonts.Small, TextBrush, offsetX + center - startSize.Width / 2f, offsetY + 5);
+                    canvas.DrawString(to, Fonts.Small, TextBrush, offsetX + center - toSize.Width / 2f, offsetY + 5 + startSize.Height);
+                    canvas.DrawString(end, Fonts.Small, TextBrush, offsetX + center - endSize.Width / 2f, offsetY + 5 + toSize.Height + startSize.Height);
 
                 }
                 canvas.DrawLine(AxisPen, offsetX, offsetY, offsetX + width, offsetY);

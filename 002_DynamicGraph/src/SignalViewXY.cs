@@ -115,16 +115,14 @@ namespace DynamicGraph
             // set's stored range (or its cap), enabled or not.
             if (useDynamicScaling)
             {
-                foreach (SignalSet signalset in sets)
+                foreach (SignalSet set in sets)
                 {
-                    SignalSet set = signalset;
-                    foreach (Signal Signal in set.Signals)
+                    foreach (Signal signal in set.Signals)
                     {
-                        Signal chart = Signal;
-                        if (chart.Enabled)
+                        if (signal.Enabled)
                         {
-                            if (chart.MinMax.max > maximum_acceleration) maximum_acceleration = chart.MinMax.max;
-                            if (chart.MinMax.min < minimum_acceleration) minimum_acceleration = chart.MinMax.min;
+                            if (signal.MinMax.max > maximum_acceleration) maximum_acceleration = signal.MinMax.max;
+                            if (signal.MinMax.min < minimum_acceleration) minimum_acceleration = signal.MinMax.min;
                         }
                     }
                 }
@@ -184,9 +182,9 @@ namespace DynamicGraph
             {
                 while (min_yy < max_yy)
                 {
-                    s = ((float)min_yy).ToString(yTickFactors.form);
+                    s = min_yy.ToString(yTickFactors.form);
                     size = graphics.MeasureString(s, Fonts.Small);
-                    float yy = (float)(inset_bottom - ((float)min_yy - minimum_acceleration) / y_range * view_height);
+                    float yy = (float)(inset_bottom - (min_yy - minimum_acceleration) / y_range * view_height);
                     if (yy < inset_bottom) {
                         graphics.DrawLine(TickLinePen, inset_left, yy, inset_left + view_width, yy);
                         graphics.DrawString(s, Fonts.Small, TickTextBrush, inset_left - size.Width - 5, yy - size.Height / 2);
@@ -196,14 +194,14 @@ namespace DynamicGraph
             }
 
             // X-Axis tick factors
-            float remainder = (float)sample_length / TimeSpan.TicksPerSecond;
-            yTickFactors = GetTickFactors(view_width, remainder);
+            float span = (float)sample_length / TimeSpan.TicksPerSecond;
+            SignalView.TickFactors xTickFactors = GetTickFactors(view_width, span);
 
             // Seconds cut off before the selection start. Ticks start at the next multiple of
             // incr, e.g. cutoff 2.3 and incr 1 gives a first label of 3s at x 0.7.
             float cutoff = (float)(sets[0].DurationInSeconds * sets[0].Summary.selection.Start);
             // 1-based tick marks
-            float ticks = ((int)(cutoff / yTickFactors.incr) + 1) * yTickFactors.incr;
+            float ticks = ((int)(cutoff / xTickFactors.incr) + 1) * xTickFactors.incr;
 
             // 0-based tick marks
             float x = ticks - cutoff;
@@ -215,25 +213,25 @@ namespace DynamicGraph
                 x = 0;
             }
 
-            while (x <= remainder)
+            while (x <= span)
             {
-                s = ticks.ToString(yTickFactors.form) + "s";
+                s = ticks.ToString(xTickFactors.form) + "s";
                 size = graphics.MeasureString(s, Fonts.Small);
-                float x_pos = (float)(inset_left + x / remainder * view_width);
-                // An empty selection gives a zero remainder; x / remainder is then not finite, so
+                float x_pos = (float)(inset_left + x / span * view_width);
+                // An empty selection gives a zero span; x / span is then not finite, so
                 // the grid line is skipped.
-                if (remainder != 0)
+                if (span != 0)
                     graphics.DrawLine(TickLinePen, x_pos, inset_bottom, x_pos, inset_bottom - view_height);
                 graphics.DrawString(s, Fonts.Small, TickTextBrush, x_pos - size.Width / 2, inset_bottom + size.Height);
 
-                x += yTickFactors.incr;
-                ticks += (float)yTickFactors.incr;
+                x += xTickFactors.incr;
+                ticks += xTickFactors.incr;
             }
 
             // The zero line is drawn only when zero lies above the bottom edge of the plot.
-            float ZERO = (float)(inset_bottom - (0.0 - minimum_acceleration) / y_range * view_height);
-            if (ZERO < inset_bottom)
-                graphics.DrawLine(ZeroLinePen, inset_left, ZERO, inset_left + view_width, ZERO);
+            float zero_y = (float)(inset_bottom - (0.0 - minimum_acceleration) / y_range * view_height);
+            if (zero_y < inset_bottom)
+                graphics.DrawLine(ZeroLinePen, inset_left, zero_y, inset_left + view_width, zero_y);
 
             // set a clipping region so the lines don't spill out of the graph area
             Region previous_clip = graphics.Clip;
@@ -244,28 +242,26 @@ namespace DynamicGraph
             // check to see that we had valid signals to plot
             bool haveTheDataToPlotIt = false;
             List<Point> Scribble = new List<Point>(16384);
-            foreach (SignalSet signalset in sets)
+            foreach (SignalSet set in sets)
             {
-                SignalSet set = signalset;
-                foreach (Signal Signal in set.Signals)
+                foreach (Signal signal in set.Signals)
                 {
-                    Signal chart = Signal;
-                    if (chart.Enabled)
+                    if (signal.Enabled)
                     {
-                        long lstart = (long)(set.Summary.Start * chart.Duration);
-                        long lend = (long)(set.Summary.End * chart.Duration);
+                        long lstart = (long)(set.Summary.Start * signal.Duration);
+                        long lend = (long)(set.Summary.End * signal.Duration);
                         haveTheDataToPlotIt = true;
 
-                        long sample_length2 = (long)(set.Summary.Length * chart.Duration);
-                        if ((!sets[0].Summary.Enabled && sample_length2 < 5000 * 10000))
-                            sample_length2 = 5000 * 10000;
+                        long signal_sample_length = (long)(set.Summary.Length * signal.Duration);
+                        if ((!sets[0].Summary.Enabled && signal_sample_length < 5000 * 10000))
+                            signal_sample_length = 5000 * 10000;
 
                         // Stride is the sample spacing in 100 ns ticks, e.g. 1000 Hz gives 10000.
-                        float stride = (float)(10000000.0 / chart.Hertz);
-                        float inverse_stride = (float)(chart.Hertz / 10000000.0);// the scaling factor by which the x-axis works
+                        float stride = (float)(TimeSpan.TicksPerSecond / signal.Hertz);
+                        float inverse_stride = (float)(signal.Hertz / TimeSpan.TicksPerSecond);// the scaling factor by which the x-axis works
                         // Pixels per sample: the plot width divided by the number of samples in
                         // the shown span.
-                        float width_factor = view_width / (sample_length2 * inverse_stride);
+                        float width_factor = view_width / (signal_sample_length * inverse_stride);
                         
                         float x_pos = inset_left;
                         bool first = true;
@@ -275,12 +271,12 @@ namespace DynamicGraph
 
                         // The signal is locked while its selected data is copied and turned into
                         // points.
-                        lock (chart)
+                        lock (signal)
                         {
-                            timestampedDouble[] tempData = chart.SelectedData(set.Summary.Start, set.Summary.End);
-                            for (int i = 0; i < tempData.Length; i++)
+                            timestampedDouble[] data = signal.SelectedData(set.Summary.Start, set.Summary.End);
+                            for (int i = 0; i < data.Length; i++)
                             {
-                                double y_value = tempData[i].data;
+                                double y_value = data[i].data;
 
                                 // NaN repeats the last point. Negative infinity is pinned to the
                                 // top edge and positive infinity to the bottom edge.
@@ -317,7 +313,7 @@ namespace DynamicGraph
                                     break;
                                 x_pos += width_factor;
                             }
-                            tempData = null;    // to minimize memory usage
+                            data = null;    // to minimize memory usage
                             GC.Collect();       // to minimize memory usage
                         }
                         try
@@ -325,7 +321,7 @@ namespace DynamicGraph
                             // DrawLines throws when given fewer than two points, e.g. for a
                             // constant single-pixel trace. The message is written to the console,
                             // and that signal is left undrawn.
-                            graphics.DrawLines(chart.GraphPen, Scribble.ToArray());
+                            graphics.DrawLines(signal.GraphPen, Scribble.ToArray());
                         }
                         catch (Exception e)
                         {
@@ -374,16 +370,15 @@ namespace DynamicGraph
             float visible = (float)(sets[0].DurationInSeconds * sets[0].Summary.selection.Length);
             // Maps the pixel to a time within the visible selection, e.g. the middle pixel of a 10
             // s view starting at 2 s gives 7 s.
-            float percentage = ((float)mouse_x - INSET_LEFT) / view_width;
+            float percentage = (mouse_x - INSET_LEFT) / view_width;
             float time = percentage * visible + cutoff;
 
             if (mouse_x >= inset_left && mouse_x <= inset_left + view_width)
             {
                 text = "Starting at " + time.ToString("0.000") + "s:";
-                foreach (SignalSet signalset in sets)
+                foreach (SignalSet set in sets)
                 {
                     bool commaflag = true;
-                    SignalSet set = signalset;
                     text += "\r\n" + set.Name + ": ";
                     foreach (Signal signal in set.Signals)
                     {
@@ -391,7 +386,7 @@ namespace DynamicGraph
                         {
                             // Sample index in proportion to time over the whole set's duration;
                             // the index is checked against RawData before use.
-                            long located = (long)((double)time / set.DurationInSeconds * (double)signal.DataLength);
+                            long located = (long)(time / set.DurationInSeconds * signal.DataLength);
                             if (located >= 0 && located < signal.RawData.Count && signal.Enabled)
                             {
                                 if (commaflag) commaflag = false;
