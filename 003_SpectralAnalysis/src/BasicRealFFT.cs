@@ -101,9 +101,9 @@ namespace SpectralAnalysis
                         // The twiddle exponent is the bit-reversed top bits of k, because this
                         // decimation-in-frequency form leaves its output in bit-reversed order.
                         int p = bitrev(k >> nu1);
-                        double arg = 2 * (double)Math.PI * p / n;
-                        double c = (double)Math.Cos(arg);
-                        double s = (double)Math.Sin(arg);
+                        double arg = 2 * Math.PI * p / n;
+                        double c = Math.Cos(arg);
+                        double s = Math.Sin(arg);
                         tr = xre[k + n2] * c + xim[k + n2] * s;
                         ti = xim[k + n2] * c - xre[k + n2] * s;
                         xre[k + n2] = xre[k] - tr;
@@ -142,12 +142,12 @@ namespace SpectralAnalysis
             // the average of DC amplitude. 
 
             //First element of the FFT result, which the DC component needs to be scaled with 'n'
-            mag[0] = (double)Math.Sqrt(xre[0] * xre[0] + xim[0] * xim[0]) / n;
+            mag[0] = Math.Sqrt(xre[0] * xre[0] + xim[0] * xim[0]) / n;
 
             //Remaining elements of the FFT result (Which are different from the first), need to be scaled also
             //with '2/n'.
             for (int i = 1; i < n / 2; i++)
-                mag[i] = 2.0f * (double)Math.Sqrt(xre[i] * xre[i] + xim[i] * xim[i]) / n;
+                mag[i] = 2.0f * Math.Sqrt(xre[i] * xre[i] + xim[i] * xim[i]) / n;
 
             // For 8 samples of 1.0 the result is mag[0] = 1 and every other bin 0.
             return mag;

@@ -67,13 +67,13 @@ namespace SpectralAnalysis
             double[] FFTout = new double[Math.Max(cData.Length / 2, 1)];
 
             // First component (DC) must be scalled  as 'n'
-            FFTout[0] = (double)Math.Sqrt(cData[0].real * cData[0].real + cData[0].imag * cData[0].imag) / cData.Length;
+            FFTout[0] = Math.Sqrt(cData[0].real * cData[0].real + cData[0].imag * cData[0].imag) / cData.Length;
 
             // Remaining elements of the FFT result, which are different from the first element representing DC.
             // The FFT result, need to be scaled also with '2/n'. 
             // -----------------------------------------------------------------------
             for (i = 1; i < cData.Length / 2; i++)
-                FFTout[i] = 2 * (double)Math.Sqrt(cData[i].real * cData[i].real + cData[i].imag * cData[i].imag) / cData.Length;
+                FFTout[i] = 2 * Math.Sqrt(cData[i].real * cData[i].real + cData[i].imag * cData[i].imag) / cData.Length;
             // Bin i corresponds to i / NewSize times the sample rate, not the original length.
             return FFTout;
         }
