@@ -35,16 +35,16 @@ namespace SpectralAnalysis
             // An empty array gives a zero divisor and a NaN mean that no sample takes; the result
             // is a single zero DC bin.
             mean /= data.Length;
-            double[] data2 = new double[data.Length];
+            double[] centered = new double[data.Length];
             int i = 0;
             foreach (double d in data)
             {
                 // Subtracting the mean leaves bin 0 near zero, so a constant signal yields an
                 // all-zero spectrum.
-                data2[i] = d - mean;
+                centered[i] = d - mean;
                 i++;
             }
-            data = data2;
+            data = centered;
 
             // Check if the fft can be performed directly (fft works with power of 2)
             int NewSize = SizePow2(data.Length);
@@ -58,9 +58,9 @@ namespace SpectralAnalysis
             {
                 // Zero-padding is applied after mean removal, so padded samples do not shift the
                 // DC bin.
-                double[] Temp = (double[])data.Clone();
-                Array.Resize(ref Temp, NewSize);
-                cData = ComplexFFT.FFT(Temp);
+                double[] Padded = (double[])data.Clone();
+                Array.Resize(ref Padded, NewSize);
+                cData = ComplexFFT.FFT(Padded);
             }
 
             // Compute the magnitude of all the frequencies
