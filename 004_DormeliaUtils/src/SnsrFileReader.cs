@@ -247,7 +247,7 @@ namespace Dormelia.Utils
                     else return null;   //Unrecognized encoding type
 
                     // Always marked UTC whatever was written. Ticks beyond DateTime's range throw.
-                    chan.TimeStamp  = (DateTime)(new DateTime((long)bin.ReadUInt64(), DateTimeKind.Utc));
+                    chan.TimeStamp  = new DateTime((long)bin.ReadUInt64(), DateTimeKind.Utc);
                     chan.SampleRate = bin.ReadDouble();
 
                     UInt32 ChanMetaDataLength = bin.ReadUInt32();
@@ -271,7 +271,7 @@ namespace Dormelia.Utils
                         if(chan.Encoding == SnsrChannel.enEncoding.SnsrSingle)
                         {
                             // Widening float to double is exact.
-                            chan.Data.Add((double)bin.ReadSingle());
+                            chan.Data.Add(bin.ReadSingle());
                         }
                         else
                         {

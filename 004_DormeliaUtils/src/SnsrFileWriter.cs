@@ -102,8 +102,8 @@ namespace Dormelia.Utils
                                           // section. A 100-byte data section gives 108. The reader
                                           // then reads 24 + length + 20 bytes, which takes in the
                                           // final value and the MD5 footer.
-                                          temp += (ulong) 4 + 4;//Adding U64 compression flag
-                        bin.Write((ulong) (temp));
+                                          temp += 4 + 4;//Adding U64 compression flag
+                        bin.Write(temp);
 
                         temp = 0;//zero for uncompressed
                         if(Compress) temp = 1;//1 for compressed block
@@ -208,19 +208,16 @@ namespace Dormelia.Utils
                         {
                             foreach(double d in chan.Data)
                             {
-                                double dtemp = (double)d;
                                 // Narrowing to float keeps about 7 significant digits. Magnitudes
                                 // beyond float range become infinity.
-                                float val = (float) dtemp;
-                                bin.Write(val);    
+                                bin.Write((float) d);
                             }
                         }
                         else
                         {
                             foreach(double d in chan.Data)
                             {
-                                double val = (double) d;
-                                bin.Write(val);    
+                                bin.Write(d);
                             }
                         }
                     }
