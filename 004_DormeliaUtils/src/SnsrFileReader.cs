@@ -192,9 +192,9 @@ namespace Dormelia.Utils
                 return null;
 
             //Test MD5 footer
-            MD5 CipherText = new MD5CryptoServiceProvider();
+            MD5 Hasher = new MD5CryptoServiceProvider();
             // Hashes everything but the stored MD5, matching the writer.
-            byte[] MD5HashCompute  = CipherText.ComputeHash(blockdata, 0, blockdata.Length - 16);
+            byte[] MD5HashCompute  = Hasher.ComputeHash(blockdata, 0, blockdata.Length - 16);
             for(int i=0; i<MD5HashCompute.Length; i++)
                 if(MD5HashCompute[i] != blockdata[blockdata.Length - 16 + i])
                     return null;
@@ -288,7 +288,7 @@ namespace Dormelia.Utils
 
         private byte[] DecompressData(byte[] Data, int offset, int count)
         {
-            byte[] UncoData;
+            byte[] UncompressedData;
             using(MemoryStream input  = new MemoryStream(Data, offset, count))
             using(MemoryStream output = new MemoryStream())
             {
@@ -300,18 +300,18 @@ namespace Dormelia.Utils
                     while (true)
                     {
                         //Extract 1000000 byte blocks
-                        int count2 = gz.Read(ZipBuffer, 0, ZipBuffer.Length);
+                        int bytesRead = gz.Read(ZipBuffer, 0, ZipBuffer.Length);
                         //If count came back zero, we get out
-                        if (count2 == 0) 
+                        if (bytesRead == 0) 
                             break; 
                         //Stream bytes from GZipInputStream to our local MemoryStream
-                        output.Write(ZipBuffer, 0, count2); 
+                        output.Write(ZipBuffer, 0, bytesRead); 
                     }
                 }
                 //Stream the decompressed data out as a byte array
-                UncoData = output.ToArray();
+                UncompressedData = output.ToArray();
             }
-            return UncoData;
+            return UncompressedData;
         }
 
         private Dictionary<string,string> DecodeMetaData(byte[] Data)

@@ -122,11 +122,11 @@ namespace Dormelia.Utils
                 }
 
                 //Compute the MD5 hash of the data
-                MD5 CipherText = new MD5CryptoServiceProvider();
+                MD5 Hasher = new MD5CryptoServiceProvider();
                 // The hash covers everything from the cookie through the final value and is
                 // appended after it. The reader recomputes it over all but the last 16 bytes and
                 // drops the block on a mismatch.
-                byte[] MD5Hash = CipherText.ComputeHash(Fullblock);
+                byte[] MD5Hash = Hasher.ComputeHash(Fullblock);
 
                 //Write block to the file
                 DataFile.Write(Fullblock, 0, Fullblock.Length);
@@ -243,12 +243,12 @@ namespace Dormelia.Utils
             byte[] Output;
             using(MemoryStream mem = new MemoryStream())
             {
-                char[] temp = InStr.ToCharArray();
+                char[] chars = InStr.ToCharArray();
                 int bytesWritten = 0;
 
-                for(int i=0; i<temp.Length; i++)
+                for(int i=0; i<chars.Length; i++)
                 {
-                    byte[] b = enc.GetBytes(temp, i, 1);
+                    byte[] b = enc.GetBytes(chars, i, 1);
 
                     if(bytesWritten + b.Length > Length)
                     {
@@ -298,7 +298,7 @@ namespace Dormelia.Utils
 
         private byte[] CompressData_SharpZipLib(byte[] Data)
         {
-            byte[] CoData;
+            byte[] CompressedData;
             using(MemoryStream mem = new MemoryStream(1000000))
             {
                 using(GZipOutputStream gz = new GZipOutputStream(mem))
@@ -307,9 +307,9 @@ namespace Dormelia.Utils
                 }
                 // Taken only after the gzip stream is disposed, which writes the gzip trailer. A
                 // closed MemoryStream still returns its bytes.
-                CoData = mem.ToArray();
+                CompressedData = mem.ToArray();
             }
-            return CoData;
+            return CompressedData;
         }
 
     }
