@@ -114,7 +114,7 @@ namespace Dormelia.Utils
         }
     }	
 
-    /// <summary>DormeliaException is used to notify the caller of a serious failure</summary>
+    /// <summary>SnsrException is used to notify the caller of a serious failure</summary>
     public class SnsrException : Exception
     {
         /// <summary>
