@@ -102,8 +102,8 @@ namespace Dormelia.Utils
                                           // section. A 100-byte data section gives 108. The reader
                                           // then reads 24 + length + 20 bytes, which takes in the
                                           // final value and the MD5 footer.
-                                          temp += (ulong) 4 + 4;//Adding U64 compression flag
-                        bin.Write((ulong) (temp));
+                                          temp += 4 + 4;//Adding U64 compression flag
+                        bin.Write(temp);
 
                         temp = 0;//zero for uncompressed
                         if(Compress) temp = 1;//1 for compressed block
@@ -122,11 +122,11 @@ namespace Dormelia.Utils
                 }
 
                 //Compute the MD5 hash of the data
-                MD5 CipherText = new MD5CryptoServiceProvider();
+                MD5 Hasher = new MD5CryptoServiceProvider();
                 // The hash covers everything from the cookie through the final value and is
                 // appended after it. The reader recomputes it over all but the last 16 bytes and
                 // drops the block on a mismatch.
-                byte[] MD5Hash = CipherText.ComputeHash(Fullblock);
+                byte[] MD5Hash = Hasher.ComputeHash(Fullblock);
 
                 //Write block to the file
                 DataFile.Write(Fullblock, 0, Fullblock.Length);
@@ -208,19 +208,16 @@ namespace Dormelia.Utils
                         {
                             foreach(double d in chan.Data)
                             {
-                                double dtemp = (double)d;
                                 // Narrowing to float keeps about 7 significant digits. Magnitudes
                                 // beyond float range become infinity.
-                                float val = (float) dtemp;
-                                bin.Write(val);    
+                                bin.Write((float) d);
                             }
                         }
                         else
                         {
                             foreach(double d in chan.Data)
                             {
-                                double val = (double) d;
-                                bin.Write(val);    
+                                bin.Write(d);
                             }
                         }
                     }
@@ -246,12 +243,12 @@ namespace Dormelia.Utils
             byte[] Output;
             using(MemoryStream mem = new MemoryStream())
             {
-                char[] temp = InStr.ToCharArray();
+                char[] chars = InStr.ToCharArray();
                 int bytesWritten = 0;
 
-                for(int i=0; i<temp.Length; i++)
+                for(int i=0; i<chars.Length; i++)
                 {
-                    byte[] b = enc.GetBytes(temp, i, 1);
+                    byte[] b = enc.GetBytes(chars, i, 1);
 
                     if(bytesWritten + b.Length > Length)
                     {
@@ -301,7 +298,7 @@ namespace Dormelia.Utils
 
         private byte[] CompressData_SharpZipLib(byte[] Data)
         {
-            byte[] CoData;
+            byte[] CompressedData;
             using(MemoryStream mem = new MemoryStream(1000000))
             {
                 using(GZipOutputStream gz = new GZipOutputStream(mem))
@@ -310,9 +307,9 @@ namespace Dormelia.Utils
                 }
                 // Taken only after the gzip stream is disposed, which writes the gzip trailer. A
                 // closed MemoryStream still returns its bytes.
-                CoData = mem.ToArray();
+                CompressedData = mem.ToArray();
             }
-            return CoData;
+            return CompressedData;
         }
 
     }
