@@ -83,8 +83,7 @@ public class InProgressForm : System.Windows.Forms.Form
     public void InvokeUpdateMessage(string message)
     {
 		// Invoke blocks the worker until the UI thread has set the label.
-		DelegateUpdateMessage F = ThreadedUpdateMessage;
-		Invoke(F, new Object[] { message});
+		Invoke(ThreadedUpdateMessage, new Object[] { message});
     }
 
 	public void UpdateMessage(string message)
@@ -94,14 +93,12 @@ public class InProgressForm : System.Windows.Forms.Form
 
     public void InvokeUpdateProgress(double percent)
     {
-        DelegateProgress F = ThreadedProgress;
-        Invoke(F, new Object[] { percent});
+        Invoke(ThreadedProgress, new Object[] { percent});
     }
 
     protected bool InvokeUpdateProgress(double progress, object ctx)
     {
-        DelegateProgress F = ThreadedProgress;
-        Invoke(F, new Object[] { progress});
+        Invoke(ThreadedProgress, new Object[] { progress});
 
         return true;
     }
@@ -133,10 +130,8 @@ public class InProgressForm : System.Windows.Forms.Form
 		// Order matters: the label and the full bar are shown first, and setting DialogResult last
 		// closes the modal dialog and returns from ShowDialog. It is not waited for: Mono raises
 		// FormClosing inside that setter, and FormClosing waits for this thread to end.
-		DelegateUpdateMessage F = ThreadedUpdateMessage;
-		Invoke( F, new Object[] { "Finished" } );
-		DelegateProgress G = ThreadedProgress;
-		Invoke( G, new Object[] { 1.0d } );
+		Invoke( ThreadedUpdateMessage, new Object[] { "Finished" } );
+		Invoke( ThreadedProgress, new Object[] { 1.0d } );
 		BeginInvoke( ThreadedFinished );
 	}
 
