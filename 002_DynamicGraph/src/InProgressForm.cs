@@ -25,8 +25,8 @@ public class InProgressForm : System.Windows.Forms.Form
 	private DelegateUpdateMessage ThreadedUpdateMessage;
 	private DelegateThreadFinished ThreadedFinished;
 
-	private Thread downloadThread;
-	private ManualResetEvent resetEvent;
+	private Thread workerThread;
+	private ManualResetEvent cancelEvent;
 
 	/// <summary>
 	/// Stays OK unless the cancel button sets it to Cancel; Finished copies it into DialogResult
@@ -59,7 +59,7 @@ public class InProgressForm : System.Windows.Forms.Form
 		//
 		InitializeComponent();
 		this.workProc = workProc;
-		resetEvent = new ManualResetEvent( false );
+		cancelEvent = new ManualResetEvent( false );
 	}
 
 	private void InProgressForm_Load(object sender, System.EventArgs e)
@@ -70,9 +70,9 @@ public class InProgressForm : System.Windows.Forms.Form
 		ThreadedProgress += new DelegateProgress( UpdateProgress );
 		ThreadedUpdateMessage += new DelegateUpdateMessage( UpdateMessage );
 		ThreadedFinished += new DelegateThreadFinished( Finished );
-		resetEvent.Reset();
-		downloadThread = new Thread( new ParameterizedThreadStart( workProc ) );
-		downloadThread.Start( this );
+		cancelEvent.Reset();
+		workerThread = new Thread( new ParameterizedThreadStart( workProc ) );
+		workerThread.Start( this );
 	}
 
 	/// <summary>
@@ -144,15 +144,15 @@ public class InProgressForm : System.Windows.Forms.Form
 	{
 		// Pumps messages until the worker ends. A blocking wait here would stall, because the
 		// worker's Invoke calls can only complete on this thread.
-		if ( downloadThread != null )
-			while ( downloadThread.IsAlive )
+		if ( workerThread != null )
+			while ( workerThread.IsAlive )
 				System.Windows.Forms.Application.DoEvents();
 	}
 
 	private void buttonCancel_Click(object sender, System.EventArgs e)
 	{
 		// The worker keeps running after this; Close then waits for it in FormClosing.
-		resetEvent.Set();
+		cancelEvent.Set();
 		cancelled = true;
 		buttonCancel.Enabled = false;
 		// Set before Close so that Finished, run when the worker ends, reports Cancel as the
@@ -177,7 +177,7 @@ public class InProgressForm : System.Windows.Forms.Form
 			{
 				components.Dispose();
 			}
-			resetEvent.Close();
+			cancelEvent.Close();
 		}
 		base.Dispose( disposing );
 	}
