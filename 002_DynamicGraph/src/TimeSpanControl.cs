@@ -14,19 +14,19 @@ namespace DynamicGraph
             // While ignore is set, the ValueChanged handlers do not rebuild span from partly
             // filled spinners.
             ignore = true;
-            numericHours.Value = (decimal)span.Hours;
-            numericMinutes.Value = (decimal)span.Minutes;
-            numericSeconds.Value = (decimal)span.Seconds;
+            numericHours.Value = span.Hours;
+            numericMinutes.Value = span.Minutes;
+            numericSeconds.Value = span.Seconds;
             ignore = false;
         }
 
         private void SetSpan()
         {
-            // The tick count is 10,000,000 per second, and the long literal keeps the product from
+            // The tick count is 10,000,000 per second, and the long constant keeps the product from
             // overflowing int. For example, 23:59:59 is 86,399 s, which is 863,990,000,000 ticks.
             long ticks = (((int)numericHours.Value * 60 * 60) +
                           ((int)numericMinutes.Value * 60) +
-                          (int)numericSeconds.Value) * 10000000L;
+                          (int)numericSeconds.Value) * TimeSpan.TicksPerSecond;
             span = new TimeSpan(ticks);
         }
 
@@ -38,9 +38,9 @@ namespace DynamicGraph
                 ignore = true;
                 // Only the hours, minutes and seconds parts are shown here; span itself keeps the
                 // whole value, days included.
-                numericHours.Value = (decimal)value.Hours;
-                numericMinutes.Value = (decimal)value.Minutes;
-                numericSeconds.Value = (decimal)value.Seconds;
+                numericHours.Value = value.Hours;
+                numericMinutes.Value = value.Minutes;
+                numericSeconds.Value = value.Seconds;
                 ignore = false;
                 span = value;
                 Invalidate();
