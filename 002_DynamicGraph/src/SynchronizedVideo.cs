@@ -39,9 +39,9 @@ namespace DynamicGraph
                 if (value >= startTick && value < endTick)
                 {
                     selectedTick = value;
-                    double rangeTicks = (double)(endTick - startTick);
-                    double rangeSeconds = duration * (selectedTick - startTick) / rangeTicks;
-                    SetPosition(rangeSeconds);
+                    double rangeTicks = endTick - startTick;
+                    double positionSeconds = duration * (selectedTick - startTick) / rangeTicks;
+                    SetPosition(positionSeconds);
                 }
                 else
                 {
@@ -79,7 +79,7 @@ namespace DynamicGraph
             WMPLib.IWMPPlaylist pl = videoPlayer.currentPlaylist;
             WMPLib.IWMPMedia media = pl[0];
             duration = media.duration;
-            endTick = startTick + (long)(duration * 1E7);
+            endTick = startTick + (long)(duration * TimeSpan.TicksPerSecond);
             if (selectedTick < 0)
             {
                 videoInfo.Text = media.sourceURL +
