@@ -330,19 +330,16 @@ namespace DynamicGraph
             if (linkedSummaries.Count > 0)
             {
                 double minDuration = selection.Length * Duration;
-                SummaryControl summary;
 
-                foreach (SummaryControl s in linkedSummaries)
+                foreach (SummaryControl summary in linkedSummaries)
                 {
-                    summary = s;
                     if (minDuration > summary.Duration) minDuration = summary.Duration;
                 }
 
                 float ratio, newStart, newEnd;
 
-                foreach (SummaryControl s in linkedSummaries)
+                foreach (SummaryControl summary in linkedSummaries)
                 {
-                    summary = s;
                     // The shared span expressed as a fraction of that overview. For example, a
                     // span of 20,000,000 ticks on a 100,000,000-tick recording gives ratio 0.2.
                     ratio = (float)(minDuration / summary.Duration);
