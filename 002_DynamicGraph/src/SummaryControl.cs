@@ -515,7 +515,7 @@ namespace DynamicGraph
                     if (signalSets[0].Duration > ACTIVE_LIMIT)
                     {
                         selection.End = 1.0f;
-                        selection.Start = 1.0f - 50.0e6f / signalSets[0].Duration;
+                        selection.Start = 1.0f - (float)ACTIVE_LIMIT / signalSets[0].Duration;
                     }
                     else
                     {
