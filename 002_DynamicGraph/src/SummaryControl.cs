@@ -611,12 +611,12 @@ namespace DynamicGraph
                             if (signal.Enabled)
                             {
                                 // Compute how many ticks per sample there are
-                                float ticksPerHertz = (float)(10e6 / signal.Hertz);
-                                float hertzFactor = (float)(signal.Hertz / 10e6);
+                                float ticksPerSample = (float)(TimeSpan.TicksPerSecond / signal.Hertz);
+                                float samplesPerTick = (float)(signal.Hertz / TimeSpan.TicksPerSecond);
                                 // The horizontal pixels per sample spread the whole recording
                                 // across w. For example, 10 s at 100 Hz is 1,000 samples on 800
                                 // px, so each step is 0.8 px.
-                                float step = w / (set.Duration * hertzFactor);
+                                float step = w / (set.Duration * samplesPerTick);
                                 float x = 0.0f;
 
 
@@ -654,7 +654,7 @@ namespace DynamicGraph
                                         start = point;
                                     }
 
-                                    tick += (long)ticksPerHertz;
+                                    tick += (long)ticksPerSample;
                                     // Stops once the sample time passes the recording duration, so
                                     // extra samples never run past the right edge.
                                     if (tick > set.Duration)
@@ -717,7 +717,7 @@ namespace DynamicGraph
                 string mins = "0.0s";
                 // The range is in ticks, so dividing by 10,000,000 gives seconds. The middle label
                 // shows half of that.
-                double maxt = range / 10000000.0;
+                double maxt = (double)range / TimeSpan.TicksPerSecond;
                 string maxs = maxt.ToString("0.0s");
 
                 maxt /= 2.0;
