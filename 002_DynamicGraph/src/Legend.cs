@@ -162,7 +162,7 @@ namespace DynamicGraph
             {
                 // draw source
                 lX = Margin.Left;
-                graph.DrawString(lss.GetSource().DetailedName, this.Font, labelBrush, (float)lX, (float)lY);
+                graph.DrawString(lss.GetSource().DetailedName, this.Font, labelBrush, lX, lY);
                 lY += lineHeight;
 
                 lX = Margin.Left + Indent;
@@ -196,9 +196,9 @@ namespace DynamicGraph
                         // Enabled signals are drawn bold and disabled ones italic, which is the
                         // visible on/off state.
                         if (s.Enabled)
-                            graph.DrawString(s.DetailedName, normal, s.TextBrush, (float)(lX + 2 * lineHeight + 4), (float)lY);
+                            graph.DrawString(s.DetailedName, normal, s.TextBrush, lX + 2 * lineHeight + 4, lY);
                         else
-                            graph.DrawString(s.DetailedName, italic, s.TextBrush, (float)(lX + 2 * lineHeight + 4), (float)lY);
+                            graph.DrawString(s.DetailedName, italic, s.TextBrush, lX + 2 * lineHeight + 4, lY);
                         lY += lineHeight;
                          
                         sigList.Add(s);
