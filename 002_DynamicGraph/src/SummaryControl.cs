@@ -748,8 +748,7 @@ namespace DynamicGraph
 
         private double Distance(double radius, double x, double y, PointF p)
         {
-            double d = Math.Sqrt((x - p.X) * (x - p.X) + (y - p.Y) * (y - p.Y));
-            return d ;
+            return Math.Sqrt((x - p.X) * (x - p.X) + (y - p.Y) * (y - p.Y));
         }
 
 
