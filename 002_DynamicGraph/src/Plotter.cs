@@ -761,16 +761,16 @@ namespace DynamicGraph
 
                     if (view != null)
                     {
-                        Rectangle f = view.GetGraphRectangle();
+                        Rectangle frame = view.GetGraphRectangle();
 
                         // Pixel positions become fractions of the graph width. For example, with
-                        // f.X = 50, f.Width = 500 and a selection at X = 150 and 100 px wide, this
+                        // frame.X = 50, frame.Width = 500 and a selection at X = 150 and 100 px wide, this
                         // gives left 0.2 and right 0.4.
                         double left =
-                            (double)(mouse_selection.X - f.X) / f.Width;
+                            (double)(mouse_selection.X - frame.X) / frame.Width;
                         double right =
                             (double)(mouse_selection.X +
-                                mouse_selection.Width - f.X) / f.Width;
+                                mouse_selection.Width - frame.X) / frame.Width;
 
                         // Swap if necessary
                         if (left > right) { double temp = left; left = right; right = temp; }
@@ -788,12 +788,12 @@ namespace DynamicGraph
                             double bottom =
                                 mouse_selection.Top;
 
-                            double bottom_edge = f.Y - f.Height;
+                            double bottom_edge = frame.Y - frame.Height;
 
                             double y_top =
-                                1.0 - (top - bottom_edge) / f.Height;
+                                1.0 - (top - bottom_edge) / frame.Height;
                             double y_bottom =
-                                1.0 - (bottom - bottom_edge) / f.Height;
+                                1.0 - (bottom - bottom_edge) / frame.Height;
 
                             // Swap
                             if (y_top > y_bottom)
