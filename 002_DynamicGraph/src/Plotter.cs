@@ -547,8 +547,7 @@ namespace DynamicGraph
                     if (view.GetType() == typeof(SignalViewFFT))
                     {
                         System.Reflection.PropertyInfo p = view.GetType().GetProperty("FrequencyRange");
-                        Extrema e = new Extrema(0, largestFreq());
-                        p.SetValue(view, e, null);
+                        p.SetValue(view, new Extrema(0, largestFreq()), null);
                     }
 
 
