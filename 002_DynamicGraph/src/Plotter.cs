@@ -946,15 +946,15 @@ namespace DynamicGraph
         /// </summary>
         public double largestFreq()
         {
-            double l = 0;
+            double largest = 0;
             foreach (SignalSource source in sources)
             {
                 foreach (Signal signal in source.Signals.Signals)
                 {
-                    if (signal.Enabled) if (signal.Hertz / 2 > l) l = signal.Hertz / 2;
+                    if (signal.Enabled) if (signal.Hertz / 2 > largest) largest = signal.Hertz / 2;
                 }
             }
-            return l;
+            return largest;
         }
     }
 }
