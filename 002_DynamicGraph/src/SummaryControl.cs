@@ -484,28 +484,28 @@ namespace DynamicGraph
             if (!Enabled)
             {
                 Brush fontBrush = null;
-                string str;
+                string message;
                 if (signalSets == null || signalSets[0].Duration <= 0.100)
                 {
-                    str = "To begin collecting data, press either the record or monitor button ";
+                    message = "To begin collecting data, press either the record or monitor button ";
                     fontBrush = blueBrush;
                 }
                 else
                 {
                     if (signalSets[0].Signals[0].Monitoring)
                     {
-                        str = "Monitoring Live Data..." + signalSets[0].DurationInSeconds.ToString("0.00");
+                        message = "Monitoring Live Data..." + signalSets[0].DurationInSeconds.ToString("0.00");
                         fontBrush = blueBrush;
                     }
                     else
                     {
-                        str = "Recording Live Data: " + signalSets[0].DurationInSeconds.ToString("0.00") + " total seconds | Recording will stop in: " + (signalSets[0].RecordingLimit - signalSets[0].DurationInSeconds).ToString("0.00") + " seconds";
+                        message = "Recording Live Data: " + signalSets[0].DurationInSeconds.ToString("0.00") + " total seconds | Recording will stop in: " + (signalSets[0].RecordingLimit - signalSets[0].DurationInSeconds).ToString("0.00") + " seconds";
                         fontBrush = redBrush;
                     }
                 }
 
-                SizeF size = g.MeasureString(str, Fonts.LargeBold);
-                g.DrawString(str, Fonts.LargeBold, fontBrush, (Width-size.Width)/2.0f, (Height-size.Height)/2.0f);
+                SizeF size = g.MeasureString(message, Fonts.LargeBold);
+                g.DrawString(message, Fonts.LargeBold, fontBrush, (Width-size.Width)/2.0f, (Height-size.Height)/2.0f);
 
                 if (signalSets != null)
                 {
@@ -686,7 +686,7 @@ namespace DynamicGraph
                 // Draw the selection area with handles
 
                 float handleRadius = selection.HandleRadius;
-                float handleRadius2 = handleRadius / 2.0f;
+                float halfHandle = handleRadius / 2.0f;
                 PointF ul = selection.ComputeHandlePos(Selection.HandleID.UPPER_LEFT, w, radius, fontHeight, h);
                 PointF ll = selection.ComputeHandlePos(Selection.HandleID.LOWER_LEFT, w, radius, fontHeight, h);
                 PointF ur = selection.ComputeHandlePos(Selection.HandleID.UPPER_RIGHT, w, radius, fontHeight, h);
@@ -700,14 +700,14 @@ namespace DynamicGraph
                 g.FillRectangle(SelectionBrush, left, fontHeight, (float)(int)(selection.Length * w), h);
                 g.DrawLine(Pens.Azure, middle, fontHeight, middle, y);
 
-                g.FillEllipse(HandleBrush, left - handleRadius2, fontHeight - handleRadius2, handleRadius, handleRadius);
-                g.DrawEllipse(AxisPen, left - handleRadius2, fontHeight - handleRadius2, handleRadius, handleRadius);
-                g.FillEllipse(HandleBrush, right - handleRadius2, fontHeight - handleRadius2, handleRadius, handleRadius);
-                g.DrawEllipse(AxisPen, right - handleRadius2, fontHeight - handleRadius2, handleRadius, handleRadius);
-                g.FillEllipse(HandleBrush, left - handleRadius2, fontHeight + h - handleRadius2, handleRadius, handleRadius);
-                g.DrawEllipse(AxisPen, left - handleRadius2, fontHeight + h - handleRadius2, handleRadius, handleRadius);
-                g.FillEllipse(HandleBrush, right - handleRadius2, fontHeight + h - handleRadius2, handleRadius, handleRadius);
-                g.DrawEllipse(AxisPen, right - handleRadius2, fontHeight + h - handleRadius2, handleRadius, handleRadius);
+                g.FillEllipse(HandleBrush, left - halfHandle, fontHeight - halfHandle, handleRadius, handleRadius);
+                g.DrawEllipse(AxisPen, left - halfHandle, fontHeight - halfHandle, handleRadius, handleRadius);
+                g.FillEllipse(HandleBrush, right - halfHandle, fontHeight - halfHandle, handleRadius, handleRadius);
+                g.DrawEllipse(AxisPen, right - halfHandle, fontHeight - halfHandle, handleRadius, handleRadius);
+                g.FillEllipse(HandleBrush, left - halfHandle, fontHeight + h - halfHandle, handleRadius, handleRadius);
+                g.DrawEllipse(AxisPen, left - halfHandle, fontHeight + h - halfHandle, handleRadius, handleRadius);
+                g.FillEllipse(HandleBrush, right - halfHandle, fontHeight + h - halfHandle, handleRadius, handleRadius);
+                g.DrawEllipse(AxisPen, right - halfHandle, fontHeight + h - halfHandle, handleRadius, handleRadius);
                 #endregion
 
                 // Draw the time axis as the bottom
