@@ -547,8 +547,7 @@ namespace DynamicGraph
                     if (view.GetType() == typeof(SignalViewFFT))
                     {
                         System.Reflection.PropertyInfo p = view.GetType().GetProperty("FrequencyRange");
-                        Extrema e = new Extrema(0, largestFreq());
-                        p.SetValue(view, e, null);
+                        p.SetValue(view, new Extrema(0, largestFreq()), null);
                     }
 
 
@@ -761,16 +760,16 @@ namespace DynamicGraph
 
                     if (view != null)
                     {
-                        Rectangle f = view.GetGraphRectangle();
+                        Rectangle frame = view.GetGraphRectangle();
 
                         // Pixel positions become fractions of the graph width. For example, with
-                        // f.X = 50, f.Width = 500 and a selection at X = 150 and 100 px wide, this
+                        // frame.X = 50, frame.Width = 500 and a selection at X = 150 and 100 px wide, this
                         // gives left 0.2 and right 0.4.
                         double left =
-                            (double)(mouse_selection.X - f.X) / f.Width;
+                            (double)(mouse_selection.X - frame.X) / frame.Width;
                         double right =
                             (double)(mouse_selection.X +
-                                mouse_selection.Width - f.X) / f.Width;
+                                mouse_selection.Width - frame.X) / frame.Width;
 
                         // Swap if necessary
                         if (left > right) { double temp = left; left = right; right = temp; }
@@ -788,12 +787,12 @@ namespace DynamicGraph
                             double bottom =
                                 mouse_selection.Top;
 
-                            double bottom_edge = f.Y - f.Height;
+                            double bottom_edge = frame.Y - frame.Height;
 
                             double y_top =
-                                1.0 - (top - bottom_edge) / f.Height;
+                                1.0 - (top - bottom_edge) / frame.Height;
                             double y_bottom =
-                                1.0 - (bottom - bottom_edge) / f.Height;
+                                1.0 - (bottom - bottom_edge) / frame.Height;
 
                             // Swap
                             if (y_top > y_bottom)
@@ -947,15 +946,15 @@ namespace DynamicGraph
         /// </summary>
         public double largestFreq()
         {
-            double l = 0;
+            double largest = 0;
             foreach (SignalSource source in sources)
             {
                 foreach (Signal signal in source.Signals.Signals)
                 {
-                    if (signal.Enabled) if (signal.Hertz / 2 > l) l = signal.Hertz / 2;
+                    if (signal.Enabled) if (signal.Hertz / 2 > largest) largest = signal.Hertz / 2;
                 }
             }
-            return l;
+            return largest;
         }
     }
 }

@@ -330,19 +330,16 @@ namespace DynamicGraph
             if (linkedSummaries.Count > 0)
             {
                 double minDuration = selection.Length * Duration;
-                SummaryControl summary;
 
-                foreach (SummaryControl s in linkedSummaries)
+                foreach (SummaryControl summary in linkedSummaries)
                 {
-                    summary = s;
                     if (minDuration > summary.Duration) minDuration = summary.Duration;
                 }
 
                 float ratio, newStart, newEnd;
 
-                foreach (SummaryControl s in linkedSummaries)
+                foreach (SummaryControl summary in linkedSummaries)
                 {
-                    summary = s;
                     // The shared span expressed as a fraction of that overview. For example, a
                     // span of 20,000,000 ticks on a 100,000,000-tick recording gives ratio 0.2.
                     ratio = (float)(minDuration / summary.Duration);
@@ -487,28 +484,28 @@ namespace DynamicGraph
             if (!Enabled)
             {
                 Brush fontBrush = null;
-                string str;
+                string message;
                 if (signalSets == null || signalSets[0].Duration <= 0.100)
                 {
-                    str = "To begin collecting data, press either the record or monitor button ";
+                    message = "To begin collecting data, press either the record or monitor button ";
                     fontBrush = blueBrush;
                 }
                 else
                 {
                     if (signalSets[0].Signals[0].Monitoring)
                     {
-                        str = "Monitoring Live Data..." + signalSets[0].DurationInSeconds.ToString("0.00");
+                        message = "Monitoring Live Data..." + signalSets[0].DurationInSeconds.ToString("0.00");
                         fontBrush = blueBrush;
                     }
                     else
                     {
-                        str = "Recording Live Data: " + signalSets[0].DurationInSeconds.ToString("0.00") + " total seconds | Recording will stop in: " + (signalSets[0].RecordingLimit - signalSets[0].DurationInSeconds).ToString("0.00") + " seconds";
+                        message = "Recording Live Data: " + signalSets[0].DurationInSeconds.ToString("0.00") + " total seconds | Recording will stop in: " + (signalSets[0].RecordingLimit - signalSets[0].DurationInSeconds).ToString("0.00") + " seconds";
                         fontBrush = redBrush;
                     }
                 }
 
-                SizeF size = g.MeasureString(str, Fonts.LargeBold);
-                g.DrawString(str, Fonts.LargeBold, fontBrush, (Width-size.Width)/2.0f, (Height-size.Height)/2.0f);
+                SizeF size = g.MeasureString(message, Fonts.LargeBold);
+                g.DrawString(message, Fonts.LargeBold, fontBrush, (Width-size.Width)/2.0f, (Height-size.Height)/2.0f);
 
                 if (signalSets != null)
                 {
@@ -518,7 +515,7 @@ namespace DynamicGraph
                     if (signalSets[0].Duration > ACTIVE_LIMIT)
                     {
                         selection.End = 1.0f;
-                        selection.Start = 1.0f - 50.0e6f / signalSets[0].Duration;
+                        selection.Start = 1.0f - (float)ACTIVE_LIMIT / signalSets[0].Duration;
                     }
                     else
                     {
@@ -614,12 +611,12 @@ namespace DynamicGraph
                             if (signal.Enabled)
                             {
                                 // Compute how many ticks per sample there are
-                                float ticksPerHertz = (float)(10e6 / signal.Hertz);
-                                float hertzFactor = (float)(signal.Hertz / 10e6);
+                                float ticksPerSample = (float)(TimeSpan.TicksPerSecond / signal.Hertz);
+                                float samplesPerTick = (float)(signal.Hertz / TimeSpan.TicksPerSecond);
                                 // The horizontal pixels per sample spread the whole recording
                                 // across w. For example, 10 s at 100 Hz is 1,000 samples on 800
                                 // px, so each step is 0.8 px.
-                                float step = w / (set.Duration * hertzFactor);
+                                float step = w / (set.Duration * samplesPerTick);
                                 float x = 0.0f;
 
 
@@ -657,7 +654,7 @@ namespace DynamicGraph
                                         start = point;
                                     }
 
-                                    tick += (long)ticksPerHertz;
+                                    tick += (long)ticksPerSample;
                                     // Stops once the sample time passes the recording duration, so
                                     // extra samples never run past the right edge.
                                     if (tick > set.Duration)
@@ -689,7 +686,7 @@ namespace DynamicGraph
                 // Draw the selection area with handles
 
                 float handleRadius = selection.HandleRadius;
-                float handleRadius2 = handleRadius / 2.0f;
+                float halfHandle = handleRadius / 2.0f;
                 PointF ul = selection.ComputeHandlePos(Selection.HandleID.UPPER_LEFT, w, radius, fontHeight, h);
                 PointF ll = selection.ComputeHandlePos(Selection.HandleID.LOWER_LEFT, w, radius, fontHeight, h);
                 PointF ur = selection.ComputeHandlePos(Selection.HandleID.UPPER_RIGHT, w, radius, fontHeight, h);
@@ -703,14 +700,14 @@ namespace DynamicGraph
                 g.FillRectangle(SelectionBrush, left, fontHeight, (float)(int)(selection.Length * w), h);
                 g.DrawLine(Pens.Azure, middle, fontHeight, middle, y);
 
-                g.FillEllipse(HandleBrush, left - handleRadius2, fontHeight - handleRadius2, handleRadius, handleRadius);
-                g.DrawEllipse(AxisPen, left - handleRadius2, fontHeight - handleRadius2, handleRadius, handleRadius);
-                g.FillEllipse(HandleBrush, right - handleRadius2, fontHeight - handleRadius2, handleRadius, handleRadius);
-                g.DrawEllipse(AxisPen, right - handleRadius2, fontHeight - handleRadius2, handleRadius, handleRadius);
-                g.FillEllipse(HandleBrush, left - handleRadius2, fontHeight + h - handleRadius2, handleRadius, handleRadius);
-                g.DrawEllipse(AxisPen, left - handleRadius2, fontHeight + h - handleRadius2, handleRadius, handleRadius);
-                g.FillEllipse(HandleBrush, right - handleRadius2, fontHeight + h - handleRadius2, handleRadius, handleRadius);
-                g.DrawEllipse(AxisPen, right - handleRadius2, fontHeight + h - handleRadius2, handleRadius, handleRadius);
+                g.FillEllipse(HandleBrush, left - halfHandle, fontHeight - halfHandle, handleRadius, handleRadius);
+                g.DrawEllipse(AxisPen, left - halfHandle, fontHeight - halfHandle, handleRadius, handleRadius);
+                g.FillEllipse(HandleBrush, right - halfHandle, fontHeight - halfHandle, handleRadius, handleRadius);
+                g.DrawEllipse(AxisPen, right - halfHandle, fontHeight - halfHandle, handleRadius, handleRadius);
+                g.FillEllipse(HandleBrush, left - halfHandle, fontHeight + h - halfHandle, handleRadius, handleRadius);
+                g.DrawEllipse(AxisPen, left - halfHandle, fontHeight + h - halfHandle, handleRadius, handleRadius);
+                g.FillEllipse(HandleBrush, right - halfHandle, fontHeight + h - halfHandle, handleRadius, handleRadius);
+                g.DrawEllipse(AxisPen, right - halfHandle, fontHeight + h - halfHandle, handleRadius, handleRadius);
                 #endregion
 
                 // Draw the time axis as the bottom
@@ -720,7 +717,7 @@ namespace DynamicGraph
                 string mins = "0.0s";
                 // The range is in ticks, so dividing by 10,000,000 gives seconds. The middle label
                 // shows half of that.
-                double maxt = range / 10000000.0;
+                double maxt = (double)range / TimeSpan.TicksPerSecond;
                 string maxs = maxt.ToString("0.0s");
 
                 maxt /= 2.0;
@@ -751,8 +748,7 @@ namespace DynamicGraph
 
         private double Distance(double radius, double x, double y, PointF p)
         {
-            double d = Math.Sqrt((x - p.X) * (x - p.X) + (y - p.Y) * (y - p.Y));
-            return d ;
+            return Math.Sqrt((x - p.X) * (x - p.X) + (y - p.Y) * (y - p.Y));
         }
 
 
