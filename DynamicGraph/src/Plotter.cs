@@ -546,8 +546,7 @@ namespace DynamicGraph
                 if (!limitFrequencyRange) 
                     if (view.GetType() == typeof(SignalViewFFT))
                     {
-                        System.Reflection.PropertyInfo p = view.GetType().GetProperty("FrequencyRange");
-                        p.SetValue(view, new Extrema(0, largestFreq()), null);
+                        ((SignalViewFFT)view).FrequencyRange = new Extrema(0, largestFreq());
                     }
 
 
